@@ -1,0 +1,40 @@
+using System;
+using System.Text.RegularExpressions;
+
+namespace Evrania.Services.Windows.CloudClient.Api.Discovery
+{
+    /// <summary>
+    /// Class used for extracting URL authorities.
+    /// </summary>
+    public class UrlAuthorityExtractor
+    {
+        /// <summary>
+        /// Regular expression that extracts a new url (for redirection) from a full url.
+        /// </summary>
+        private const string HttpsUrlRegex = "(?<newUrl>http(?:s{0,1})://[^/]*)";
+
+        /// <summary>
+        /// Extracts the URL authority.
+        /// </summary>
+        public string Extract(string fullUrl)
+        {
+            // RightToLeft makes the last http(s) authority in the string win, so an address nested
+            // inside a query yields that nested host. The scheme match is case-sensitive,
+            // lowercase only.
+            var match = Regex.Match( fullUrl, HttpsUrlRegex, RegexOptions.RightToLeft );
+            if ( match.Success ) 
+                return match.Groups["newUrl"].Value;
+            throw new ArgumentException(string.Format("Invalid url: {0}", fullUrl));
+        }
+
+        /// <summary>
+        /// Extracts the URL authority.
+        /// </summary>
+        public Uri Extract(Uri fullUri)
+        {
+            if ( fullUri == null )
+                throw new ArgumentException( "Invalid Uri for authority extraction." );
+            return new Uri( string.Format( "{0}://{1}", fullUri.Scheme, fullUri.Authority ) );
+        }
+    }
+}

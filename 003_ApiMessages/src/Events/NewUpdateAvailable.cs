@@ -1,0 +1,7 @@
+namespace Api.Messages.Events
+{
+    public interface NewUpdateAvailable
+    {
+        NewUpdateInfo Info { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Api.Messages.Events
+{
+    public interface PolicyUpdated
+    {
+        PolicyInfo Policy { get; set; }
+    }
+}

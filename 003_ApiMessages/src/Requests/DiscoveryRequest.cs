@@ -1,0 +1,7 @@
+namespace Api.Messages.Requests
+{
+    public interface DiscoveryRequest
+    {
+        string EmailAddress { get; set; }
+    }
+}

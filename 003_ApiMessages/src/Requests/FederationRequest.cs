@@ -1,0 +1,7 @@
+namespace Api.Messages.Requests
+{
+    public interface FederationRequest
+    {
+        string EmailAddress { get; set; }
+    }
+}

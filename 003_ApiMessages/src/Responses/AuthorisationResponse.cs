@@ -1,0 +1,7 @@
+namespace Api.Messages.Responses
+{
+    public interface AuthorisationResponse
+    {
+        bool Result { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Api.Messages.Responses
+{
+    public interface AuthorisationUserResponse
+    {
+        bool Result { get; set; }
+    }
+}

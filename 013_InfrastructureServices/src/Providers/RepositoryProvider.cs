@@ -1,0 +1,141 @@
+namespace Infrastructure.Services.Providers
+{
+    using System;
+    using System.Collections;
+    using System.IO;
+    using System.Runtime.Serialization.Json;
+    using System.Security.AccessControl;
+    using System.Security.Principal;
+    using System.Threading;
+
+    using Interfaces;
+    using NServiceBus.Logging;
+    using Org.BouncyCastle.Crypto;
+    using Org.BouncyCastle.Crypto.Fips;
+    using Org.BouncyCastle.Security;
+
+    using Frameworks;
+
+    public class RepositoryProvider : IProvideRepository
+    {
+        private Hashtable Entries { get; set; } = new Hashtable();
+
+        private readonly SemaphoreSlim lck = new SemaphoreSlim(1);
+
+        public RepositoryProvider(string service)
+        {
+            DirectoryInfo states = Directory.CreateDirectory(Constants.StatesDirectory);
+            Repository = Path.Combine(states.FullName, service + ".state2");
+        }
+
+        private string Repository { get; set; }
+
+        private byte[] KeyValue { get; set; }
+
+        private static ILog Log
+        {
+            get
+            {
+                return LogManager.GetLogger<RepositoryProvider>();
+            }
+        }
+
+        public T Load<T>(string key)
+        {
+            if (!File.Exists(Repository))
+            {
+                return default(T);
+            }
+
+            lck.Wait();
+
+            // Read from repository.
+            try
+            {
+                using (var source = new FileStream(Repository, FileMode.Open, FileAccess.Read))
+                {
+                    byte[] nonce = new byte[12];
+                    KeyValue = new byte[32];
+                    source.Read(KeyValue, 0, 32);
+                    source.Read(nonce, 0, 12);
+                    var builder = CryptoServicesRegistrar.CreateService<IAeadBlockCipherService>(new FipsAes.Key(KeyValue))
+                                                         .CreateAeadDecryptorBuilder(FipsAes.Gcm.WithIV(nonce).WithMacSize(128));
+                    using (var cipherStream = builder.BuildCipher(source).Stream)
+                    {
+                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), new Type[] { typeof(T) });
+                        Entries = (Hashtable)ser.ReadObject(cipherStream);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Load - Failed to load from the repository. " + ex.Message, ex);
+                return default(T);
+            }
+            finally
+            {
+                lck.Release();
+            }
+
+            if (!Entries.ContainsKey(key))
+            {
+                return default(T);
+            }
+
+            return (T)Entries[key];
+        }
+
+        public void Save<T>(string key, T content)
+        {
+            lck.Wait();
+
+            // Save in Memory.
+            if (Entries.ContainsKey(key))
+            {
+                Entries[key] = content;
+            }
+            else
+            {
+                Entries.Add(key, content);
+            }
+
+            // Save to file.
+            try
+            {
+                if (KeyValue == null)
+                {
+                    var keyGenerator = CryptoServicesRegistrar.CreateGenerator(FipsAes.KeyGen256, new SecureRandom());
+                    KeyValue = keyGenerator.GenerateKey().GetKeyBytes();
+                }
+
+                var nonce = new byte[12];
+                new SecureRandom().NextBytes(nonce);
+                var builder = CryptoServicesRegistrar.CreateService<IAeadBlockCipherService>(new FipsAes.Key(KeyValue))
+                                                     .CreateAeadEncryptorBuilder(FipsAes.Gcm.WithIV(nonce).WithMacSize(128));
+
+                FileSecurity fileSecurity = new FileSecurity();
+                fileSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().Name, FileSystemRights.Read | FileSystemRights.Write | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.ReadPermissions, AccessControlType.Allow));
+                fileSecurity.AddAccessRule(new FileSystemAccessRule("Administrators", FileSystemRights.FullControl, AccessControlType.Allow));
+
+                using (var destination = new FileStream(Repository, FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, fileSecurity))
+                {
+                    destination.Write(KeyValue, 0, KeyValue.Length);
+                    destination.Write(nonce, 0, nonce.Length);
+                    using (var cipherStream = builder.BuildCipher(destination).Stream)
+                    {
+                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), new Type[] { typeof(T) });
+                        ser.WriteObject(cipherStream, Entries);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Save - Failed to save from the repository. " + ex.Message, ex);
+            }
+            finally
+            {
+                lck.Release();
+            }
+        }
+    }
+}

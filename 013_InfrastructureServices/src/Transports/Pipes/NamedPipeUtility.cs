@@ -1,0 +1,44 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+
+namespace Infrastructure.Services.Transports.Pipes
+{
+    internal class NamedPipeUtility
+    {
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetNamedPipeClientProcessId(SafeHandle Pipe, out uint ClientProcessId);
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool GetNamedPipeServerProcessId(SafeHandle Pipe, out uint ServerProcessId);
+
+        internal static bool IsClientConnectionValid(SafeHandle handle, int processIdentifier)
+        {
+            var clientProcessIdentifier = GetClientProcessIdentifier(handle);
+
+            return clientProcessIdentifier == processIdentifier ||
+                   clientProcessIdentifier == Process.GetCurrentProcess().Id || processIdentifier == 0;
+        }
+
+        internal static bool IsServerConnectionValid(SafeHandle handle, String processName)
+        {
+            var serverProcess = Process.GetProcessById(GetServerProcessIdentifier(handle));
+
+            return serverProcess.ProcessName == processName;
+        }
+
+        internal static int GetClientProcessIdentifier(SafeHandle handle)
+        {
+            GetNamedPipeClientProcessId(handle, out var identifier);
+
+            return (int) identifier;
+        }
+
+        internal static int GetServerProcessIdentifier(SafeHandle handle)
+        {
+            GetNamedPipeServerProcessId(handle, out var identifier);
+
+            return (int) identifier;
+        }
+    }
+}
