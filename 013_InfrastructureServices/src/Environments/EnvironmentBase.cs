@@ -115,10 +115,9 @@ namespace Infrastructure.Services.Environments
             // the bus have stopped.
             Task.Run(async () =>
             {
-                // The null-conditional leaves a null task when Scheduler or MessageBus was never
-                // created.
-                await Scheduler?.Shutdown();
-                await MessageBus?.Stop();
+                // Scheduler or MessageBus is null when it was never created; there is nothing to stop.
+                if (Scheduler != null) await Scheduler.Shutdown();
+                if (MessageBus != null) await MessageBus.Stop();
                 if (Options.DisableProcessShutdown == false)
                     Environment.Exit(0);
             });
@@ -294,17 +293,17 @@ namespace Infrastructure.Services.Environments
             rollingFileAppender.AddFilter(dependencyFilter);
             rollingFileAppender.ActivateOptions();
 
-            var coloredConsoleAppender = new ColoredConsoleAppender
+            var coloredConsoleAppender = new ManagedColoredConsoleAppender
             {
                 Threshold = log4net.Core.Level.Info,
                 Layout = patternLayout
             };
 
-            coloredConsoleAppender.AddMapping(new ColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Fatal, ForeColor = ColoredConsoleAppender.Colors.Red | ColoredConsoleAppender.Colors.HighIntensity, BackColor = ColoredConsoleAppender.Colors.White });
-            coloredConsoleAppender.AddMapping(new ColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Error, ForeColor = ColoredConsoleAppender.Colors.Red | ColoredConsoleAppender.Colors.HighIntensity });
-            coloredConsoleAppender.AddMapping(new ColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Debug, ForeColor = ColoredConsoleAppender.Colors.Cyan | ColoredConsoleAppender.Colors.HighIntensity });
-            coloredConsoleAppender.AddMapping(new ColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Info, ForeColor = ColoredConsoleAppender.Colors.White | ColoredConsoleAppender.Colors.HighIntensity });
-            coloredConsoleAppender.AddMapping(new ColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Warn, ForeColor = ColoredConsoleAppender.Colors.Yellow | ColoredConsoleAppender.Colors.HighIntensity });
+            coloredConsoleAppender.AddMapping(new ManagedColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Fatal, ForeColor = ConsoleColor.Red, BackColor = ConsoleColor.White });
+            coloredConsoleAppender.AddMapping(new ManagedColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Error, ForeColor = ConsoleColor.Red });
+            coloredConsoleAppender.AddMapping(new ManagedColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Debug, ForeColor = ConsoleColor.Cyan });
+            coloredConsoleAppender.AddMapping(new ManagedColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Info, ForeColor = ConsoleColor.White });
+            coloredConsoleAppender.AddMapping(new ManagedColoredConsoleAppender.LevelColors { Level = log4net.Core.Level.Warn, ForeColor = ConsoleColor.Yellow });
 
             coloredConsoleAppender.AddFilter(dependencyFilter);
             coloredConsoleAppender.ActivateOptions();
@@ -326,7 +325,7 @@ namespace Infrastructure.Services.Environments
                 // cast throws if an appender does not derive from AppenderSkeleton.
                 if (item.GetType() == typeof(RollingFileAppender))
                     item.Threshold = Settings.Get<log4net.Core.Level>("Environment.FileLoggingThreshold", log4net.Core.Level.All);
-                else if (item.GetType() == typeof(ColoredConsoleAppender))
+                else if (item.GetType() == typeof(ManagedColoredConsoleAppender))
                     item.Threshold = Settings.Get<log4net.Core.Level>("Environment.ConsoleLoggingThreshold", log4net.Core.Level.Info);
             }
         }
@@ -348,6 +347,9 @@ namespace Infrastructure.Services.Environments
             // Jobs are built through the Autofac-registered factory so they can receive container
             // dependencies.
             Scheduler.JobFactory = Registry.Resolve<IJobFactory>();
+            // After each run a job is rescheduled by the retry strategy: soon again when it failed
+            // recoverably, else at its own interval.
+            Scheduler.ListenerManager.AddJobListener(new RetryListener(new RetryStrategy(new RetrySettings())));
             OnConfigureScheduler();
         }
 

@@ -8,6 +8,7 @@ namespace Infrastructure.Services.Providers
     using Messages.Actions;
     using Interfaces;
     using Services.Entities;
+    using NServiceBus;
     using System.Text;
 
     public class DiagnosticsProvider : IProvideDiagnostics

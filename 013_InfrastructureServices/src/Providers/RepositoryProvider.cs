@@ -114,8 +114,16 @@ namespace Infrastructure.Services.Providers
                                                      .CreateAeadEncryptorBuilder(FipsAes.Gcm.WithIV(nonce).WithMacSize(128));
 
                 FileSecurity fileSecurity = new FileSecurity();
-                fileSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().Name, FileSystemRights.Read | FileSystemRights.Write | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.ReadPermissions, AccessControlType.Allow));
-                fileSecurity.AddAccessRule(new FileSystemAccessRule("Administrators", FileSystemRights.FullControl, AccessControlType.Allow));
+                // Where the accounts cannot be mapped (no Windows accounts under Mono), the file
+                // keeps the permissions of its folder.
+                try
+                {
+                    fileSecurity.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().Name, FileSystemRights.Read | FileSystemRights.Write | FileSystemRights.AppendData | FileSystemRights.ReadExtendedAttributes | FileSystemRights.WriteExtendedAttributes | FileSystemRights.ReadAttributes | FileSystemRights.WriteAttributes | FileSystemRights.ReadPermissions, AccessControlType.Allow));
+                    fileSecurity.AddAccessRule(new FileSystemAccessRule("Administrators", FileSystemRights.FullControl, AccessControlType.Allow));
+                }
+                catch (IdentityNotMappedException)
+                {
+                }
 
                 using (var destination = new FileStream(Repository, FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, fileSecurity))
                 {

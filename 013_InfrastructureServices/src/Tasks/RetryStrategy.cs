@@ -57,10 +57,10 @@ namespace Infrastructure.Services.Tasks
         {
             int interval = GetDataMap(context, "Task.Interval");
             ITrigger trigger = TriggerBuilder.Create()
-                                             .StartAt(DateTime.UtcNow.AddSeconds(interval))
+                                             .StartAt(DateTime.UtcNow.AddMilliseconds(interval))
                                              .WithSimpleSchedule(x =>
                                              {
-                                                 x.WithIntervalInSeconds(interval)
+                                                 x.WithInterval(TimeSpan.FromMilliseconds(interval))
                                                   .WithMisfireHandlingInstructionFireNow()
                                                   .RepeatForever();
                                              })

@@ -1,0 +1,9 @@
+namespace Infrastructure.Services.Interfaces
+{
+    public interface IProvideRepository
+    {
+        T Load<T>(string key);
+
+        void Save<T>(string key, T content);
+    }
+}

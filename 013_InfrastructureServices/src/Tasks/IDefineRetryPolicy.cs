@@ -1,0 +1,9 @@
+namespace Infrastructure.Services.Tasks
+{
+    using System;
+
+    public interface IDefineRetryPolicy
+    {
+        bool ShouldRetry(Exception exception);
+    }
+}
