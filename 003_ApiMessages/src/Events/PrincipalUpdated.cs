@@ -22,7 +22,8 @@ namespace Api.Messages.Events
     public enum IdentityTypes
     {
         Explicit,
-        Implicit
+        Implicit,
+        System
     }
 
     public enum IdentityStates

@@ -16,6 +16,9 @@ namespace Api.Messages.Responses
     {
         Unauthorised,
         DateTooSkewed,
-        UserTriggered
+        UserTriggered,
+        Requested,
+        Timeout,
+        Unknown
     }
 }

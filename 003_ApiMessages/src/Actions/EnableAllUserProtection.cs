@@ -1,0 +1,6 @@
+namespace Api.Messages.Actions
+{
+    public interface EnableAllUserProtection
+    {
+    }
+}

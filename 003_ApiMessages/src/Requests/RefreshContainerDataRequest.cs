@@ -1,0 +1,6 @@
+namespace Api.Messages.Requests
+{
+    public interface RefreshContainerDataRequest
+    {
+    }
+}

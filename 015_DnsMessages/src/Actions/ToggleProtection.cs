@@ -1,0 +1,7 @@
+namespace Dns.Messages.Actions
+{
+    public interface ToggleProtection
+    {
+        bool Enabled { get; set; }
+    }
+}

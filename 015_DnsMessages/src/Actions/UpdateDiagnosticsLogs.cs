@@ -1,0 +1,6 @@
+namespace Dns.Messages.Actions
+{
+    public interface UpdateDiagnosticsLogs
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Deployment.Messages.Actions
+{
+    public interface StartUpdate
+    {
+    }
+}

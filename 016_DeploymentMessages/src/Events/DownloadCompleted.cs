@@ -1,0 +1,7 @@
+namespace Deployment.Messages.Events
+{
+    public interface DownloadCompleted
+    {
+        bool Success { get; set; }
+    }
+}

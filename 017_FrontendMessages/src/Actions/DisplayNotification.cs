@@ -1,0 +1,7 @@
+namespace Frontend.Messages.Actions
+{
+    public interface DisplayNotification
+    {
+        string Content { get; set; }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Diagnostics.Messages.Requests
+{
+    public interface DiagnosticsRequest
+    {
+    }
+}
