@@ -91,12 +91,13 @@ namespace Container.Runtime.Hosting
 
                 Environment =
                     (IDefineEnvironment)
-                    Activator.CreateInstance(Type.GetType(type), hostName, variation, package, configFilePath);
+                    Activator.CreateInstance(Type.GetType(type, true), hostName, variation, package, configFilePath);
 
                 Environment.Initialise();
             }
-            catch
+            catch (Exception exception)
             {
+                Console.Error.WriteLine($"Initialise - The environment could not be started: {exception.Message}");
             }
         }
 
@@ -132,6 +133,9 @@ namespace Container.Runtime.Hosting
                 {
                     Stop();
                 };
+                // Mono raises Exited only for its own child processes, so the parent is polled there.
+                if (Type.GetType("Mono.Runtime") != null)
+                    thread.Start();
             }
             catch (Win32Exception)
             {

@@ -33,7 +33,7 @@ namespace Supervisor.Runtime.Hosting
                 return;
             }
 
-            Environment.SessionChanged(arguments.SessionId, arguments.ReasonCode);
+            Environment.SessionChanged(arguments.SessionId, (Supervisor.Services.Entities.SessionStates)arguments.ReasonCode);
         }
     }
 }

@@ -11,7 +11,6 @@ using Autofac;
 using Infrastructure.Services.Entities;
 using Infrastructure.Services.Environments;
 using Infrastructure.Services.Extensions.Process;
-using Infrastructure.Services.Services;
 using NServiceBus;
 using Supervisor.Messages.Events;
 using Supervisor.Services.Entities;
@@ -23,7 +22,7 @@ namespace Supervisor.Services.Environment
     {
         #region Constructor
 
-        public SupervisorEnvironment() : base("Evrania.Supervisor")
+        public SupervisorEnvironment() : base("Evrania.Supervisor", null, null, null)
         {
             EnsureSingleInstanceIsRunning();
 
@@ -79,7 +78,7 @@ namespace Supervisor.Services.Environment
                 await MessageBus.Send("Evrania.Api", delegate (SessionUpdated messageBusMessage)
                 {
                     messageBusMessage.Identifier = identifier;
-                    messageBusMessage.State = state;
+                    messageBusMessage.State = (Supervisor.Messages.SessionStates)state;
 
                 });
             }

@@ -30,7 +30,7 @@ namespace Backend.Tests.Messages
             typeof(Api.Messages.Requests.LogoutRequest), typeof(Api.Messages.Responses.LogoutResponse), typeof(Api.Messages.Events.NewUpdateAvailable),
             typeof(Api.Messages.Events.PolicyUpdated), typeof(Api.Messages.Events.PrincipalUpdated), typeof(Deployment.Messages.Events.ProductUpdated),
             typeof(Dns.Messages.Actions.ProtectionUpdated), typeof(Api.Messages.Requests.RefreshContainerDataRequest), typeof(Api.Messages.Requests.RemediationReportRequest),
-            typeof(Api.Messages.Actions.RenewCertificate), typeof(Supervisor.Messages.Events.SessionUpdated), typeof(Api.Messages.Events.SettingsUpdated),
+            typeof(Api.Messages.Actions.RenewCertificate), typeof(global::Supervisor.Messages.Events.SessionUpdated), typeof(Api.Messages.Events.SettingsUpdated),
             typeof(Dns.Messages.Actions.ToggleProtection), typeof(Dns.Messages.Actions.UpdateDiagnosticsLogs), typeof(Api.Messages.Requests.UploadFileRequest),
             typeof(Diagnostics.Messages.Responses.UploadLogResponse), typeof(Deployment.Messages.Events.UserEnrollmentUpdated), typeof(Deployment.Messages.Actions.StartUpdate),
             typeof(Api.Messages.Responses.HashResponse), typeof(Api.Messages.Responses.RemediationReportResponse), typeof(Api.Messages.Responses.UploadFileResponse),

@@ -4,12 +4,116 @@ namespace Infrastructure.Services.Extensions.Process
     using System.Collections.Generic;
     using System.Linq;
     using System.Security.Principal;
+    using NServiceBus.Logging;
 
     /// <summary>
     /// User sessions and process start-up of this machine.
     /// </summary>
     public static class ProcessExtensionsStatics
     {
+        /// <summary>Mandatory integrity labels (medium and high).</summary>
+        public const string ML_MEDIUM = "S-1-16-8192";
+        public const string ML_HIGH = "S-1-16-12288";
+
+        /// <summary>The privileges a process token can hold.</summary>
+        public static readonly IEnumerable<string> ALL_PRIVS = new[]
+        {
+            "SeAssignPrimaryTokenPrivilege", "SeAuditPrivilege", "SeBackupPrivilege", "SeChangeNotifyPrivilege", "SeCreateGlobalPrivilege",
+            "SeCreatePagefilePrivilege", "SeCreatePermanentPrivilege", "SeCreateSymbolicLinkPrivilege", "SeCreateTokenPrivilege", "SeDebugPrivilege",
+            "SeImpersonatePrivilege", "SeIncreaseBasePriorityPrivilege", "SeIncreaseQuotaPrivilege", "SeIncreaseWorkingSetPrivilege", "SeLoadDriverPrivilege",
+            "SeLockMemoryPrivilege", "SeManageVolumePrivilege", "SeProfileSingleProcessPrivilege", "SeRelabelPrivilege", "SeRemoteShutdownPrivilege",
+            "SeRestorePrivilege", "SeSecurityPrivilege", "SeShutdownPrivilege", "SeSystemEnvironmentPrivilege", "SeSystemProfilePrivilege",
+            "SeSystemtimePrivilege", "SeTakeOwnershipPrivilege", "SeTcbPrivilege", "SeTimeZonePrivilege", "SeUndockPrivilege"
+        };
+
+        /// <summary>
+        /// Removes a privilege from a process token. A process here holds no Windows privileges,
+        /// so there is none to remove and the request is met.
+        /// </summary>
+        public static bool DropPrivilege(IntPtr processHandle, string privilege)
+        {
+            return true;
+        }
+
+        public static bool UserSessionExists()
+        {
+            return GetSessions().Any();
+        }
+
+        public static string GetDomainQualifiedUsername(uint sessionId)
+        {
+            return GetSessions().FirstOrDefault(s => s.SessionIdentifier == sessionId)?.DomainQualifiedUsername;
+        }
+
+        /// <summary>
+        /// Starts a program for the user of a session. Every process here runs under the one
+        /// account that starts the agent, so it starts as the current user.
+        /// </summary>
+        public static int StartProcessAsUser(string path, string args, string workingDir, uint sessionId)
+        {
+            return Start(path, args, workingDir);
+        }
+
+        /// <summary>Starts the program once for each user session.</summary>
+        public static List<int> StartProcessForAllUsers(ILog log, string path, string args, string workingDir)
+        {
+            var pids = new List<int>();
+            foreach (var session in GetSessions())
+            {
+                log.Info($"StartProcessForAllUsers - {path} for {session.DomainQualifiedUsername} (session {session.SessionIdentifier})");
+                pids.Add(StartProcessAsUser(path, args, workingDir, session.SessionIdentifier));
+            }
+            return pids;
+        }
+
+        public static List<int> StartProcessAsCurrentUser(string path, string args, string workingDir)
+        {
+            return new List<int> { Start(path, args, workingDir) };
+        }
+
+        /// <summary>
+        /// Starts a program with a restricted token. Integrity levels and token privileges do not
+        /// exist here, so it starts with the rights of the current process.
+        /// </summary>
+        public static int StartRestrictedProcess(string path, string args, string workingDir, string integrityLevel, HashSet<string> privsToKeep)
+        {
+            return Start(path, args, workingDir);
+        }
+
+        /// <summary>
+        /// Starts a program with a Windows command line: its first token names the program and is
+        /// not passed as an argument.
+        /// </summary>
+        private static int Start(string path, string commandLine, string workingDir)
+        {
+            var startInfo = new System.Diagnostics.ProcessStartInfo(path, WithoutProgramName(commandLine))
+            {
+                WorkingDirectory = workingDir,
+                UseShellExecute = false
+            };
+            return System.Diagnostics.Process.Start(startInfo).Id;
+        }
+
+        private static string WithoutProgramName(string commandLine)
+        {
+            commandLine = (commandLine ?? string.Empty).TrimStart();
+            var end = commandLine.StartsWith("\"") ? commandLine.IndexOf('"', 1) + 1 : commandLine.IndexOf(' ');
+            return end <= 0 ? string.Empty : commandLine.Substring(end).TrimStart();
+        }
+
+        /// <summary>The command line a process was started with.</summary>
+        public static string GetArguments(this System.Diagnostics.Process process)
+        {
+            try
+            {
+                return System.IO.File.ReadAllText($"/proc/{process.Id}/cmdline").Replace('\0', ' ').Trim();
+            }
+            catch (Exception)
+            {
+                return process.StartInfo.Arguments;
+            }
+        }
+
         /// <summary>
         /// The user name without its domain ("DOMAIN\user" gives "user"), as used in queue names;
         /// null stays null.

@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Backend.Tests.Infrastructure;
+using Infrastructure.Services.Extensions.Process;
+using Xunit;
+
+namespace Backend.Tests.Hosting
+{
+    [Collection("Environments")]
+    public class SupervisorTests
+    {
+        static readonly string[] Endpoints = { "Evrania.Diagnostics", "Evrania.Api", "Evrania.Dns", "Evrania.Deployment", "Evrania.Remediation", "Evrania.Frontend" };
+
+        /// <summary>The program's binaries folder, bin/ beside Backend.sln.</summary>
+        static string BinariesFolder()
+        {
+            var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "Backend.sln"))) folder = folder.Parent;
+            return Path.Combine(folder.FullName, "bin");
+        }
+
+        /// <summary>The arguments of each running container of a supervisor, as Main receives them.</summary>
+        static string[][] Containers(int supervisorPid) =>
+            ContainerProcesses()
+                .Select(p => p.GetArguments().Split(' '))
+                .Select(a => a.SkipWhile(t => !t.EndsWith("Container.Runtime.exe")).Skip(1).ToArray())
+                .Where(a => a.Length == 6 && a[5] == supervisorPid.ToString())
+                .ToArray();
+
+        static Process[] ContainerProcesses() => Process.GetProcesses().Where(p => p.GetArguments().Contains("Container.Runtime.exe ")).ToArray();
+
+        [Fact]
+        public void The_supervisor_starts_a_container_per_endpoint_restarts_a_killed_one_and_stops_them_all()
+        {
+            var bin = BinariesFolder();
+            var supervisor = Process.Start(new ProcessStartInfo("mono", Path.Combine(bin, "Supervisor.Runtime.exe")) { WorkingDirectory = bin, UseShellExecute = false, RedirectStandardOutput = true });
+            supervisor.OutputDataReceived += (s, e) => { };
+            supervisor.BeginOutputReadLine();
+            try
+            {
+                // Start: endpoint, console flag, three keys and the supervisor's pid, in the order Host.Initialise reads them.
+                Assert.True(Wait.Until(() => Containers(supervisor.Id).Length == Endpoints.Length), "not every container started");
+                var containers = Containers(supervisor.Id);
+                Assert.Equal(Endpoints.OrderBy(e => e), containers.Select(a => a[0]).OrderBy(e => e));
+                Assert.All(containers, a => bool.Parse(a[1]));
+
+                // Restart.
+                var dns = ContainerProcesses().Single(p => p.GetArguments().Contains("Evrania.Dns ") && p.GetArguments().EndsWith(supervisor.Id.ToString()));
+                dns.Kill();
+                Assert.True(Wait.Until(() => ContainerProcesses().Any(p => p.Id != dns.Id && p.GetArguments().Contains("Evrania.Dns ") && p.GetArguments().EndsWith(supervisor.Id.ToString()))), "the killed container was not restarted");
+
+                // Stop: SIGTERM ends the supervisor, and its containers follow it.
+                Process.Start("kill", supervisor.Id.ToString()).WaitForExit();
+                Assert.True(supervisor.WaitForExit(30000), "the supervisor did not stop");
+                Assert.True(Wait.Until(() => Containers(supervisor.Id).Length == 0), "containers outlived the supervisor");
+            }
+            finally
+            {
+                if (!supervisor.HasExited) supervisor.Kill();
+            }
+        }
+    }
+}
