@@ -137,7 +137,7 @@ namespace Container.Runtime.Hosting
                 if (Type.GetType("Mono.Runtime") != null)
                     thread.Start();
             }
-            catch (Win32Exception)
+            catch (Exception)
             {
                 thread.Start();
             }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Backend.Tests.Infrastructure;
 using Infrastructure.Services.Extensions.Process;
+using NServiceBus;
 using Xunit;
 
 namespace Backend.Tests.Hosting
@@ -59,6 +60,38 @@ namespace Backend.Tests.Hosting
             finally
             {
                 if (!supervisor.HasExited) supervisor.Kill();
+            }
+        }
+
+        class Logon : Topshelf.SessionChangedArguments
+        {
+            public Topshelf.SessionChangeReasonCode ReasonCode => Topshelf.SessionChangeReasonCode.SessionLogon;
+
+            public int SessionId => 1;
+        }
+
+        [Fact]
+        public void A_logon_starts_a_frontend_for_the_session_and_tells_the_api()
+        {
+            var own = Process.GetCurrentProcess().Id.ToString();
+            var host = new global::Supervisor.Runtime.Hosting.Host();
+            host.Initialise();
+            try
+            {
+                Func<int> frontends = () => ContainerProcesses().Count(p => p.GetArguments().Contains("Evrania.Frontend ") && p.GetArguments().EndsWith(" " + own));
+                Assert.True(Wait.Until(() => frontends() == 1), "the frontend of the logged-on user did not start");
+
+                host.SessionChanged(new Logon());
+
+                Assert.True(Wait.Until(() => frontends() == 2), "no frontend started for the new logon session");
+                var api = Path.Combine(MsmqTransport.StorageDirectory, "Evrania.Api");
+                Assert.True(Wait.Until(() => Directory.GetFiles(api, "*.metadata.txt").Any(f => File.ReadAllText(f).Contains("Supervisor.Messages.Events.SessionUpdated"))), "SessionUpdated was not sent to the Api");
+            }
+            finally
+            {
+                host.Stop();
+                foreach (var container in ContainerProcesses().Where(p => p.GetArguments().EndsWith(" " + own)))
+                    container.Kill();
             }
         }
     }
