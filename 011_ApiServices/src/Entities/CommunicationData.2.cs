@@ -1,6 +1,5 @@
 using Api.Messages;
 using Api.Messages.Responses;
-using Api.Services.Configuration;
 using Api.Services.Security;
 using Evrania.Services.Windows.CloudClient.Api;
 using Evrania.Services.Windows.CloudClient.Api.Binding;

@@ -18,7 +18,9 @@ namespace Api.Services.Entities
         Disabled,
 
         /// <summary>State is initialising.</summary>
-        Initializing
+        Initializing,
+
+        None
     }
 
     /// <summary>

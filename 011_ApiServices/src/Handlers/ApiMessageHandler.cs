@@ -13,6 +13,7 @@ using Dns.Messages.Actions;
 using Deployment.Messages.Events;
 using Supervisor.Messages.Events;
 using System.Diagnostics;
+using NServiceBus;
 
 using ServiceLoginMethods = global::Api.Services.Entities.LoginMethods;
 using MessageLoginMethods = global::Api.Messages.Entities.LoginMethods;
@@ -69,7 +70,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                 // Each service LoginMethods entry is turned into the message LoginMethods type
                 // through the Select type arguments, which needs a conversion between the two
                 // types. A null Methods list stays null instead of becoming empty.
-                e.Methods = info.Methods?.Select<ServiceLoginMethods, MessageLoginMethods>(x => x).ToList();
+                e.Methods = info.Methods?.Select<ServiceLoginMethods, MessageLoginMethods>(x => (MessageLoginMethods)x).ToList();
                 e.Exception = info.Exception;
             });
     }
@@ -108,7 +109,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
         string user = context.MessageHeaders["Evrania.Services.UserIdent"];
 
         this.Environment.Log.Debug($"Handle.{nameof(LoginRequest)} - Message received with email address: " + message.EmailAddress + " for user " + user);
-        var info = await this.CommunicationProvider!.LoginAsync(user, message.EmailAddress, message.Password, message.Key, message.Method, message.VerificationBinding, message.VerificationCode);
+        var info = await this.CommunicationProvider!.LoginAsync(user, message.EmailAddress, message.Password, message.Key, (ServiceLoginMethods)message.Method, message.VerificationBinding, message.VerificationCode);
         this.Environment.Log.Debug($"Handle.{nameof(LoginRequest)} - CommunicationProvider.Login returned with access key present: " + (info?.Binding?.AccessKey != null));
 
         this.Environment.Log.Debug($"Handle.{nameof(LoginRequest)} - {nameof(LoginResponse)} message sent.");
@@ -120,7 +121,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                 e.Exception = info.Exception;
                 e.VerificationBinding = info.VerificationBinding;
                 e.VerificationRequired = info.VerificationRequired;
-                e.VerificationMethod = info.VerificationMethod;
+                e.VerificationMethod = (VerificationMethods)info.VerificationMethod;
                 e.VerificationRecipient = info.VerificationRecipient;
                 e.VerificationCodeValid = info.VerificationCodeValid;
             });
@@ -252,7 +253,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
     public async System.Threading.Tasks.Task Handle(ProtectionUpdated message, NServiceBus.IMessageHandlerContext context)
     {
         this.Environment.Log.Debug($"Handle.{nameof(ProtectionUpdated)} - Message received with protection state: {message.Protection}, dnsServerAvailable: {message.DnsServerAvailable}.");
-        await this.CommunicationProvider!.UpdateEndpointProtectionAsync(message.Protection, message.DnsServerAvailable);
+        await this.CommunicationProvider!.UpdateEndpointProtectionAsync((ProtectionStates)message.Protection, message.DnsServerAvailable);
         this.Environment.Log.Debug($"Handle.{nameof(ProtectionUpdated)} - CommunicationProvider.UpdateEndpointProtection returned.");
     }
 
@@ -419,7 +420,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                     {
                         Hash = remediationData.Hash,
                         HashType = remediationData.HashType,
-                        Result = remediationData.Result,
+                        Result = (global::Api.Services.Entities.RemediationResultState)remediationData.Result,
                         // Dates MUST be in this specific UTC format
                         RemediatedOn = remediationData.RemediatedOn?.ToString("s") + "Z",
                         RemediatedFrom = remediationData.RemediatedFrom,
@@ -466,7 +467,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                                 {
                                     Hash = item.Hash,
                                     HashType = item.HashType,
-                                    Result = item.Result,
+                                    Result = (global::Api.Messages.Entities.RemediationResultState)item.Result,
                                     RemediatedOn = reMediatedOn,
                                     RemediatedFrom = item.RemediatedFrom,
                                     FileName = item.FileName,

@@ -27,6 +27,9 @@ using PolicyInfo = Api.Services.Entities.PolicyInfo;
 using SettingsInfo = Api.Services.Entities.SettingsInfo;
 using DiscoveryInfo = Api.Services.Entities.DiscoveryInfo;
 using AddressInfo = Api.Services.Entities.AddressInfo;
+using ProtectionStates = Api.Services.Entities.ProtectionStates;
+using DirectIpModeEnum = Api.Services.Entities.DirectIpModeEnum;
+using VerificationMethods = Api.Services.Entities.VerificationMethods;
 
 namespace Api.Services.Providers
 {
@@ -421,7 +424,7 @@ namespace Api.Services.Providers
 			{
 				switch (resolveInfo.Resolution)
 				{
-					case ResolutionCode.Success:
+					case ResolutionStates.Resolved:
 						session.LocalEmailAddress = email;
 						session.RemoteEmailAddress = resolveInfo.EmailAddress;
 						session.ContextState = ContextStates.Valid;
@@ -956,7 +959,7 @@ namespace Api.Services.Providers
 					var context = contextSessions.FirstOrDefault(s => s.DomainQualifiedUsername == system.DomainQualifiedUsername);
 					if (context != null)
 					{
-						context.SessionState = system.State;
+						context.SessionState = (SessionStates)system.State;
 						context.SessionIdentifier = system.SessionIdentifier;
 						context.SecurityIdentifier = system.SecurityIdentifier;
 						context.Username = system.Username;
@@ -968,7 +971,7 @@ namespace Api.Services.Providers
 						context = new SessionInfo
 						{
 							ContextState = ContextStates.Invalid,
-							SessionState = system.State,
+							SessionState = (SessionStates)system.State,
 							SessionIdentifier = system.SessionIdentifier,
 							SecurityIdentifier = system.SecurityIdentifier,
 							DomainQualifiedUsername = system.DomainQualifiedUsername,
@@ -1348,19 +1351,19 @@ namespace Api.Services.Providers
 					identities.Add(new IdentityData
 					{
 						SecurityIdentifier = context.SecurityIdentifier,
-						State = context.ContextState,
+						State = (IdentityStates)context.ContextState,
 						Type = IdentityTypes.System,
 						LocalUserName = context.DomainQualifiedUsername,
 						LocalEmailAddress = context.LocalEmailAddress,
 						RemoteEmailAddress = context.RemoteEmailAddress,
 						SessionIdentifier = context.SessionIdentifier,
-						ProtectionState = context.ProtectionState,
+						ProtectionState = (Api.Messages.Events.ProtectionStates)context.ProtectionState,
 						IsMainDisposition = activeSessionId == context.SessionIdentifier
 					});
 
 					var disposition = GetDispositionForSession(context.SecurityIdentifier);
 
-					dispositions.Add(new DispositionData(disposition.Name, disposition.State, disposition.Count, context.SecurityIdentifier));
+					dispositions.Add(new DispositionData(disposition.Name, (DispositionTypes)disposition.State, disposition.Count, context.SecurityIdentifier));
 				}
 			}
 		}
@@ -1565,7 +1568,7 @@ namespace Api.Services.Providers
 
 			await Environment.MessageBus.Send<SettingsUpdated>(endpoint, e =>
 			{
-				e.Settings = new Api.Messages.Events.SettingsInfo(Data.Settings.EnableAutoUpdate, Data.Settings.EnableUserAuthentication, Data.Settings.EnforceUserAuthentication, Data.Settings.AuthorisationHash != null, Data.Settings.EnableFileRemediation, Data.Settings.EnableFileRemediationToasts, Data.Settings.EnableDeviceEnrollment, Data.Settings.DirectIpMode, Data.Settings.AllowInternalIps, Data.Settings.DirectIpOverride, Data.Settings.LdapEmailProperty);
+				e.Settings = new Api.Messages.Events.SettingsInfo(Data.Settings.EnableAutoUpdate, Data.Settings.EnableUserAuthentication, Data.Settings.EnforceUserAuthentication, Data.Settings.AuthorisationHash != null, Data.Settings.EnableFileRemediation, Data.Settings.EnableFileRemediationToasts, Data.Settings.EnableDeviceEnrollment, (Api.Messages.Events.DirectIpModeEnum)Data.Settings.DirectIpMode, Data.Settings.AllowInternalIps, Data.Settings.DirectIpOverride, Data.Settings.LdapEmailProperty);
 			});
 
 			Environment.Log.Info($"PublishSettingsUpdated - SettingsUpdated message sent to {endpoint}.");
@@ -1575,7 +1578,7 @@ namespace Api.Services.Providers
 		{
 			await Environment.MessageBus.Send<LocalOverrideSettingsUpdated>(endpoint, e =>
 			{
-				e.LocalOverrides = new LocalOverrideSettings(Data.Settings.DirectIpMode, Data.Settings.DirectIpOverride);
+				e.LocalOverrides = new LocalOverrideSettings((Api.Messages.Events.DirectIpModeEnum)Data.Settings.DirectIpMode, Data.Settings.DirectIpOverride);
 			});
 			Environment.Log.Info($"PublishLocalOverrideSettings - LocalOverrideSettings message sent to {endpoint}.");
 		}

@@ -35,6 +35,61 @@ namespace Infrastructure.Services.Extensions.Process
             return true;
         }
 
+        /// <summary>
+        /// Whether this machine runs a server edition of its system. Only Windows has server
+        /// editions, so elsewhere it is not one.
+        /// </summary>
+        public static bool IsActualServer()
+        {
+            return System.Environment.OSVersion.Platform == PlatformID.Win32NT && Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\ProductOptions", "ProductType", "WinNT") as string != "WinNT";
+        }
+
+        /// <summary>A server that several users are logged on to at once.</summary>
+        public static bool IsMultiUserServer()
+        {
+            return IsActualServer() && GetSessions().Count() > 1;
+        }
+
+        public static bool IsAdministrator()
+        {
+            return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
+        }
+
+        public static bool IsNonAdminMultiUser()
+        {
+            return IsMultiUserServer() && !IsAdministrator();
+        }
+
+        /// <summary>
+        /// FedRAMP mode: the machine setting HKLM\SOFTWARE\Evrania "Fedramp" = 1.
+        /// </summary>
+        public static bool IsFedramp()
+        {
+            return Convert.ToInt32(Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Evrania", "Fedramp", 0) ?? 0) == 1;
+        }
+
+        /// <summary>
+        /// The machine's direct IP override: HKLM\SOFTWARE\Evrania "DirectIpOverride" = enabled,
+        /// disabled or monitor; anything else is Default.
+        /// </summary>
+        public static Entities.DirectIpOverrideEnum DirectIpOverride()
+        {
+            var value = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Evrania", "DirectIpOverride", null) as string;
+            switch (value)
+            {
+                case "enabled": return Entities.DirectIpOverrideEnum.enabled;
+                case "disabled": return Entities.DirectIpOverrideEnum.disabled;
+                case "monitor": return Entities.DirectIpOverrideEnum.monitor;
+                default: return Entities.DirectIpOverrideEnum.Default;
+            }
+        }
+
+        /// <summary>The session of the user at the console: the first one logged on.</summary>
+        public static uint GetActiveSessionIdenfier()
+        {
+            return GetSessions().FirstOrDefault()?.SessionIdentifier ?? 0;
+        }
+
         public static bool UserSessionExists()
         {
             return GetSessions().Any();

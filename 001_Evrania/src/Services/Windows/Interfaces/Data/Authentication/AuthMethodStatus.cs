@@ -123,6 +123,10 @@ namespace Evrania.Services.Windows.Interfaces.Data.Authentication
         /// <summary>
         /// Two step authentication TOTP required.
         /// </summary>
-        VerificationCodeRequiredTotp
+        VerificationCodeRequiredTotp,
+
+        Unauthorized,
+
+        Denied
     }
 }
