@@ -121,7 +121,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                 e.Exception = info.Exception;
                 e.VerificationBinding = info.VerificationBinding;
                 e.VerificationRequired = info.VerificationRequired;
-                e.VerificationMethod = (VerificationMethods)info.VerificationMethod;
+                e.VerificationMethod = (global::Api.Messages.Responses.VerificationMethods)info.VerificationMethod;
                 e.VerificationRecipient = info.VerificationRecipient;
                 e.VerificationCodeValid = info.VerificationCodeValid;
             });

@@ -571,7 +571,7 @@ namespace Api.Services.Frameworks.Communication
                 // just the binding is kept. A two-factor challenge arrives as
                 // TwoStepAuthenticationException and is returned to the caller, not treated as a
                 // failure.
-                var result = service.Authenticate(new Uri(Context.Customer.RegionUri), emailAddress, method, infoParams, (ITunnelledIntergatedAuthenticator)null, (ITunnelledSsoAuthenticator)null, token, (IAuthenticationProvider)null);
+                var result = service.Authenticate(new Uri(Context.Customer.RegionUri), emailAddress, (AuthMethodType)method, infoParams, (ITunnelledIntergatedAuthenticator)null, (ITunnelledSsoAuthenticator)null, token, (IAuthenticationProvider)null);
                 service.Logout(result.ApiBinding);
 
                 return new LoginInfo(result.ApiBinding);

@@ -41,32 +41,39 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
         {
             var result = string.Empty;
 
-            var driveInformation = new ManagementClass(path);
-            foreach (var hardwareCollection in driveInformation.GetInstances())
+            // Mono has no WMI (NotImplementedException): the identifier stays empty.
+            try
             {
-                var hasFilter = false;
+                var driveInformation = new ManagementClass(path);
+                foreach (var hardwareCollection in driveInformation.GetInstances())
+                {
+                    var hasFilter = false;
 
-                try
-                {
-                    hasFilter = extendedProperty != null && hardwareCollection[extendedProperty].ToString() == (filter ?? "True");
-                }
-                catch
-                {
-                }
+                    try
+                    {
+                        hasFilter = extendedProperty != null && hardwareCollection[extendedProperty].ToString() == (filter ?? "True");
+                    }
+                    catch
+                    {
+                    }
 
-                if (extendedProperty != null && !hasFilter)
-                {
-                    continue;
-                }
+                    if (extendedProperty != null && !hasFilter)
+                    {
+                        continue;
+                    }
 
-                try
-                {
-                    result = hardwareCollection[property].ToString();
-                    break;
+                    try
+                    {
+                        result = hardwareCollection[property].ToString();
+                        break;
+                    }
+                    catch
+                    {
+                    }
                 }
-                catch
-                {
-                }
+            }
+            catch (NotImplementedException)
+            {
             }
 
             return result;
@@ -111,30 +118,37 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
         {
             var result = new List<string>();
 
-            var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS");
-
-            foreach (var managementObject in searcher.Get())
+            // Mono has no WMI (NotImplementedException): the list stays empty.
+            try
             {
-                try
+                var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_BIOS");
+
+                foreach (var managementObject in searcher.Get())
                 {
-                    // Index 0 is skipped; only the second BIOSVersion entry is collected.
-                    var baseboardVersions = managementObject["BIOSVersion"] as string[];
-
-                    if (baseboardVersions != null && baseboardVersions.Length > 1)
+                    try
                     {
-                        result.Add(baseboardVersions[1]);
+                        // Index 0 is skipped; only the second BIOSVersion entry is collected.
+                        var baseboardVersions = managementObject["BIOSVersion"] as string[];
+
+                        if (baseboardVersions != null && baseboardVersions.Length > 1)
+                        {
+                            result.Add(baseboardVersions[1]);
+                        }
+
+                        var manufacturer = managementObject["Version"] as string;
+
+                        if (manufacturer != null)
+                        {
+                            result.Add(manufacturer);
+                        }
                     }
-
-                    var manufacturer = managementObject["Version"] as string;
-
-                    if (manufacturer != null)
+                    catch
                     {
-                        result.Add(manufacturer);
                     }
                 }
-                catch
-                {
-                }
+            }
+            catch (NotImplementedException)
+            {
             }
 
             return result;
@@ -144,21 +158,28 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
         {
             var result = new List<string>();
 
-            using (var searcher = new ManagementObjectSearcher(new SelectQuery("Select * from Win32_ComputerSystem")))
+            // Mono has no WMI (NotImplementedException): the list stays empty.
+            try
             {
-                foreach (ManagementObject managementObject in searcher.Get())
+                using (var searcher = new ManagementObjectSearcher(new SelectQuery("Select * from Win32_ComputerSystem")))
                 {
-                    managementObject.Get();
-                    try
+                    foreach (ManagementObject managementObject in searcher.Get())
                     {
-                        // A null Manufacturer or Model is added as a null entry.
-                        result.Add(managementObject["Manufacturer"] as string);
-                        result.Add(managementObject["Model"] as string);
-                    }
-                    catch
-                    {
+                        managementObject.Get();
+                        try
+                        {
+                            // A null Manufacturer or Model is added as a null entry.
+                            result.Add(managementObject["Manufacturer"] as string);
+                            result.Add(managementObject["Model"] as string);
+                        }
+                        catch
+                        {
+                        }
                     }
                 }
+            }
+            catch (NotImplementedException)
+            {
             }
 
             return result;
@@ -166,7 +187,7 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
 
         public CommunicationDeviceDataProvider()
         {
-            MachineName = Environment.MachineName;
+            MachineName = System.Environment.MachineName;
             ProcessorIdentifier = GetProcessorId();
             // Uses only the drive whose DeviceID is PHYSICALDRIVE0. Missing properties contribute
             // empty strings to the concatenation.
@@ -230,11 +251,18 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
         /// </summary>
         public bool ServiceMatcher(Func<string, bool> predicate)
         {
-            var arr = ServiceController.GetServices();
-            foreach(var service in arr)
+            // Mono cannot list services (NotImplementedException): none matches.
+            try
             {
-                if (predicate(service.ServiceName))
-                    return true;
+                var arr = ServiceController.GetServices();
+                foreach(var service in arr)
+                {
+                    if (predicate(service.ServiceName))
+                        return true;
+                }
+            }
+            catch (NotImplementedException)
+            {
             }
 
             return false;
@@ -401,9 +429,9 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
                 // Ignore
             }
 
-            var version = new Version(Environment.OSVersion.Version.Major,
-                Environment.OSVersion.Version.Minor,
-                Environment.OSVersion.Version.Build,
+            var version = new Version(System.Environment.OSVersion.Version.Major,
+                System.Environment.OSVersion.Version.Minor,
+                System.Environment.OSVersion.Version.Build,
                 revision);
             return version.ToString();
         }

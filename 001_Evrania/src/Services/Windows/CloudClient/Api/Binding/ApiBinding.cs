@@ -18,6 +18,10 @@ namespace Evrania.Services.Windows.CloudClient.Api.Binding
         [DataMember(Name = "email")]
         public string Email { get; set; }
 
+        /// <summary>The cloud address that issued the binding, where it is ended again.</summary>
+        [DataMember(Name = "serviceUrl")]
+        public string ServiceUrl { get; set; }
+
         [DataMember(Name = "accessKey")]
         public string AccessKey { get; set; }
 
