@@ -1,0 +1,116 @@
+// Part of the cloud API stand-in: its certificate authority. A root and an issuing authority are
+// made on first start and kept in CloudApi.Received/; the root is added to this machine's trusted
+// root store, where the agent looks for its authorities. Endpoint certificates are issued for the
+// public key the agent posts, signed by the issuing authority.
+using System;
+using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.OpenSsl;
+using Org.BouncyCastle.Security;
+using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
+using Org.BouncyCastle.X509;
+
+namespace CloudApi
+{
+    internal class CertificateAuthority
+    {
+        private const string RootSubject = "C=GB, O=Evrania Services Ltd, CN=Evrania Root Certificate Authority";
+        private const string IssuerSubject = "C=GB, O=Evrania Services Ltd, CN=Evrania Endpoint Issuing Authority";
+
+        private readonly SecureRandom random = new SecureRandom();
+        private readonly AsymmetricCipherKeyPair issuerKey;
+        private readonly BcCertificate issuer;
+
+        public CertificateAuthority(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            var (rootKey, root) = LoadOrCreate(Path.Combine(folder, "root-ca.pem"), RootSubject, null, null);
+            (issuerKey, issuer) = LoadOrCreate(Path.Combine(folder, "issuing-ca.pem"), IssuerSubject, rootKey, root);
+            Trust(root);
+        }
+
+        public string IssuerPem => ToPem(issuer);
+
+        /// <summary>An endpoint certificate for the posted public key, with the account code, device id and version extensions.</summary>
+        public BcCertificate Issue(string publicKeyPem, string accountCode, string deviceId, int version, DateTime notAfter)
+        {
+            var publicKey = (AsymmetricKeyParameter)new PemReader(new StringReader(publicKeyPem)).ReadObject();
+
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(new BigInteger(64, random));
+            generator.SetIssuerDN(issuer.SubjectDN);
+            generator.SetSubjectDN(new X509Name($"O=Evrania Services Ltd, CN={deviceId}"));
+            generator.SetNotBefore(DateTime.UtcNow.AddMinutes(-5));
+            generator.SetNotAfter(notAfter);
+            generator.SetPublicKey(publicKey);
+            generator.AddExtension("2.5.29.980", false, System.Text.Encoding.ASCII.GetBytes(accountCode));
+            generator.AddExtension("2.5.29.982", false, System.Text.Encoding.ASCII.GetBytes(deviceId ?? string.Empty));
+            generator.AddExtension("2.5.29.984", false, System.Text.Encoding.ASCII.GetBytes(version.ToString()));
+            return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", issuerKey.Private, random));
+        }
+
+        public static string ToPem(object value)
+        {
+            using (var writer = new StringWriter())
+            {
+                var pem = new PemWriter(writer);
+                pem.WriteObject(value);
+                pem.Writer.Flush();
+                return writer.ToString().Replace("\r\n", "\n");
+            }
+        }
+
+        private (AsymmetricCipherKeyPair, BcCertificate) LoadOrCreate(string file, string subject, AsymmetricCipherKeyPair signerKey, BcCertificate signer)
+        {
+            if (File.Exists(file))
+            {
+                var reader = new PemReader(new StreamReader(file));
+                var certificate = (BcCertificate)reader.ReadObject();
+                var key = (AsymmetricCipherKeyPair)reader.ReadObject();
+                reader.Reader.Dispose();
+                return (key, certificate);
+            }
+
+            var keyGenerator = new RsaKeyPairGenerator();
+            keyGenerator.Init(new KeyGenerationParameters(random, 2048));
+            var pair = keyGenerator.GenerateKeyPair();
+
+            var generator = new X509V3CertificateGenerator();
+            generator.SetSerialNumber(new BigInteger(64, random));
+            generator.SetIssuerDN(signer?.SubjectDN ?? new X509Name(subject));
+            generator.SetSubjectDN(new X509Name(subject));
+            generator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+            generator.SetNotAfter(DateTime.UtcNow.AddYears(10));
+            generator.SetPublicKey(pair.Public);
+            generator.AddExtension(X509Extensions.BasicConstraints, true, new BasicConstraints(true));
+            generator.AddExtension(X509Extensions.KeyUsage, true, new KeyUsage(KeyUsage.KeyCertSign | KeyUsage.CrlSign | KeyUsage.DigitalSignature));
+            var made = generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", (signerKey ?? pair).Private, random));
+
+            File.WriteAllText(file, ToPem(made) + ToPem(pair));
+            return (pair, made);
+        }
+
+        /// <summary>Adds the root to the machine's trusted roots, as the agent's installer would.</summary>
+        private static void Trust(BcCertificate root)
+        {
+            try
+            {
+                var certificate = new X509Certificate2(root.GetEncoded());
+                var store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                if (store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count == 0)
+                    store.Add(certificate);
+                store.Close();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine($"The root authority could not be added to the trusted roots: {ex.Message}");
+            }
+        }
+    }
+}
