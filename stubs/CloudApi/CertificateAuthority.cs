@@ -95,7 +95,11 @@ namespace CloudApi
             return (pair, made);
         }
 
-        /// <summary>Adds the root to the machine's trusted roots, as the agent's installer would.</summary>
+        /// <summary>
+        /// Adds the root to the machine's trusted roots, as the agent's installer would: to the
+        /// store X509Store reads, and, under the OpenSSL subject-hash name, to the one Mono's
+        /// certificate checks read (/usr/share/.mono/new-certs/Trust).
+        /// </summary>
         private static void Trust(BcCertificate root)
         {
             try
@@ -106,6 +110,16 @@ namespace CloudApi
                 if (store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count == 0)
                     store.Add(certificate);
                 store.Close();
+
+                var pem = Path.GetTempFileName();
+                File.WriteAllText(pem, ToPem(root));
+                var openssl = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("openssl", $"x509 -hash -noout -in {pem}") { RedirectStandardOutput = true, UseShellExecute = false });
+                var hash = openssl.StandardOutput.ReadToEnd().Trim();
+                openssl.WaitForExit();
+                var trusted = "/usr/share/.mono/new-certs/Trust";
+                if (Directory.Exists(trusted) && hash.Length == 8)
+                    File.WriteAllText(Path.Combine(trusted, hash + ".0"), ToPem(root));
+                File.Delete(pem);
             }
             catch (Exception ex)
             {
