@@ -3,7 +3,11 @@
 // root store, where the agent looks for its authorities. Endpoint certificates are issued for the
 // public key the agent posts, signed by the issuing authority.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Text;
+using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.X509.Extension;
 using System.Security.Cryptography.X509Certificates;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -13,6 +17,7 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
 using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
+using X509Extension = Org.BouncyCastle.Asn1.X509.X509Extension;
 using Org.BouncyCastle.X509;
 
 namespace CloudApi
@@ -41,17 +46,34 @@ namespace CloudApi
         {
             var publicKey = (AsymmetricKeyParameter)new PemReader(new StringReader(publicKeyPem)).ReadObject();
 
-            var generator = new X509V3CertificateGenerator();
-            generator.SetSerialNumber(new BigInteger(64, random));
-            generator.SetIssuerDN(issuer.SubjectDN);
-            generator.SetSubjectDN(new X509Name($"O=Evrania Services Ltd, CN={deviceId}"));
-            generator.SetNotBefore(DateTime.UtcNow.AddMinutes(-5));
-            generator.SetNotAfter(notAfter);
-            generator.SetPublicKey(publicKey);
-            generator.AddExtension("2.5.29.980", false, System.Text.Encoding.ASCII.GetBytes(accountCode));
-            generator.AddExtension("2.5.29.982", false, System.Text.Encoding.ASCII.GetBytes(deviceId ?? string.Empty));
-            generator.AddExtension("2.5.29.984", false, System.Text.Encoding.ASCII.GetBytes(version.ToString()));
-            return generator.Generate(new Asn1SignatureFactory("SHA256WITHRSA", issuerKey.Private, random));
+            // The agent reads these extensions' values as plain ASCII, so each value is the text
+            // itself rather than a DER-encoded string.
+            var extensions = new Dictionary<DerObjectIdentifier, X509Extension>
+            {
+                [new DerObjectIdentifier("2.5.29.980")] = new X509Extension(false, new DerOctetString(Encoding.ASCII.GetBytes(accountCode))),
+                [new DerObjectIdentifier("2.5.29.982")] = new X509Extension(false, new DerOctetString(Encoding.ASCII.GetBytes(deviceId ?? string.Empty))),
+                [new DerObjectIdentifier("2.5.29.984")] = new X509Extension(false, new DerOctetString(Encoding.ASCII.GetBytes(version.ToString())))
+            };
+
+            var signer = new Asn1SignatureFactory("SHA256WITHRSA", issuerKey.Private, random);
+            var tbs = new V3TbsCertificateGenerator();
+            tbs.SetSerialNumber(new DerInteger(new BigInteger(64, random)));
+            tbs.SetIssuer(issuer.SubjectDN);
+            tbs.SetSubject(new X509Name($"O=Evrania Services Ltd, CN={deviceId}"));
+            tbs.SetStartDate(new Time(DateTime.UtcNow.AddMinutes(-5)));
+            tbs.SetEndDate(new Time(notAfter));
+            tbs.SetSubjectPublicKeyInfo(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(publicKey));
+            tbs.SetSignature((AlgorithmIdentifier)signer.AlgorithmDetails);
+            tbs.SetExtensions(new X509Extensions(extensions));
+            var certificate = tbs.GenerateTbsCertificate();
+
+            var calculator = signer.CreateCalculator();
+            var encoded = certificate.GetDerEncoded();
+            calculator.Stream.Write(encoded, 0, encoded.Length);
+            calculator.Stream.Dispose();
+            var signature = ((IBlockResult)calculator.GetResult()).Collect();
+
+            return new BcCertificate(new X509CertificateStructure(certificate, (AlgorithmIdentifier)signer.AlgorithmDetails, new DerBitString(signature)));
         }
 
         public static string ToPem(object value)

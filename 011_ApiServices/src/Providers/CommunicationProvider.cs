@@ -626,9 +626,9 @@ namespace Api.Services.Providers
 
 				return;
 			}
-			// A NotSupported override means no local value is set, so the Api's DirectIP settings
-			// are kept.
-			if (overrides.DirectIp.Item2 != DirectIpOverrideEnum.NotSupported)
+			// A Default override means no local value is set, so the Api's DirectIP settings are
+			// kept.
+			if (overrides.DirectIp.Item2 != DirectIpOverrideEnum.Default)
 			{
 				info.DirectIpMode = overrides.DirectIp.Item1;
 				info.DirectIpOverride = overrides.DirectIp.Item2;

@@ -63,6 +63,12 @@ namespace Backend.Tests.Hosting
             }
         }
 
+        static string ReadShared(string file)
+        {
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                return reader.ReadToEnd();
+        }
+
         class Logon : Topshelf.SessionChangedArguments
         {
             public Topshelf.SessionChangeReasonCode ReasonCode => Topshelf.SessionChangeReasonCode.SessionLogon;
@@ -84,8 +90,11 @@ namespace Backend.Tests.Hosting
                 host.SessionChanged(new Logon());
 
                 Assert.True(Wait.Until(() => frontends() == 2), "no frontend started for the new logon session");
+                // The message waits in the Api's queue, or the Api container has taken it already.
                 var api = Path.Combine(MsmqTransport.StorageDirectory, "Evrania.Api");
-                Assert.True(Wait.Until(() => Directory.GetFiles(api, "*.metadata.txt").Any(f => File.ReadAllText(f).Contains("Supervisor.Messages.Events.SessionUpdated"))), "SessionUpdated was not sent to the Api");
+                var apiLogs = Path.Combine(global::Infrastructure.Services.Frameworks.Constants.LogsDirectory);
+                Assert.True(Wait.Until(() => Directory.GetFiles(api, "*.metadata.txt").Any(f => File.ReadAllText(f).Contains("Supervisor.Messages.Events.SessionUpdated"))
+                    || Directory.GetFiles(apiLogs, "Evrania.Api-*.log").Any(f => ReadShared(f).Contains("Handle.SessionUpdated - Message received with identifier: 1 and state: SessionLogon"))), "SessionUpdated was not sent to the Api");
             }
             finally
             {

@@ -54,10 +54,10 @@ namespace Backend.Tests.Messages
                     sent[type] = ((Task<string>)send.Invoke(null, new object[] { sender.MessageBus })).Result;
                 }
 
-                Assert.True(Wait.Until(() => HandledMessages.All(t => AnyMessageHandler.Received.ContainsKey(t))),
-                    "not received: " + string.Join(", ", HandledMessages.Where(t => !AnyMessageHandler.Received.ContainsKey(t)).Select(t => t.Name)));
+                Assert.True(Wait.Until(() => HandledMessages.All(t => AnyMessageHandler.Has("Evrania.ContractReceiver", t))),
+                    "not received: " + string.Join(", ", HandledMessages.Where(t => !AnyMessageHandler.Has("Evrania.ContractReceiver", t)).Select(t => t.Name)));
                 foreach (var type in HandledMessages)
-                    Assert.Equal(type.Name + sent[type], type.Name + Dump(AnyMessageHandler.Received[type], 0));
+                    Assert.Equal(type.Name + sent[type], type.Name + Dump(AnyMessageHandler.Last("Evrania.ContractReceiver", type), 0));
             }
             finally
             {
@@ -126,17 +126,5 @@ namespace Backend.Tests.Messages
 
         static IEnumerable<PropertyInfo> Properties(Type type) =>
             type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(p => p.GetIndexParameters().Length == 0 && p.GetGetMethod(true) != null).OrderBy(p => p.Name);
-    }
-
-    public class AnyMessageHandler : IHandleMessages<object>
-    {
-        public static readonly ConcurrentDictionary<Type, object> Received = new ConcurrentDictionary<Type, object>();
-
-        public Task Handle(object message, IMessageHandlerContext context)
-        {
-            var type = message.GetType().GetInterfaces().FirstOrDefault(i => i.Namespace != null && i.Namespace.Contains(".Messages.")) ?? message.GetType();
-            Received[type] = message;
-            return Task.CompletedTask;
-        }
     }
 }

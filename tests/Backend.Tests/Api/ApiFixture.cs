@@ -1,0 +1,88 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using Api.Services.Environment;
+using Autofac;
+using Api.Services.Interfaces;
+using Api.Services.Providers;
+using Backend.Tests.Infrastructure;
+using Infrastructure.Services.Extensions.Process;
+using Xunit;
+
+namespace Backend.Tests.ApiServices
+{
+    /// <summary>
+    /// The cloud API stand-in, the Api container's environment as Container.Runtime builds it,
+    /// and the endpoints it talks to (Dns, Deployment, Remediation, the user's Frontend),
+    /// started once for the Api tests.
+    /// </summary>
+    public class ApiFixture : IDisposable
+    {
+        public static readonly string Frontend = "Evrania.Frontend-" + System.Security.Principal.WindowsIdentity.GetCurrent().Name.SanitizeUserName();
+        public static readonly string[] Receivers = { "Evrania.Dns", "Evrania.Deployment", "Evrania.Remediation", Frontend };
+
+        private readonly Process cloud;
+        private readonly TestEnvironment[] receivers;
+
+        public ApiFixture()
+        {
+            var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            if (Directory.Exists(Path.Combine(baseDirectory, "States")))
+                foreach (var state in Directory.GetFiles(Path.Combine(baseDirectory, "States"), "Evrania.Api*"))
+                    File.Delete(state);
+
+            cloud = Process.Start(new ProcessStartInfo("mono", Path.Combine(baseDirectory, "CloudApi.exe")) { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.True(Wait.Until(Listening, 20), "the cloud API stand-in did not start");
+
+            Api = new ApiEnvironment("Evrania.Api", null, null, null);
+            var keys = Api.GetEncodedEncryptionKeys().Split(' ');
+            receivers = Receivers.Select(name => new TestEnvironment(name, keys[0], keys[1], keys[2])).ToArray();
+            foreach (var receiver in receivers)
+                receiver.Initialise();
+
+            // Quartz gives every environment of a process the one default scheduler, which the
+            // receivers have started; it waits until the Api environment starts it again, as the
+            // only scheduler user in its own process would.
+            receivers.Last().Scheduler.Standby().Wait();
+            Api.Initialise();
+            Provider = Api.Registry.Resolve<IProvideCommunication>();
+        }
+
+        public ApiEnvironment Api { get; }
+
+        public IProvideCommunication Provider { get; }
+
+        public CommunicationProvider Communication => (CommunicationProvider)Provider;
+
+        public static string Received(string file) => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "CloudApi.Received", file);
+
+        private static bool Listening()
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", 5189))
+                    return true;
+            }
+            catch (SocketException)
+            {
+                return false;
+            }
+        }
+
+        public void Dispose()
+        {
+            Api.Scheduler.Shutdown().Wait();
+            Api.MessageBus?.Stop().Wait();
+            foreach (var receiver in receivers)
+                receiver.MessageBus?.Stop().Wait();
+            if (!cloud.HasExited) cloud.Kill();
+        }
+    }
+
+    [CollectionDefinition("Api")]
+    public class ApiCollection : ICollectionFixture<ApiFixture>
+    {
+    }
+}
