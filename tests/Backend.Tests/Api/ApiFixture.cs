@@ -21,7 +21,7 @@ namespace Backend.Tests.ApiServices
     public class ApiFixture : IDisposable
     {
         public static readonly string Frontend = "Evrania.Frontend-" + System.Security.Principal.WindowsIdentity.GetCurrent().Name.SanitizeUserName();
-        public static readonly string[] Receivers = { "Evrania.Dns", "Evrania.Deployment", "Evrania.Remediation", Frontend };
+        public static readonly string[] ReceiverNames = { "Evrania.Dns", "Evrania.Deployment", "Evrania.Remediation", Frontend };
 
         private readonly Process cloud;
         private readonly TestEnvironment[] receivers;
@@ -38,7 +38,7 @@ namespace Backend.Tests.ApiServices
 
             Api = new ApiEnvironment("Evrania.Api", null, null, null);
             var keys = Api.GetEncodedEncryptionKeys().Split(' ');
-            receivers = Receivers.Select(name => new TestEnvironment(name, keys[0], keys[1], keys[2])).ToArray();
+            receivers = ReceiverNames.Select(name => new TestEnvironment(name, keys[0], keys[1], keys[2])).ToArray();
             foreach (var receiver in receivers)
                 receiver.Initialise();
 
@@ -51,6 +51,11 @@ namespace Backend.Tests.ApiServices
         }
 
         public ApiEnvironment Api { get; }
+
+        /// <summary>The user's frontend, which sends the Api its requests.</summary>
+        public TestEnvironment UserFrontend => receivers.Last();
+
+        public System.Collections.Generic.Dictionary<string, TestEnvironment> Receivers => receivers.ToDictionary(r => r.EndpointName);
 
         public IProvideCommunication Provider { get; }
 

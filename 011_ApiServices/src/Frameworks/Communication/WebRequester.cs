@@ -27,7 +27,8 @@ namespace Api.Services.Frameworks.Communication
     /// default headers, the customer token and a JSON body {"data": [requests]}; the answer is
     /// {"data": [...], "meta": {"status"}, "fail": [{"key", "errors": [...]}]}. Transport errors,
     /// server errors and errors marked retryable are tried again as the resilience policies say;
-    /// a failure the server reports is handed to HandleExceptionAsync before it is thrown.
+    /// a refusal of the customer's credentials (401, 403) is handed to HandleExceptionAsync before
+    /// it is thrown.
     /// </summary>
     public class WebRequester : IRequester
     {
@@ -156,7 +157,7 @@ namespace Api.Services.Frameworks.Communication
                 }
 
                 var exception = new WebException($"{endpoint} - {(int)answer.StatusCode} {answer.ReasonPhrase}: {string.Join("; ", errors.Select(e => $"{e.Code} {e.Message}"))}");
-                if (HandleExceptionAsync != null)
+                if (HandleExceptionAsync != null && (answer.StatusCode == HttpStatusCode.Unauthorized || answer.StatusCode == HttpStatusCode.Forbidden))
                     await HandleExceptionAsync(exception, errors, endpoint, requestId);
                 throw exception;
             }
