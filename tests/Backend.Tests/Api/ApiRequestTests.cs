@@ -200,5 +200,49 @@ namespace Backend.Tests.ApiServices
             var cookies = await Exchange<EnrollmentCookieReceived>(deployment, s => s.Send<EnrollmentRequest>("Evrania.Api", m => { }), "Evrania.Deployment", c => c.UserCookies.ContainsKey("alice@example.com"));
             Assert.Equal("EvraniaEnrolment", cookies.UserCookies["alice@example.com"].Name);
         }
+
+        [Fact]
+        public async Task A_password_sign_in_sends_the_principal_and_a_wrong_password_is_refused()
+        {
+            var wrong = await Exchange<LoginResponse>(Frontend, s => s.Send<LoginRequest>("Evrania.Api", m => { m.EmailAddress = "alice@example.com"; m.Password = "nope"; m.Method = global::Api.Messages.Entities.LoginMethods.BasicCloud; }), ApiFixture.Frontend);
+            Assert.NotNull(wrong.Exception);
+            Assert.Null(wrong.EmailAddress);
+
+            var before = AnyMessageHandler.Received.Count;
+            var signedIn = await Exchange<LoginResponse>(Frontend, s => s.Send<LoginRequest>("Evrania.Api", m => { m.EmailAddress = "alice@example.com"; m.Password = "alice-pass"; m.Method = global::Api.Messages.Entities.LoginMethods.BasicCloud; }), ApiFixture.Frontend);
+            Assert.Equal("alice@example.com", signedIn.EmailAddress);
+            Assert.False(signedIn.VerificationRequired);
+            Assert.True(Wait.Until(() => AnyMessageHandler.Received.Skip(before).Any(r => r.Endpoint == "Evrania.Dns" && r.Message is PrincipalUpdated)), "the principal was not sent on");
+            Assert.Contains(Data.Context.Users, u => u.Value == "alice@example.com" && u.State == ContextStates.Valid);
+        }
+
+        [Fact]
+        public async Task A_two_step_sign_in_asks_for_the_code_refuses_a_wrong_one_and_accepts_the_right_one()
+        {
+            Action<LoginRequest> bob = m => { m.EmailAddress = "bob@example.com"; m.Password = "bob-pass"; m.Method = global::Api.Messages.Entities.LoginMethods.BasicAd; };
+
+            var challenge = await Exchange<LoginResponse>(Frontend, s => s.Send<LoginRequest>("Evrania.Api", bob), ApiFixture.Frontend, r => r.VerificationRequired);
+            Assert.Null(challenge.Exception);
+            Assert.Equal(global::Api.Messages.Responses.VerificationMethods.Email, challenge.VerificationMethod);
+            Assert.Equal("b***@example.com", challenge.VerificationRecipient);
+
+            var refused = await Exchange<LoginResponse>(Frontend, s => s.Send<LoginRequest>("Evrania.Api", m => { bob(m); m.VerificationBinding = challenge.VerificationBinding; m.VerificationCode = "000000"; }), ApiFixture.Frontend, r => r.VerificationRequired);
+            Assert.False(refused.VerificationCodeValid);
+
+            var accepted = await Exchange<LoginResponse>(Frontend, s => s.Send<LoginRequest>("Evrania.Api", m => { bob(m); m.VerificationBinding = refused.VerificationBinding; m.VerificationCode = "246810"; }), ApiFixture.Frontend, r => r.EmailAddress != null);
+            Assert.Equal("bob@example.com", accepted.EmailAddress);
+        }
+
+        [Fact]
+        public async Task Single_sign_on_gives_the_provider_and_signs_in_with_the_saml_key()
+        {
+            var federation = await Exchange<FederationResponse>(Frontend, s => s.Send<FederationRequest>("Evrania.Api", m => m.EmailAddress = "carol@example.com"), ApiFixture.Frontend);
+            Assert.Null(federation.Exception);
+            Assert.Equal("http://127.0.0.1:5189/sso/idp?login_hint=carol%40example.com", federation.ProviderUrl);
+            Assert.Equal("http://127.0.0.1:5189/sso/acs", federation.RedirectUrl);
+
+            var signedIn = await Exchange<LoginResponse>(Frontend, s => s.Send<LoginRequest>("Evrania.Api", m => { m.EmailAddress = "carol@example.com"; m.Key = "carol-saml"; m.Method = global::Api.Messages.Entities.LoginMethods.SingleSignOn; }), ApiFixture.Frontend, r => r.EmailAddress != null || r.Exception != null);
+            Assert.Equal("carol@example.com", signedIn.EmailAddress);
+        }
     }
 }

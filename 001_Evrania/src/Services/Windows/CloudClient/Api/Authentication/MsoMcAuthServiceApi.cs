@@ -63,6 +63,11 @@ namespace Evrania.Services.Windows.CloudClient.Api.Authentication
             var refusal = new MsoServiceWebException(answer.StatusCode, answer.StatusDescription, null);
             if (answer.StatusCode == HttpStatusCode.Unauthorized && TwoStepAuthenticationException.IsTwoStepAuthenticationErrorCode(refusal.Subcode))
             {
+                // A code that was sent and refused (invalid, expired, or one attempt too many)
+                // leaves the sign-in unauthorised or denied; the first-step binding stays for another try.
+                if (request.VerificationCode != null && (refusal.Subcode == 20 || refusal.Subcode == 13 || refusal.Subcode == 19))
+                    throw new TwoStepAuthenticationException(binding, new AuthMethod(authMethodType, refusal.Subcode == 19 ? AuthMethodStatus.Denied : AuthMethodStatus.Unauthorized), answer.StatusDescription);
+
                 throw TwoStepAuthenticationException.FromUnauthorizedResponse(authMethodType, new AuthenticationRequestResult
                 {
                     HttpStatusCode = answer.StatusCode,

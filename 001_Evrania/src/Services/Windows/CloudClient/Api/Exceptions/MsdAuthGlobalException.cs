@@ -40,6 +40,15 @@ namespace Evrania.Services.Windows.CloudClient.Api.Exceptions
         }
 
         /// <summary>
+        /// Constructor for the exception when no method is known yet.
+        /// </summary>
+        /// <param name="globalStatus">The overall status for the authentication process.</param>
+        public MsdAuthGlobalException(GlobalAuthStatus globalStatus)
+            : this(globalStatus, new AuthMethod[0])
+        {
+        }
+
+        /// <summary>
         /// Constructor for the exception.
         /// </summary>
         /// <param name="state">The authentication state that we need to tell the user about</param>
