@@ -14,8 +14,8 @@ using Xunit;
 namespace Backend.Tests.ApiServices
 {
     /// <summary>
-    /// The cloud API stand-in, the Api container's environment as Container.Runtime builds it,
-    /// and the endpoints it talks to (Dns, Deployment, Remediation, the user's Frontend),
+    /// The cloud API stand-in, the Api and Diagnostics containers' environments as Container.Runtime
+    /// builds them, and the endpoints they talk to (Dns, Deployment, Remediation, the user's Frontend),
     /// started once for the Api tests.
     /// </summary>
     public class ApiFixture : IDisposable
@@ -41,6 +41,8 @@ namespace Backend.Tests.ApiServices
             receivers = ReceiverNames.Select(name => new TestEnvironment(name, keys[0], keys[1], keys[2])).ToArray();
             foreach (var receiver in receivers)
                 receiver.Initialise();
+            Diagnostics = new global::Diagnostics.Services.Environment.DiagnosticsEnvironment("Evrania.Diagnostics", keys[0], keys[1], keys[2]);
+            Diagnostics.Initialise();
 
             // Quartz gives every environment of a process the one default scheduler, which the
             // receivers have started; it waits until the Api environment starts it again, as the
@@ -51,6 +53,8 @@ namespace Backend.Tests.ApiServices
         }
 
         public ApiEnvironment Api { get; }
+
+        public global::Diagnostics.Services.Environment.DiagnosticsEnvironment Diagnostics { get; }
 
         /// <summary>The user's frontend, which sends the Api its requests.</summary>
         public TestEnvironment UserFrontend => receivers.Last();
@@ -80,6 +84,7 @@ namespace Backend.Tests.ApiServices
         {
             Api.Scheduler.Shutdown().Wait();
             Api.MessageBus?.Stop().Wait();
+            Diagnostics.MessageBus?.Stop().Wait();
             foreach (var receiver in receivers)
                 receiver.MessageBus?.Stop().Wait();
             if (!cloud.HasExited) cloud.Kill();
