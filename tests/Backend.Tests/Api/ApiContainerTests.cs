@@ -75,6 +75,7 @@ namespace Backend.Tests.ApiServices
             Assert.Contains("BEGIN RSA PRIVATE KEY", certificate.PrivateKey);
             Assert.Contains(new X509Certificate2(Encoding.ASCII.GetBytes(certificate.Intermediates)).Subject, issued.Issuer);
 
+            Assert.True(Wait.Until(() => Data.Certificate?.Public != null));
             var first = Data.Certificate.Public;
             Data.Certificate.Expiration = DateTime.UtcNow.AddMinutes(10);
             fixture.Api.Scheduler.TriggerJob(new JobKey("EndpointCertificateTask")).Wait();

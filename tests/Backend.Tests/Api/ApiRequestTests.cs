@@ -144,6 +144,7 @@ namespace Backend.Tests.ApiServices
         [Fact]
         public async Task Dns_asks_for_a_new_certificate_and_reports_protection()
         {
+            Assert.True(Wait.Until(() => Data.Certificate?.Public != null));
             var old = Data.Certificate.Public;
             var renewed = await Exchange<CertificateUpdated>(fixture.Receivers["Evrania.Dns"].MessageBus, s => s.Send<RenewCertificate>("Evrania.Api", m => { }), "Evrania.Dns", c => c.CertInfo.Public != old);
             Assert.Equal(Data.Certificate.Public, renewed.CertInfo.Public);
