@@ -305,7 +305,7 @@ namespace Remediation.Services.Providers
                         FileName = item.FileName,
                         RemediatedFrom = item.RemediatedFrom,
                         RemediatedOn = item.RemediatedOn,
-                        Result = item.Result,
+                        Result = (RemediationResultState)item.Result,
                         Incident = item.Incident
                     });
                 }
@@ -353,7 +353,7 @@ namespace Remediation.Services.Providers
             // Find the process within the session we want to search under (typically 1, default)
             foreach (Process process in procs)
             {
-                if (process.SessionId == user.SessionIdentifier)
+                if (process.GetSessionIdentifier() == user.SessionIdentifier)
                 {
                     try
                     {

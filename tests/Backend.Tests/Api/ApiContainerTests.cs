@@ -56,7 +56,7 @@ namespace Backend.Tests.ApiServices
             Received<PolicyUpdated>(ApiFixture.Frontend);
 
             // The cached settings go out at start; the fetched ones follow.
-            foreach (var endpoint in ApiFixture.ReceiverNames)
+            foreach (var endpoint in new[] { "Evrania.Dns", "Evrania.Deployment", ApiFixture.Frontend })
                 Assert.True(Wait.Until(() => AnyMessageHandler.Received.Any(r => r.Endpoint == endpoint && r.Message is SettingsUpdated updated
                     && updated.Settings.EnableUserAuthorisation && updated.Settings.DirectIpMode == global::Api.Messages.Events.DirectIpModeEnum.Monitored)), $"the fetched settings did not reach {endpoint}");
 

@@ -14,14 +14,15 @@ using Xunit;
 namespace Backend.Tests.ApiServices
 {
     /// <summary>
-    /// The cloud API stand-in, the Api and Diagnostics containers' environments as Container.Runtime
-    /// builds them, and the endpoints they talk to (Dns, Deployment, Remediation, the user's Frontend),
+    /// The cloud API stand-in, the Api, Diagnostics and Remediation containers' environments as
+    /// Container.Runtime builds them, and the endpoints they talk to (Dns, Deployment, the user's
+    /// Frontend, and an endpoint that asks the Api things),
     /// started once for the Api tests.
     /// </summary>
     public class ApiFixture : IDisposable
     {
         public static readonly string Frontend = "Evrania.Frontend-" + System.Security.Principal.WindowsIdentity.GetCurrent().Name.SanitizeUserName();
-        public static readonly string[] ReceiverNames = { "Evrania.Dns", "Evrania.Deployment", "Evrania.Remediation", Frontend };
+        public static readonly string[] ReceiverNames = { "Evrania.Dns", "Evrania.Deployment", "Evrania.Asker", Frontend };
 
         private readonly Process cloud;
         private readonly TestEnvironment[] receivers;
@@ -30,7 +31,7 @@ namespace Backend.Tests.ApiServices
         {
             var baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
             if (Directory.Exists(Path.Combine(baseDirectory, "States")))
-                foreach (var state in Directory.GetFiles(Path.Combine(baseDirectory, "States"), "Evrania.Api*"))
+                foreach (var state in Directory.GetFiles(Path.Combine(baseDirectory, "States"), "Evrania.*"))
                     File.Delete(state);
 
             cloud = Process.Start(new ProcessStartInfo("mono", Path.Combine(baseDirectory, "CloudApi.exe")) { UseShellExecute = false, RedirectStandardOutput = true });
@@ -43,6 +44,8 @@ namespace Backend.Tests.ApiServices
                 receiver.Initialise();
             Diagnostics = new global::Diagnostics.Services.Environment.DiagnosticsEnvironment("Evrania.Diagnostics", keys[0], keys[1], keys[2]);
             Diagnostics.Initialise();
+            Remediation = new global::Remediation.Services.Environment.RemediationEnvironment("Evrania.Remediation", keys[0], keys[1], keys[2]);
+            Remediation.Initialise();
 
             // Quartz gives every environment of a process the one default scheduler, which the
             // receivers have started; it waits until the Api environment starts it again, as the
@@ -55,6 +58,8 @@ namespace Backend.Tests.ApiServices
         public ApiEnvironment Api { get; }
 
         public global::Diagnostics.Services.Environment.DiagnosticsEnvironment Diagnostics { get; }
+
+        public global::Remediation.Services.Environment.RemediationEnvironment Remediation { get; }
 
         /// <summary>The user's frontend, which sends the Api its requests.</summary>
         public TestEnvironment UserFrontend => receivers.Last();
@@ -85,6 +90,7 @@ namespace Backend.Tests.ApiServices
             Api.Scheduler.Shutdown().Wait();
             Api.MessageBus?.Stop().Wait();
             Diagnostics.MessageBus?.Stop().Wait();
+            Remediation.MessageBus?.Stop().Wait();
             foreach (var receiver in receivers)
                 receiver.MessageBus?.Stop().Wait();
             if (!cloud.HasExited) cloud.Kill();

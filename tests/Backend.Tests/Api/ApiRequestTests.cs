@@ -119,9 +119,9 @@ namespace Backend.Tests.ApiServices
         [Fact]
         public async Task A_container_that_asks_gets_the_principal_settings_and_policy()
         {
-            var remediation = AnyMessageHandler.Received.Count;
-            await Exchange<PolicyUpdated>(fixture.Receivers["Evrania.Remediation"].MessageBus, s => s.Send<RefreshContainerDataRequest>("Evrania.Api", m => { }), "Evrania.Remediation");
-            var received = AnyMessageHandler.Received.Skip(remediation).Where(r => r.Endpoint == "Evrania.Remediation").Select(r => r.Type).ToList();
+            var asker = AnyMessageHandler.Received.Count;
+            await Exchange<PolicyUpdated>(fixture.Receivers["Evrania.Asker"].MessageBus, s => s.Send<RefreshContainerDataRequest>("Evrania.Api", m => { }), "Evrania.Asker");
+            var received = AnyMessageHandler.Received.Skip(asker).Where(r => r.Endpoint == "Evrania.Asker").Select(r => r.Type).ToList();
             Assert.Contains(typeof(PrincipalUpdated), received);
             Assert.Contains(typeof(SettingsUpdated), received);
         }
@@ -170,8 +170,8 @@ namespace Backend.Tests.ApiServices
         public async Task Remediation_gets_the_hashes_of_its_users_and_of_all()
         {
             await ResolveAlice();
-            var remediation = fixture.Receivers["Evrania.Remediation"].MessageBus;
-            var answer = await Exchange<HashResponse>(remediation, s => s.Send<HashRequest>("Evrania.Api", m => { }), "Evrania.Remediation");
+            var remediation = fixture.Receivers["Evrania.Asker"].MessageBus;
+            var answer = await Exchange<HashResponse>(remediation, s => s.Send<HashRequest>("Evrania.Api", m => { }), "Evrania.Asker");
             Assert.Equal("INC-ALL-1", answer.UserHashes["****ALL****"].Single().IncidentId);
             Assert.Equal("INC-ALICE-1", answer.UserHashes["alice@example.com"].Single().IncidentId);
         }
@@ -179,17 +179,17 @@ namespace Backend.Tests.ApiServices
         [Fact]
         public async Task Only_the_remediation_reports_the_cloud_refused_come_back()
         {
-            var remediation = fixture.Receivers["Evrania.Remediation"].MessageBus;
+            var remediation = fixture.Receivers["Evrania.Asker"].MessageBus;
             Func<string, Action<RemediationReportRequest>> report = user => m =>
             {
                 m.MachineName = "test-machine";
                 m.UserResults = new[] { new global::Api.Messages.Entities.RemediationUserResultData { User = user, Results = new[] { new global::Api.Messages.Entities.RemediationResultData { Hash = "abc", HashType = "SHA256", Result = global::Api.Messages.Entities.RemediationResultState.Success, RemediatedOn = DateTime.UtcNow, FileName = "x.exe", RemediatedFrom = "/tmp", Incident = "INC-1" } } } };
             };
 
-            var accepted = await Exchange<RemediationReportResponse>(remediation, s => s.Send("Evrania.Api", report("alice@example.com")), "Evrania.Remediation");
+            var accepted = await Exchange<RemediationReportResponse>(remediation, s => s.Send("Evrania.Api", report("alice@example.com")), "Evrania.Asker");
             Assert.Empty(accepted.Results);
 
-            var refused = await Exchange<RemediationReportResponse>(remediation, s => s.Send("Evrania.Api", report("mallory@example.com")), "Evrania.Remediation");
+            var refused = await Exchange<RemediationReportResponse>(remediation, s => s.Send("Evrania.Api", report("mallory@example.com")), "Evrania.Asker");
             Assert.Equal("mallory@example.com", refused.Results.Single().User);
         }
 

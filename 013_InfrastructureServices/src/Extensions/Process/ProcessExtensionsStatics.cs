@@ -156,6 +156,27 @@ namespace Infrastructure.Services.Extensions.Process
             return end <= 0 ? string.Empty : commandLine.Substring(end).TrimStart();
         }
 
+        /// <summary>
+        /// The session of a process. Mono gives every process session 0, so there the session
+        /// is the one of the user who owns the process.
+        /// </summary>
+        public static uint GetSessionIdentifier(this System.Diagnostics.Process process)
+        {
+            if (process.SessionId != 0 || Type.GetType("Mono.Runtime") == null)
+                return (uint)process.SessionId;
+
+            try
+            {
+                var uid = System.IO.File.ReadAllLines($"/proc/{process.Id}/status").First(l => l.StartsWith("Uid:")).Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries)[1];
+                var user = System.IO.File.ReadAllLines("/etc/passwd").Select(l => l.Split(':')).First(f => f.Length > 2 && f[2] == uid)[0];
+                return GetSessions().FirstOrDefault(s => s.DomainQualifiedUsername.SanitizeUserName() == user)?.SessionIdentifier ?? 0;
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
+        }
+
         /// <summary>The command line a process was started with.</summary>
         public static string GetArguments(this System.Diagnostics.Process process)
         {
