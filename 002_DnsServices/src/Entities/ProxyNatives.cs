@@ -60,7 +60,9 @@ namespace Dns.Services.Entities
             GoneOffline,
             CaptivePortalActive,
             CaptivePortalGone,
-            NetworkChanged
+            NetworkChanged,
+            InternetConnectionCaptive = CaptivePortalActive,
+            InternetConnectionNonCaptive = CaptivePortalGone
         }
 
         /// <summary>
@@ -125,7 +127,9 @@ namespace Dns.Services.Entities
         public enum UserState
         {
             Valid,
-            Invalid
+            Invalid,
+            Connected = Valid,
+            Disconnected = Invalid
         }
 
         /// <summary>

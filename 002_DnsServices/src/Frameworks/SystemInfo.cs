@@ -22,6 +22,16 @@ namespace Dns.Services.Frameworks
 			using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces", false))
 			using (var v6Key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip6\Parameters\Interfaces", false))
 			{
+				// Without the Windows TCP/IP settings (Mono), each interface's resolvers are its own.
+				if (key == null || v6Key == null)
+				{
+					foreach (var nic in nics)
+						if (nic.OperationalStatus == OperationalStatus.Up && !nic.IsReceiveOnly)
+							foreach (var address in nic.GetIPProperties().DnsAddresses)
+								yield return address.ToString();
+					yield break;
+				}
+
 				foreach (var nic in nics)
 				{
 					if (nic.OperationalStatus != OperationalStatus.Up || nic.IsReceiveOnly)

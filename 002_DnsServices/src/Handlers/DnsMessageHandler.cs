@@ -54,7 +54,7 @@ namespace Dns.Services.Handlers
 			// checked here.
 			Environment.Log.Info($"Handle.SettingsUpdated - Message received with {(message.Settings.EnableUserAuthorisation ? "valid" : "invalid")} anti-tamper hash. DirectIP: {message.Settings.DirectIpMode}. AllowInternalIps: {message.Settings.AllowInternalIps}");
 
-			RelayProvider.UpdateSettings(message.Settings.EnableUserAuthorisation, message.Settings.DirectIpMode, message.Settings.AllowInternalIps);
+			RelayProvider.UpdateSettings(message.Settings.EnableUserAuthorisation, (Entities.DirectIpModeEnum)message.Settings.DirectIpMode, message.Settings.AllowInternalIps);
 
 			Environment.Log.Debug("Handle.SettingsUpdated - RelayProvider.UpdateSettings returned.");
 
@@ -67,7 +67,7 @@ namespace Dns.Services.Handlers
 
 			// Local overrides pass only the direct-IP mode, so this overload leaves the other
 			// settings from SettingsUpdated as they were.
-			RelayProvider.UpdateSettings(message.LocalOverrides.DirectIpMode);
+			RelayProvider.UpdateSettings((Entities.DirectIpModeEnum)message.LocalOverrides.DirectIpMode);
 
 			Environment.Log.Debug("Handle.LocalOverrideSettingsUpdated - RelayProvider.UpdateSettings returned.");
 
@@ -201,7 +201,7 @@ namespace Dns.Services.Handlers
 
 			// Either list may be null when absent, and null is forwarded unchanged.
 			// IsMainDisposition from the message feeds IsMainIdentity.
-			RelayProvider.UpdatePrincipal(message.Principal.Dispositions?.Select(d=>new DispositionInfo(d.Name, d.Type, d.Count)).ToList(), message.Principal.Identities?.Select(i=>new Entities.IdentityData{Type = i.Type, State = i.State, SecurityIdentifier = i.SecurityIdentifier, SessionIdentifier = i.SessionIdentifier, LocalUserName =  i.LocalUserName, LocalEmailAddress = i.LocalEmailAddress, RemoteEmailAddress = i.RemoteEmailAddress, IsMainIdentity = i.IsMainDisposition, ProtectionState = i.ProtectionState}).ToList());
+			RelayProvider.UpdatePrincipal(message.Principal.Dispositions?.Select(d=>new DispositionInfo(d.Name, (DispositionStates)d.Type, d.Count)).ToList(), message.Principal.Identities?.Select(i=>new Entities.IdentityData{Type = (Entities.IdentityTypes)i.Type, State = (Entities.IdentityStates)i.State, SecurityIdentifier = i.SecurityIdentifier, SessionIdentifier = i.SessionIdentifier, LocalUserName =  i.LocalUserName, LocalEmailAddress = i.LocalEmailAddress, RemoteEmailAddress = i.RemoteEmailAddress, IsMainIdentity = i.IsMainDisposition, ProtectionState = (Entities.ProtectionStates)i.ProtectionState}).ToList());
 			
 			Environment.Log.Debug($"Handle.PrincipalUpdated - RelayProvider.UpdatePrincipal({message.Principal?.Identities?.Count ?? 0}) returned.");
 

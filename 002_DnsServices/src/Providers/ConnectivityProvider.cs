@@ -52,9 +52,8 @@ namespace Dns.Services.Providers
 				IsRunning = false,
 				LastRun = DateTime.UtcNow
 			};
-			// Creates the Network List Manager COM object by CLSID; it is released again in Stop.
-			networkListManager = (NETWORKLIST.NetworkListManager)Activator.CreateInstance(
-				System.Runtime.InteropServices.Marshal.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B")));
+			// Creates the Network List Manager; a COM object is released again in Stop.
+			networkListManager = new NETWORKLIST.NetworkListManager();
 		}
 
 		public async Task StartAsync()
@@ -74,7 +73,7 @@ namespace Dns.Services.Providers
 
 		public void Stop()
 		{
-			Marshal.ReleaseComObject(networkListManager);
+			if (Marshal.IsComObject(networkListManager)) Marshal.ReleaseComObject(networkListManager);
 		}
 
 		public async Task ExecuteOfflineCheckAsync()
@@ -194,7 +193,7 @@ namespace Dns.Services.Providers
 
 					// Each enumerated network is released at once; the connectivity and flag
 					// values have already been copied out.
-					Marshal.ReleaseComObject(network);
+					if (Marshal.IsComObject(network)) Marshal.ReleaseComObject(network);
 
 					// A hijacked network keeps the loop going, so a later network with real IPv4
 					// internet can still override it with Undetected. Detected is never downgraded
@@ -219,7 +218,7 @@ namespace Dns.Services.Providers
 				}
 			}
 
-			Marshal.ReleaseComObject(networkList);
+			if (Marshal.IsComObject(networkList)) Marshal.ReleaseComObject(networkList);
 			return captiveState;
 		}
 

@@ -344,9 +344,8 @@ namespace Dns.Services.Providers {
 		}
 
 		public void UpdateNetworkStatus(NetworkStates state) {
-			UpdateData(() => {
-				Data.Address.SystemAddresses = GetSystemDnsAddresses();
-			});
+			// The system addresses are refreshed by TriggerNetworkChanged, which re-applies the
+			// bypass address when they changed.
 			switch (state) {
 				case NetworkStates.GoneOffline:
 					TriggerNetworkChanged(ProxyNatives.NetworkChanges.GoneOffline);
@@ -518,7 +517,7 @@ namespace Dns.Services.Providers {
 
 		private async Task PublishProtectionUpdatedAsync(string endpoint, ProtectionStates? protectionOverride = null) {
 			await Environment.MessageBus.Send(endpoint, (ProtectionUpdated e) => {
-				e.Protection = protectionOverride ?? Data.Protection;
+				e.Protection = (Dns.Messages.Entities.ProtectionStates)(protectionOverride ?? Data.Protection);
 				e.DnsServerAvailable = Data.DnsServerAvailable;
 			});
 			Environment.Log.Info($"PublishProtectionUpdated - ProtectionUpdated message sent to {endpoint} with {protectionOverride ?? Data.Protection}, DnsServerAvailable:{Data.DnsServerAvailable}");
