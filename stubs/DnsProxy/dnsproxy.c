@@ -27,7 +27,7 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static int state = IDLE, protection = 0, port = 0, directIpAction = 0, ignoreLocal = 0;
 static int customerValid = 0, antiTamperValid = 0, usersEnabled = 0, network = GONE_ONLINE;
 static int servers = 0, domainBypasses = 0, ipBypasses = 0, users = 0, overrideSwitch = SWITCH_ENABLED;
-static int haveCertificate = 0, authorities = 0, renewAsked = 0;
+static int haveCertificate = 0, authorities = 0, renewAsked = 0, policyApplied = 0;
 static char bypassIp[64], primaryServer[64], mainUser[256], dumpFile[1024];
 static LogLine *logHead, *logTail;
 static int propertyCursor = -1;
@@ -64,7 +64,7 @@ unsigned char StartProxy(void)
 }
 
 void SetDumpFileName(const char *file) { pthread_mutex_lock(&lock); copy(dumpFile, sizeof dumpFile, file); pthread_mutex_unlock(&lock); }
-void OnDnsPolicyChanged(void) { pthread_mutex_lock(&lock); logLine(INFO, "Policy applied: %d domain and %d address bypasses", domainBypasses, ipBypasses); pthread_mutex_unlock(&lock); }
+void OnDnsPolicyChanged(void) { pthread_mutex_lock(&lock); policyApplied = 1; logLine(INFO, "Policy applied: %d domain and %d address bypasses", domainBypasses, ipBypasses); pthread_mutex_unlock(&lock); }
 
 void OnSetProtection(int enable)
 {
@@ -172,21 +172,16 @@ unsigned char PollProperty(char *key, uint32_t keyLen, char *value, uint32_t val
     const char *name = NULL;
     pthread_mutex_lock(&lock);
     switch (propertyCursor) {
-    case 0: name = "Dns.Proxy.Protection"; snprintf(text, sizeof text, "%s", protection ? "on" : "off"); break;
-    case 1: name = "Dns.Proxy.Port"; snprintf(text, sizeof text, "%d", port); break;
-    case 2: name = "Dns.Proxy.BypassIp"; snprintf(text, sizeof text, "%s", bypassIp); break;
-    case 3: name = "Dns.Proxy.Servers"; snprintf(text, sizeof text, "%d", servers); break;
-    case 4: name = "Dns.Proxy.PrimaryServer"; snprintf(text, sizeof text, "%s", primaryServer); break;
-    case 5: name = "Dns.Proxy.DomainBypasses"; snprintf(text, sizeof text, "%d", domainBypasses); break;
-    case 6: name = "Dns.Proxy.IpBypasses"; snprintf(text, sizeof text, "%d", ipBypasses); break;
-    case 7: name = "Dns.Proxy.DirectIpAction"; snprintf(text, sizeof text, "%d", directIpAction); break;
-    case 8: name = "Dns.Proxy.IgnoreLocalTraffic"; snprintf(text, sizeof text, "%d", ignoreLocal); break;
-    case 9: name = "Dns.Proxy.Users"; snprintf(text, sizeof text, "%d", users); break;
-    case 10: name = "Dns.Proxy.MainUser"; snprintf(text, sizeof text, "%s", mainUser); break;
-    case 11: name = "Dns.Proxy.CustomerValid"; snprintf(text, sizeof text, "%d", customerValid); break;
-    case 12: name = "Dns.Proxy.AntiTamperValid"; snprintf(text, sizeof text, "%d", antiTamperValid); break;
-    case 13: name = "Dns.Proxy.Certificate"; snprintf(text, sizeof text, "%s", haveCertificate ? "set" : "missing"); break;
-    case 14: name = "Dns.Proxy.Authorities"; snprintf(text, sizeof text, "%d", authorities); break;
+    case 0: name = "EnableSwitch"; snprintf(text, sizeof text, "%d", protection && overrideSwitch == SWITCH_ENABLED); break;
+    case 1: name = "HaveCertificate"; snprintf(text, sizeof text, "%d", haveCertificate); break;
+    case 2: name = "HavePolicy"; snprintf(text, sizeof text, "%d", policyApplied && servers > 0); break;
+    case 3: name = "AntiTamperPasswordValid"; snprintf(text, sizeof text, "%d", antiTamperValid); break;
+    case 4: name = "CustomerTokenValid"; snprintf(text, sizeof text, "%d", customerValid); break;
+    case 5: name = "NotInCaptiveNetwork"; snprintf(text, sizeof text, "%d", network != CAPTIVE_ACTIVE); break;
+    case 6: name = "NetworkOnline"; snprintf(text, sizeof text, "%d", network != GONE_OFFLINE); break;
+    case 7: name = "ServerAvailable"; snprintf(text, sizeof text, "%d", servers > 0 && network != GONE_OFFLINE); break;
+    /* No packet-filter driver exists here. */
+    case 8: name = "DriverLoaded"; snprintf(text, sizeof text, "%d", 0); break;
     }
     if (name) {
         copy(key, keyLen, name);

@@ -46,6 +46,9 @@ namespace Backend.Tests.ApiServices
             Diagnostics.Initialise();
             Remediation = new global::Remediation.Services.Environment.RemediationEnvironment("Evrania.Remediation", keys[0], keys[1], keys[2]);
             Remediation.Initialise();
+            // The recorder above stands at Evrania.Dns; the Dns container is tested at its own endpoint.
+            Dns = new global::Dns.Services.Environment.DnsEnvironment("Evrania.DnsUnderTest", keys[0], keys[1], keys[2]);
+            Dns.Initialise();
 
             // Quartz gives every environment of a process the one default scheduler, which the
             // receivers have started; it waits until the Api environment starts it again, as the
@@ -60,6 +63,8 @@ namespace Backend.Tests.ApiServices
         public global::Diagnostics.Services.Environment.DiagnosticsEnvironment Diagnostics { get; }
 
         public global::Remediation.Services.Environment.RemediationEnvironment Remediation { get; }
+
+        public global::Dns.Services.Environment.DnsEnvironment Dns { get; }
 
         /// <summary>The user's frontend, which sends the Api its requests.</summary>
         public TestEnvironment UserFrontend => receivers.Last();
@@ -91,6 +96,7 @@ namespace Backend.Tests.ApiServices
             Api.MessageBus?.Stop().Wait();
             Diagnostics.MessageBus?.Stop().Wait();
             Remediation.MessageBus?.Stop().Wait();
+            Dns.MessageBus?.Stop().Wait();
             foreach (var receiver in receivers)
                 receiver.MessageBus?.Stop().Wait();
             if (!cloud.HasExited) cloud.Kill();
