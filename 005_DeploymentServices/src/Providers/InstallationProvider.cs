@@ -11,7 +11,6 @@ using Deployment.Services.Entities;
 using Deployment.Services.Frameworks;
 using Deployment.Services.Interfaces;
 using Frontend.Messages.Actions;
-using Frontend.Messages.Events;
 using Infrastructure.Services.Extensions.Process;
 using Infrastructure.Services.Frameworks.Impersonator;
 using Infrastructure.Services.Interfaces;
@@ -19,6 +18,9 @@ using Infrastructure.Services.Providers;
 using Microsoft.Win32;
 using NServiceBus;
 using Process = System.Diagnostics.Process;
+using IdentityData = Deployment.Services.Entities.IdentityData;
+using PrincipalInfo = Deployment.Services.Entities.PrincipalInfo;
+using SettingsInfo = Deployment.Services.Entities.SettingsInfo;
 
 namespace Deployment.Services.Providers
 {
@@ -294,7 +296,7 @@ namespace Deployment.Services.Providers
             foreach (var proc in procs)
             {
                 // The first process in the user's session wins; -1 means none was found.
-                if (proc.SessionId == identitySessionIdentifier)
+                if (proc.GetSessionIdentifier() == identitySessionIdentifier)
                     return proc.Id;
             }
             return -1;
@@ -337,7 +339,9 @@ namespace Deployment.Services.Providers
                 if (identities != null && dispositions != null)
                     if (Data.Principal.Identities != null && Data.Principal.Dispositions != null)
                         if (Data.Principal.Identities.Except(identities, new IdentityDataComparer()).ToList().Count > 0 ||
-                            Data.Principal.Dispositions.Except(dispositions, new DispositionInfoComparer()).ToList().Count > 0)
+                            Data.Principal.Dispositions.Except(dispositions, new DispositionInfoComparer()).ToList().Count > 0 ||
+                            identities.Except(Data.Principal.Identities, new IdentityDataComparer()).Any() ||
+                            dispositions.Except(Data.Principal.Dispositions, new DispositionInfoComparer()).Any())
                             refreshPage = true;
             }
             catch(Exception e) 

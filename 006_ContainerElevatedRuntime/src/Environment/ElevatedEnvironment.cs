@@ -3,8 +3,6 @@ using System.Reflection;
 using Autofac;
 using Container.Elevated.Runtime.Interfaces;
 using Container.Elevated.Runtime.Provider;
-using Infrastructure.Factories;
-using Infrastructure.Services.EnvironmentFacts;
 using Infrastructure.Services.Environments;
 
 namespace Container.Elevated.Runtime.Environment
@@ -40,21 +38,12 @@ namespace Container.Elevated.Runtime.Environment
         }
 
         /// <summary>
-        /// Because this is async void, Initialise does not wait for this send, and an exception
-        /// after the first await cannot reach the caller.
+        /// StartUpdate is sent once, by Program after Initialise, where the send is awaited: a send
+        /// from here (async void) could be cut off when the process ends.
         /// </summary>
-        protected override async void OnStarted()
+        protected override void OnStarted()
         {
             base.OnStarted();
-            // A failure to send is only logged here and never reaches Program's exit code.
-            try
-            {
-                await Registry.Resolve<IProvideElevation>().StartAsync();
-            }
-            catch (Exception e)
-            {
-                this.Log.Error($"OnStarted - {e.Message}", e);
-            }
         }
     }
 }
