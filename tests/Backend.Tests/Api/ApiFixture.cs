@@ -49,6 +49,10 @@ namespace Backend.Tests.ApiServices
             // The recorder above stands at Evrania.Dns; the Dns container is tested at its own endpoint.
             Dns = new global::Dns.Services.Environment.DnsEnvironment("Evrania.DnsUnderTest", keys[0], keys[1], keys[2]);
             Dns.Initialise();
+            // The Deployment container's machine paths (browsers and their policies) are in a folder of the test's.
+            File.WriteAllText(Path.Combine(baseDirectory, "Deployment.Services.settings"), "Deployment.SystemRoot=" + SystemRoot + "\n");
+            Deployment = new global::Deployment.Services.Environment.DeploymentEnvironment("Evrania.DeploymentUnderTest", keys[0], keys[1], keys[2]);
+            Deployment.Initialise();
 
             // Quartz gives every environment of a process the one default scheduler, which the
             // receivers have started; it waits until the Api environment starts it again, as the
@@ -65,6 +69,10 @@ namespace Backend.Tests.ApiServices
         public global::Remediation.Services.Environment.RemediationEnvironment Remediation { get; }
 
         public global::Dns.Services.Environment.DnsEnvironment Dns { get; }
+
+        public global::Deployment.Services.Environment.DeploymentEnvironment Deployment { get; }
+
+        public static readonly string SystemRoot = Path.Combine(Path.GetTempPath(), "deployment-root-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>The user's frontend, which sends the Api its requests.</summary>
         public TestEnvironment UserFrontend => receivers.Last();
@@ -97,6 +105,7 @@ namespace Backend.Tests.ApiServices
             Diagnostics.MessageBus?.Stop().Wait();
             Remediation.MessageBus?.Stop().Wait();
             Dns.MessageBus?.Stop().Wait();
+            Deployment.MessageBus?.Stop().Wait();
             foreach (var receiver in receivers)
                 receiver.MessageBus?.Stop().Wait();
             if (!cloud.HasExited) cloud.Kill();
