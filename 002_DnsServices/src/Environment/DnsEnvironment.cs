@@ -1,9 +1,12 @@
 using System.Reflection;
 using Autofac;
+using Dns.Services.CommandBus;
+using Dns.Services.Handlers;
 using Dns.Services.Interfaces;
 using Dns.Services.Providers;
 using Dns.Services.Tasks;
 using Infrastructure.Services.Environments;
+using Infrastructure.Services.Interfaces;
 
 namespace Dns.Services.Environment
 {
@@ -27,6 +30,8 @@ namespace Dns.Services.Environment
             builder.RegisterType<ConnectivityProvider>().As<IProvideConnectivity>().SingleInstance();
             builder.RegisterType<PollTask>().AsSelf();
             builder.RegisterType<OfflineTask>().AsSelf();
+            builder.RegisterType<DnsCommandHandler>().As<IHandleCommand>().SingleInstance();
+            builder.RegisterType<DnsCommandBus>().As<IDefineCommandBus>().SingleInstance();
         }
 
         /// <summary>
@@ -57,6 +62,7 @@ namespace Dns.Services.Environment
 
             Registry.Resolve<IProvideRelay>().Start();
             Registry.Resolve<IProvideConnectivity>().StartAsync().Wait();
+            Registry.Resolve<IDefineCommandBus>().Start();
         }
 
         protected override void OnStopping()
@@ -64,6 +70,7 @@ namespace Dns.Services.Environment
             base.OnStopping();
 
             Registry.Resolve<IProvideConnectivity>().Stop();
+            Registry.Resolve<IDefineCommandBus>().Stop();
         }
     }
 }

@@ -5,7 +5,6 @@ namespace Supervisor.Services.Environment
     using Infrastructure.Services.CommandBus;
     using Infrastructure.Services.Entities;
     using Infrastructure.Services.Interfaces;
-    using Infrastructure.Services.Translation;
     using Supervisor.Messages;
 
     /// <summary>

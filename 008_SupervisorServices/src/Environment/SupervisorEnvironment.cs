@@ -27,6 +27,7 @@ namespace Supervisor.Services.Environment
             EnsureSingleInstanceIsRunning();
 
             CreateContainers();
+            CommandBus = new SupervisorCommandBus(this);
             ConfigureMessaging();
 
             // Currently the supervisor has SeTcbPrivilege on startup so that it can start
@@ -43,6 +44,8 @@ namespace Supervisor.Services.Environment
         public override string ServiceAssemblyFileName => Assembly.GetExecutingAssembly().GetName().Name;
 
         List<ContainerData> Containers { get; set; }
+
+        SupervisorCommandBus CommandBus { get; set; }
 
         static readonly Object Lock = new Object();
 
@@ -115,6 +118,8 @@ namespace Supervisor.Services.Environment
         protected override void OnStopping()
         {
             base.OnStopping();
+
+            CommandBus.Stop();
         }
 
         private void EnsureSingleInstanceIsRunning()
@@ -310,6 +315,8 @@ namespace Supervisor.Services.Environment
 
                     container.AddProcesses(results);
                 }
+
+                CommandBus.Start(container, sessionId);
             }
         }
 
@@ -425,6 +432,7 @@ namespace Supervisor.Services.Environment
                 lock (Lock)
                 {
 
+                    CommandBus.Stop(exitedContainer, exitedProcessSessionId);
                     exitedContainer.RemoveProcess(exitedProcessPid);
 
                     StartContainer(exitedContainer, exitedProcessSessionId);

@@ -2,7 +2,6 @@ namespace Supervisor.Services.Handlers
 {
     using Infrastructure.Services.Handlers;
     using Infrastructure.Services.Interfaces;
-    using Infrastructure.Services.Translation;
     using NServiceBus;
     using Supervisor.Messages;
 

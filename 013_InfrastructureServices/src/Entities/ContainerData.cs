@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using Infrastructure.Services.Interfaces;
 using NServiceBus.Logging;
 
 namespace Infrastructure.Services.Entities
@@ -51,6 +52,48 @@ namespace Infrastructure.Services.Entities
             _onProcessDeath = onProcessDeath;
 
             _logger = logger;
+        }
+
+        /// <summary>The command bus handler for commands this container's processes send.</summary>
+        public IHandleCommand Handler { get; set; }
+
+        /// <summary>The command bus pipes, one per tracked process, in the order of ProcessIdentifiers.</summary>
+        public List<object> Transports { get; set; }
+
+        /// <summary>A copy of the tracked pids.</summary>
+        public List<int> ProcessIdentifiers
+        {
+            get
+            {
+                try
+                {
+                    _processLock.EnterReadLock();
+
+                    return _processIds.ToList();
+                }
+                finally
+                {
+                    _processLock.ExitReadLock();
+                }
+            }
+        }
+
+        /// <summary>A copy of the tracked processes.</summary>
+        public List<Process> AssociatedProcesses
+        {
+            get
+            {
+                try
+                {
+                    _processLock.EnterReadLock();
+
+                    return _associatedProcesses.ToList();
+                }
+                finally
+                {
+                    _processLock.ExitReadLock();
+                }
+            }
         }
 
         /// <summary>

@@ -1,6 +1,9 @@
 using System.Reflection;
 using Autofac;
 using Infrastructure.Services.Environments;
+using Infrastructure.Services.Interfaces;
+using Remediation.Services.CommandBus;
+using Remediation.Services.Handlers;
 using Remediation.Services.Interfaces;
 using Remediation.Services.Providers;
 using Remediation.Services.Tasks;
@@ -26,6 +29,8 @@ namespace Remediation.Services.Environment
             builder.RegisterType<RemediationProvider>().As<IProvideRemediation>().SingleInstance();
             builder.RegisterType<UpdateRemediationHashesTask>().AsSelf();
             builder.RegisterType<RemediationScanTask>().AsSelf();
+            builder.RegisterType<RemediationCommandHandler>().As<IHandleCommand>().SingleInstance();
+            builder.RegisterType<RemediationCommandBus>().As<IDefineCommandBus>().SingleInstance();
         }
 
         /// <summary>Both tasks wait, paused, until the settings turn remediation on.</summary>
@@ -42,6 +47,20 @@ namespace Remediation.Services.Environment
             base.OnStarting();
 
             Registry.Resolve<IProvideRemediation>().Initialise();
+        }
+
+        protected override void OnStarted()
+        {
+            base.OnStarted();
+
+            Registry.Resolve<IDefineCommandBus>().Start();
+        }
+
+        protected override void OnStopping()
+        {
+            base.OnStopping();
+
+            Registry.Resolve<IDefineCommandBus>().Stop();
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO.Pipes;
 
 namespace Infrastructure.Services.Transports.Pipes
@@ -36,7 +37,9 @@ namespace Infrastructure.Services.Transports.Pipes
         /// <returns>A <see cref="NamedPipeServerStream" /> instance</returns>
         public static NamedPipeServerStream CreatePipe(string pipeName, PipeSecurity pipeSecurity)
         {
-            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 0, 0, pipeSecurity);
+            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, 0, 0,
+                // Mono has no pipe ACLs: its pipes are created without them.
+                Type.GetType("Mono.Runtime") == null ? pipeSecurity : null);
         }
     }
 }
