@@ -15,6 +15,7 @@ using Xunit;
 
 namespace Backend.Tests.Hosting
 {
+    [Collection("Environments")]
     public class CommandBusTests
     {
         class ConsumerEnvironment : TestEnvironment

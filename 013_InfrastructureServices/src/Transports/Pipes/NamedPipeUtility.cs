@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
+using Infrastructure.Services.Extensions.Process;
 
 namespace Infrastructure.Services.Transports.Pipes
 {
@@ -24,7 +27,12 @@ namespace Infrastructure.Services.Transports.Pipes
         {
             var serverProcess = Process.GetProcessById(GetServerProcessIdentifier(handle));
 
-            return serverProcess.ProcessName == processName;
+            // Mono names another managed process after the runtime (mono-sgen); its program is the
+            // first .exe on its command line.
+            var serverProcessName = Type.GetType("Mono.Runtime") == null ? serverProcess.ProcessName
+                : Path.GetFileNameWithoutExtension(serverProcess.GetArguments().Split(' ').FirstOrDefault(a => a.EndsWith(".exe")) ?? serverProcess.ProcessName);
+
+            return serverProcessName == processName;
         }
 
         internal static int GetClientProcessIdentifier(SafeHandle handle)
