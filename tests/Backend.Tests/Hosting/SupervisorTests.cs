@@ -47,6 +47,10 @@ namespace Backend.Tests.Hosting
                 Assert.Equal(Endpoints.OrderBy(e => e), containers.Select(a => a[0]).OrderBy(e => e));
                 Assert.All(containers, a => bool.Parse(a[1]));
 
+                // The command bus: the supervisor hosts a pipe for each container process, named after its endpoint and pid.
+                Assert.True(Wait.Until(() => ContainerProcesses().Where(p => p.GetArguments().EndsWith(" " + supervisor.Id))
+                    .All(p => File.Exists(Path.Combine(Path.GetTempPath(), "CoreFxPipe_" + Endpoints.Single(e => p.GetArguments().Contains(e + " ")) + p.Id)))), "a container has no command bus pipe");
+
                 // Restart.
                 var dns = ContainerProcesses().Single(p => p.GetArguments().Contains("Evrania.Dns ") && p.GetArguments().EndsWith(supervisor.Id.ToString()));
                 dns.Kill();
