@@ -53,8 +53,10 @@ int GetNamedPipeServerProcessId(long pipe, unsigned int *serverProcessId)
    as the socket <temp folder>/CoreFxPipe_<name>. */
 int WaitNamedPipe(const char *name, int timeout)
 {
-    const char *pipeName = strrchr(name, '\\') ? strrchr(name, '\\') + 1 : name;
-    const char *folder = getenv("TMPDIR") && *getenv("TMPDIR") ? getenv("TMPDIR") : "/tmp";
+    const char *separator = strrchr(name, '\\');
+    const char *pipeName = separator ? separator + 1 : name;
+    const char *folder = getenv("TMPDIR");
+    if (!folder || !*folder) folder = "/tmp";
     char path[4096];
     struct stat status;
     snprintf(path, sizeof(path), "%s%sCoreFxPipe_%s", folder, folder[strlen(folder) - 1] == '/' ? "" : "/", pipeName);

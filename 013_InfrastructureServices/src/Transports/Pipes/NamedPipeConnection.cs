@@ -35,8 +35,6 @@ namespace Infrastructure.Services.Transports.Pipes
         /// <summary>The pipe's handle, by which the process at the other end is known.</summary>
         public SafeHandle Handle => Stream.SafePipeHandle;
 
-        public bool IsConnected => _streamWrapper.IsConnected;
-
         public event ConnectionEventHandler<TRead, TWrite> Disconnected;
 
         public event ConnectionMessageEventHandler<TRead, TWrite> ReceiveMessage;

@@ -25,8 +25,6 @@ namespace Infrastructure.Services.Transports.Pipes.IO
 
         public void WriteObject(TWrite obj) => _writer.WriteObject(obj);
 
-        public void WaitForPipeDrain() => _writer.WaitForPipeDrain();
-
         public void Close() => BaseStream.Close();
     }
 }
