@@ -6,7 +6,6 @@ namespace Frontend.Services.Controls
     using System.Windows.Controls;
     using System.Windows.Controls.Primitives;
     using Frontend.Services.Extensions;
-    using Frontend.Services.Helpers;
 
     /// <summary>
     /// Selector that holds two arbitrary content sections, with ActiveSection choosing which of the

@@ -436,6 +436,8 @@ namespace Frontend.Services.Controls
         /// </summary>
         private void SwitchVisualState(bool selected, NavigationControlItemStateNames expansionState)
         {
+            VisualStateManager.GoToState(this, selected ? ActiveStateName : InactiveStateName, true);
+            VisualStateManager.GoToState(this, expansionState.ToString(), true);
         }
 
         /// <summary>
@@ -602,7 +604,7 @@ namespace Frontend.Services.Controls
             if (primaryImageWidth < 0)
             {
                 // 24 is the registered default of PrimaryImageWidthProperty. Keep the two in step.
-                currentElement.PrimaryImageWidth = 24;
+                primaryImageWidth = 24;
             }
 
             return primaryImageWidth;
@@ -641,7 +643,7 @@ namespace Frontend.Services.Controls
             {
                 // 24 is the registered default of PrimaryImageHeightProperty. Keep the two in
                 // step.
-                currentElement.PrimaryImageHeight = 24;
+                primaryImageHeight = 24;
             }
 
             return primaryImageHeight;
@@ -731,7 +733,7 @@ namespace Frontend.Services.Controls
             if (highlightWidth < 0)
             {
                 // 3 is the registered default of HighlightWidthProperty. Keep the two in step.
-                currentElement.HighlightWidth = 3;
+                highlightWidth = 3;
             }
 
             return highlightWidth;

@@ -106,9 +106,7 @@ namespace Frontend.Services.Entities
 
         public bool IsVerificationActive
         {
-            // The getter returns the negation of the stored flag, so reading after setting true
-            // yields false.
-            get { return !_verificationActive; }
+            get { return _verificationActive; }
             set { SetProperty(ref _verificationActive, value); }
         }
 

@@ -51,7 +51,7 @@ namespace Frontend.Services.Handlers
         /// Read once when the type is first used. A UI process stays in one session, so this
         /// selects which disposition in a PrincipalUpdated message belongs to this desktop.
         /// </summary>
-        private static readonly int currentSessionid = Process.GetCurrentProcess().SessionId;
+        private static readonly int currentSessionid = (int)Infrastructure.Services.Extensions.Process.ProcessExtensionsStatics.GetSessionIdentifier(Process.GetCurrentProcess());
 
         public FrontendMessageHandler(IDefineEnvironment environment, IProvidePresentation presentationProvider) : base(environment)
         {
@@ -146,7 +146,7 @@ namespace Frontend.Services.Handlers
                 new VerificationInfo()
                 {
                     Binding = message.VerificationBinding,
-                    Method = message.VerificationMethod,
+                    Method = (Frontend.Services.Entities.VerificationMethods)message.VerificationMethod,
                     Recipient = message.VerificationRecipient,
                     ValidCode = message.VerificationCodeValid
                 });
@@ -161,11 +161,11 @@ namespace Frontend.Services.Handlers
             // Only the SIDs listed in the message are acted on; this check is exact, unlike the
             // case-insensitive compare used for cookies and enrollment. Other users' logouts are
             // ignored without logging.
-            if (message.UserIdentifiers.Contains(WindowsIdentity.GetCurrent().User.ToString()))
+            if (message.UserIdentifiers.Contains(Infrastructure.Services.Extensions.Process.ProcessExtensionsStatics.GetSecurityIdentifier(WindowsIdentity.GetCurrent().Name)))
             {
                 Environment.Log.Debug(string.Format("Handle.LogoutResponse - Message received with result: {0}", message.Result));
 
-                PresentationProvider.DisplayLogoutResponse(message.Result, message.Reason);
+                PresentationProvider.DisplayLogoutResponse(message.Result, (Frontend.Services.Entities.LogoutReasons)message.Reason);
 
                 Environment.Log.Debug("Handle.LogoutResponse - PresentationProvider.DisplayLogoutResponse returned.");
             }
@@ -248,7 +248,7 @@ namespace Frontend.Services.Handlers
             // When no identity matches this session, the principal display is left unchanged.
             if (disposition != null)
             {
-                PresentationProvider.DisplayPrincipal(disposition.Name, disposition.Type, disposition.Count);
+                PresentationProvider.DisplayPrincipal(disposition.Name, (DispositionStates)disposition.Type, disposition.Count);
             }
 
             Environment.Log.Debug("Handle.PrincipalUpdated - PresentationProvider.DisplayPrincipal returned.");
@@ -322,7 +322,7 @@ namespace Frontend.Services.Handlers
         {
             Environment.Log.Debug(string.Format("Handle.ProtectionUpdated - Message received with protection: {0}, DnsServerAvailable:{1}.", message.Protection, message.DnsServerAvailable));
 
-            PresentationProvider.DisplayProtection(message.Protection);
+            PresentationProvider.DisplayProtection((Frontend.Services.Entities.ProtectionStates)message.Protection);
 
             Environment.Log.Debug("Handle.ProtectionUpdated - PresentationProvider.DisplayProtection returned.");
 
@@ -425,7 +425,7 @@ namespace Frontend.Services.Handlers
         {
             // The SID string is compared case-insensitively. Requests for other users are dropped
             // without logging, because each user's session runs its own frontend.
-            if (string.Compare(message.User, WindowsIdentity.GetCurrent().User.ToString(), true) == 0)
+            if (string.Compare(message.User, Infrastructure.Services.Extensions.Process.ProcessExtensionsStatics.GetSecurityIdentifier(WindowsIdentity.GetCurrent().Name), true) == 0)
             {
                 Environment.Log.Debug($"Handle.AddCookieRequest - Message received [User={message.User}]");
                 bool? cookieExist = CookieHelper.DoesCookieExist("http://evrania.com");
@@ -455,7 +455,7 @@ namespace Frontend.Services.Handlers
         {
             Environment.Log.Debug($"Handle.UserEnrollmmentUpdated - Mesage received with [User ={message.User}], [Chrome={message.ChromeEnrolled}], [Edge={message.EdgeEnrolled}], [Firefox={message.FirefoxEnrolled}].");
 
-            if (string.Compare(message.User, WindowsIdentity.GetCurrent().User.ToString(), true) == 0)
+            if (string.Compare(message.User, Infrastructure.Services.Extensions.Process.ProcessExtensionsStatics.GetSecurityIdentifier(WindowsIdentity.GetCurrent().Name), true) == 0)
             {
                 // Each browser key is added exactly once, so Add never meets a duplicate. The keys
                 // are display labels and go to diagnostics as they are.

@@ -37,6 +37,7 @@ namespace Frontend.Services.Providers
     using System.IO;
     using System.Security.Principal;
     using Infrastructure.Services.Extensions.Process;
+    using FederationStates = Entities.FederationStates;
 
     /// <summary>
     /// Presentation state for the tray companion. Data is the single object the tray popup and
@@ -488,15 +489,7 @@ namespace Frontend.Services.Providers
 
         public void DisplayUpdate(Version version, string sha256, string updateUrl)
         {
-            // Each version part is compared on its own, not in order. So a current version of 2.0
-            // against an offered 1.5 still counts as newer, because the minor part 0 is less than
-            // 5. A Revision of -1 means the current version string had no revision part, and in
-            // that case revision is left out of the comparison.
-            if (Data.Secondary.About.CurrentVersion == null
-                || Data.Secondary.About.CurrentVersion.Major < version.Major
-                || Data.Secondary.About.CurrentVersion.Minor < version.Minor
-                || Data.Secondary.About.CurrentVersion.Build < version.Build
-                || (Data.Secondary.About.CurrentVersion.Revision >= 0 && Data.Secondary.About.CurrentVersion.Revision < version.Revision))
+            if (IsNewerVersion(Data.Secondary.About.CurrentVersion, version))
             {
                 UpdateData(() =>
                 {
@@ -508,6 +501,15 @@ namespace Frontend.Services.Providers
                     Data.Secondary.About.UpdateVisibility = Visibility.Visible;
                 });
             }
+        }
+
+        /// <summary>
+        /// An offered version is newer when there is no current one, or when it is above it
+        /// (compared part by part, in order).
+        /// </summary>
+        private static bool IsNewerVersion(Version current, Version offered)
+        {
+            return current == null || offered > current;
         }
 
         public void DisplayUpdateFinished(bool success)
@@ -1265,7 +1267,7 @@ namespace Frontend.Services.Providers
             {
                 l.EmailAddress = Data.Secondary.Authentication.Basic.EmailAddress;
                 l.Password = Data.Secondary.Authentication.Basic.Password.ToUnsecureString();
-                l.Method = Data.Secondary.Authentication.Basic.ActiveMethod;
+                l.Method = (Api.Messages.Entities.LoginMethods)Data.Secondary.Authentication.Basic.ActiveMethod;
                 l.VerificationCode = Data.Secondary.Authentication.Basic.VerificationCode;
                 l.VerificationBinding = Data.Secondary.Authentication.Basic.VerificationBinding;
             });
@@ -1428,15 +1430,13 @@ namespace Frontend.Services.Providers
         {
             Environment.Log.Info("ExecuteAuthorisation - ExecuteAuthorisationRequest message sent.");
 
-            // IsAwaiting is set only after the send completes. A response that arrives before that
-            // point will have its IsAwaiting = false overwritten.
+            // IsAwaiting is set before the send, so a quick response clears it.
+            Data.Secondary.Protection.IsAwaiting = true;
             await Environment.MessageBus.Send<AuthorisationRequest>("Evrania.Api", l =>
             {
                 l.Password = Data.Secondary.Protection.Password.ToUnsecureString();
                 l.DisableViaUsers = disableViaUsers;
             });
-
-            Data.Secondary.Protection.IsAwaiting = true;
         }
 
         private bool CanExecuteAuthorisation()
@@ -1448,14 +1448,13 @@ namespace Frontend.Services.Providers
         {
             Environment.Log.Info("ExecuteAuthorisation - ExecuteAuthorisationRequest message sent.");
 
+            Data.Secondary.ProtectionUser.IsAwaiting = true;
             await Environment.MessageBus.Send<AuthorisationUserRequest>("Evrania.Api", l =>
             {
                 l.Password = Data.Secondary.ProtectionUser.Password.ToUnsecureString();
                 l.Username = WindowsIdentity.GetCurrent().Name;
                 l.SessionId = System.Diagnostics.Process.GetCurrentProcess().SessionId;
             });
-
-            Data.Secondary.ProtectionUser.IsAwaiting = true;
         }
 
         private bool CanExecuteUserAuthorisation()
@@ -1807,7 +1806,7 @@ namespace Frontend.Services.Providers
 
                 using (Process launcher = new Process())
                 {
-                    launcher.StartInfo.FileName = AppDomain.CurrentDomain.BaseDirectory + "\\Container.Elevated.Runtime.exe";
+                    launcher.StartInfo.FileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Container.Elevated.Runtime.exe");
                     // The encoded keys are passed on the command line. When there are none, an
                     // empty argument list is used.
                     launcher.StartInfo.Arguments = Environment.GetEncodedEncryptionKeys() ?? "";

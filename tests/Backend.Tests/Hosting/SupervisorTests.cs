@@ -15,7 +15,7 @@ namespace Backend.Tests.Hosting
         static readonly string[] Endpoints = { "Evrania.Diagnostics", "Evrania.Api", "Evrania.Dns", "Evrania.Deployment", "Evrania.Remediation", "Evrania.Frontend" };
 
         /// <summary>The program's binaries folder, bin/ beside Backend.sln.</summary>
-        static string BinariesFolder()
+        internal static string BinariesFolder()
         {
             var folder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(folder.FullName, "Backend.sln"))) folder = folder.Parent;

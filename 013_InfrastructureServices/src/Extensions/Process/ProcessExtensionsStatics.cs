@@ -237,7 +237,7 @@ namespace Infrastructure.Services.Extensions.Process
         /// The security identifier of an account; where the platform has no SIDs (Mono), the
         /// account name stands for it.
         /// </summary>
-        internal static string GetSecurityIdentifier(string domainQualifiedUsername)
+        public static string GetSecurityIdentifier(string domainQualifiedUsername)
         {
             try
             {

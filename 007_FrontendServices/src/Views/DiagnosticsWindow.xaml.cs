@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace Frontend.Services.Views
+{
+    public partial class DiagnosticsWindow : Window
+    {
+        public DiagnosticsWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
