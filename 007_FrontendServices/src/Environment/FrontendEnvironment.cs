@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Windows;
 using Autofac;
 using Frontend.Services.Interfaces;
 using Frontend.Services.Providers;
@@ -43,7 +44,16 @@ namespace Frontend.Services.Environment
         {
             base.OnStarting();
 
-            Registry.Resolve<IProvidePresentation>().Initialise();
+            var presentation = Registry.Resolve<IProvidePresentation>();
+            var application = (Application)Registry.Resolve<IProvideApplication>();
+
+            // The views bind to the presentation through the application's resource "Presentation",
+            // and are built on the application's (STA) thread as the presentation initialises.
+            application.Dispatcher.Invoke(() =>
+            {
+                application.Resources["Presentation"] = presentation;
+                presentation.Initialise();
+            });
         }
 
         protected override void OnStarted()
