@@ -32,8 +32,10 @@ namespace Backend.Tests.FrontendServices
     /// <summary>
     /// The frontend's message handler with a presentation of the test's (the real one needs WPF,
     /// which Mono lacks): each message reaches the presentation call it is meant for, with the
-    /// values it carries.
+    /// values it carries. (With the other environment tests: the frontend container it starts is
+    /// a child of this process, as the supervisor tests' frontends are.)
     /// </summary>
+    [Collection("Environments")]
     public class FrontendTests
     {
         private static readonly MessageMapper Mapper = new MessageMapper();
