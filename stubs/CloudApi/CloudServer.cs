@@ -34,6 +34,9 @@ namespace CloudApi
             public bool FirstStep;
         }
 
+        /// <summary>The users each device (by name) has listed in its status reports.</summary>
+        private readonly ConcurrentDictionary<string, HashSet<string>> deviceUsers = new ConcurrentDictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
+
         public CloudServer(string prefix, string tenantFile, string receivedFolder)
         {
             this.prefix = prefix.EndsWith("/") ? prefix : prefix + "/";
@@ -315,6 +318,9 @@ namespace CloudApi
                     break;
                 case "set-status":
                     Keep("status.json", body);
+                    var named = deviceUsers.GetOrAdd(Value(request, "deviceName") ?? string.Empty, _ => new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+                    lock (named)
+                        named.UnionWith(Items(request, "userDetails").Select(u => Value(u, "username")));
                     Ok(context, new Dictionary<string, object> { ["success"] = true, ["id"] = Value(request, "deviceId") });
                     break;
                 case "get-endpoint-certificate":
@@ -372,12 +378,14 @@ namespace CloudApi
             });
         }
 
-        /// <summary>Keeps the results; those of a device user the tenant does not know are refused.</summary>
+        /// <summary>Keeps the results; those of a device user that is neither a tenant user nor named in the device's status reports are refused.</summary>
         private void RemediationResults(HttpListenerContext context, byte[] body, Dictionary<string, object> request)
         {
             Keep("remediation-results.json", body);
-            var unknown = (request.TryGetValue("userResults", out var results) && results is IEnumerable items ? items.Cast<Dictionary<string, object>>() : Enumerable.Empty<Dictionary<string, object>>())
-                .Select(r => Value(r, "deviceUser")).Where(u => FindUser(u) == null).ToList();
+            var named = deviceUsers.GetOrAdd(Value(request, "machineName") ?? string.Empty, _ => new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+            List<string> unknown;
+            lock (named)
+                unknown = Items(request, "userResults").Select(r => Value(r, "deviceUser")).Where(u => FindUser(u) == null && !named.Contains(u)).ToList();
 
             if (unknown.Count > 0)
                 Fail(context, HttpStatusCode.BadRequest, request, "err_unknown_user", $"Unknown device users: {string.Join(", ", unknown)}");
@@ -435,6 +443,11 @@ namespace CloudApi
         private static string Value(Dictionary<string, object> values, string key)
         {
             return values != null && values.TryGetValue(key, out var value) ? value?.ToString() : null;
+        }
+
+        private static IEnumerable<Dictionary<string, object>> Items(Dictionary<string, object> values, string key)
+        {
+            return values.TryGetValue(key, out var list) && list is IEnumerable items ? items.OfType<Dictionary<string, object>>() : Enumerable.Empty<Dictionary<string, object>>();
         }
 
         private List<Dictionary<string, object>> Data(byte[] body)
