@@ -318,7 +318,7 @@ namespace CloudApi
                     break;
                 case "set-status":
                     Keep("status.json", body);
-                    var named = deviceUsers.GetOrAdd(Value(request, "deviceName") ?? string.Empty, _ => new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+                    var named = NamedUsers(Value(request, "deviceName"));
                     lock (named)
                         named.UnionWith(Items(request, "userDetails").Select(u => Value(u, "username")));
                     Ok(context, new Dictionary<string, object> { ["success"] = true, ["id"] = Value(request, "deviceId") });
@@ -382,7 +382,7 @@ namespace CloudApi
         private void RemediationResults(HttpListenerContext context, byte[] body, Dictionary<string, object> request)
         {
             Keep("remediation-results.json", body);
-            var named = deviceUsers.GetOrAdd(Value(request, "machineName") ?? string.Empty, _ => new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+            var named = NamedUsers(Value(request, "machineName"));
             List<string> unknown;
             lock (named)
                 unknown = Items(request, "userResults").Select(r => Value(r, "deviceUser")).Where(u => FindUser(u) == null && !named.Contains(u)).ToList();
@@ -445,6 +445,12 @@ namespace CloudApi
             return values != null && values.TryGetValue(key, out var value) ? value?.ToString() : null;
         }
 
+        /// <summary>The users a device has named in its status reports; lock it to read or add.</summary>
+        private HashSet<string> NamedUsers(string device)
+        {
+            return deviceUsers.GetOrAdd(device ?? string.Empty, _ => new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        }
+
         private static IEnumerable<Dictionary<string, object>> Items(Dictionary<string, object> values, string key)
         {
             return values.TryGetValue(key, out var list) && list is IEnumerable items ? items.OfType<Dictionary<string, object>>() : Enumerable.Empty<Dictionary<string, object>>();
@@ -454,9 +460,7 @@ namespace CloudApi
         {
             if (body.Length == 0) return new List<Dictionary<string, object>>();
             var envelope = json.DeserializeObject(Encoding.UTF8.GetString(body)) as Dictionary<string, object>;
-            return envelope != null && envelope.TryGetValue("data", out var data) && data is IEnumerable items
-                ? items.OfType<Dictionary<string, object>>().ToList()
-                : new List<Dictionary<string, object>>();
+            return envelope != null ? Items(envelope, "data").ToList() : new List<Dictionary<string, object>>();
         }
 
         private Dictionary<string, object> First(byte[] body) => Data(body).FirstOrDefault() ?? new Dictionary<string, object>();
