@@ -187,6 +187,9 @@ namespace Infrastructure.Services.CommandBus
         {
             Environment.Log.Info($"Stop - Stop the command bus producers for all containers.");
 
+            // Every container's pipes are stopped and its handlers removed, as a session 0 stop does.
+            Containers?.ToList().ForEach(container => Stop(container, 0));
+
             try
             {
                 Lock.EnterWriteLock();
@@ -213,9 +216,9 @@ namespace Infrastructure.Services.CommandBus
             try
             {
                 Lock.EnterReadLock();
-                // Only the transport list reference is read under the lock. The loop below runs
-                // over the live list without holding it.
-                transports = Containers.FirstOrDefault(t => t.Endpoint == destination)?.Transports;
+                // The transport list is copied under the lock, so the loop below runs over a list
+                // that Start and Stop do not change.
+                transports = Containers.FirstOrDefault(t => t.Endpoint == destination)?.Transports?.ToList();
             }
             finally
             {
@@ -345,7 +348,7 @@ namespace Infrastructure.Services.CommandBus
                 Lock.EnterReadLock();
                 // The owning container is found by searching every server's live connections for
                 // this connection. If none matches, the message is dropped without a log entry.
-                container = Containers.FirstOrDefault(x => x.Transports.Any(t => ((NamedPipeServer<object>) t).Connections.Any(c => c == connection)));
+                container = Containers?.FirstOrDefault(x => x.Transports.Any(t => ((NamedPipeServer<object>) t).Connections.Any(c => c == connection)));
             }
             finally
             {

@@ -263,7 +263,7 @@ namespace Infrastructure.Services.Entities
             {
                 _processLock.EnterWriteLock();
 
-                _processIds.Remove(pid);
+                _processIds.RemoveAll(p => p == pid);
 
                 // The handler is detached before the removal so an exit after this call is not
                 // reported.

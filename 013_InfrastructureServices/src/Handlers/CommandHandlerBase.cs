@@ -50,7 +50,7 @@ namespace Infrastructure.Services.Handlers
 
                 foreach (var method in methods)
                 {
-                    var parameter = method.GetParameters().FirstOrDefault(p => p.ParameterType.BaseType == typeof(Command));
+                    var parameter = method.GetParameters().FirstOrDefault(p => typeof(Command).IsAssignableFrom(p.ParameterType));
 
                     if (parameter == null)
                     {

@@ -146,7 +146,7 @@ namespace Infrastructure.Services.Providers
                     StringBuilder stringBuilder = new StringBuilder();
                     foreach (object collectionItem in (input as ICollection))
                     {
-                         stringBuilder.AppendLine(collectionItem.ToString());
+                         stringBuilder.AppendLine(collectionItem?.ToString());
                     }
                     return stringBuilder.ToString();
                 }

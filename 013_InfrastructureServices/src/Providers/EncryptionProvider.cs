@@ -1,5 +1,6 @@
 namespace Infrastructure.Services.Providers
 {
+    using System;
     using System.Collections.ObjectModel;
     using System.IO;
     using System.Linq;
@@ -62,20 +63,27 @@ namespace Infrastructure.Services.Providers
             }
 
             context.Headers["NServiceBus.RijndaelKeyIdentifier"] = identifier;
-            return Encrypt(value, key);
+            // Each message gets its own IV, carried in a header beside the key identifier.
+            var iv = new byte[16];
+            using (var random = RandomNumberGenerator.Create())
+            {
+                random.GetBytes(iv);
+            }
+            context.Headers["NServiceBus.RijndaelIV"] = Convert.ToBase64String(iv);
+            return Encrypt(value, key, iv);
         }
 
         /// <summary>
         /// Encrypts a byte array using Crypto Stream.
         /// </summary>
-        private byte[] Encrypt(byte[] value, EncryptionKey key)
+        private byte[] Encrypt(byte[] value, EncryptionKey key, byte[] iv)
         {
             byte[] encrypted = null;
             using (var rijndael = new AesCryptoServiceProvider())
             {
                 rijndael.KeySize = 256;
                 rijndael.Key = key.Value;
-                rijndael.IV = key.IV;
+                rijndael.IV = iv;
 
                 using (var stream = new MemoryStream())
                 {
@@ -110,9 +118,13 @@ namespace Infrastructure.Services.Providers
                     "'. Add this key to the encryption provider configuration. Key identifiers are case sensitive.");
             }
 
+            // A message without the IV header was encrypted with the key's own IV.
+            string iv;
+            context.MessageHeaders.TryGetValue("NServiceBus.RijndaelIV", out iv);
+
             try
             {
-                return Decrypt(encrypted, key);
+                return Decrypt(encrypted, key, iv == null ? key.IV : Convert.FromBase64String(iv));
             }
             catch (CryptographicException cryptographicException)
             {
@@ -123,14 +135,14 @@ namespace Infrastructure.Services.Providers
         /// <summary>
         /// Decrypts a byte array using Crypto Stream.
         /// </summary>
-        private byte[] Decrypt(byte[] encrypted, EncryptionKey key)
+        private byte[] Decrypt(byte[] encrypted, EncryptionKey key, byte[] iv)
         {
             byte[] value = null;
             using (var rijndael = new AesCryptoServiceProvider())
             {
                 rijndael.KeySize = 256;
                 rijndael.Key = key.Value;
-                rijndael.IV = key.IV;
+                rijndael.IV = iv;
 
                 using (var stream = new MemoryStream())
                 {

@@ -3,8 +3,10 @@ namespace Infrastructure.Services.Providers
     using System;
     using System.Collections;
     using System.IO;
+    using System.Linq;
     using System.Runtime.Serialization.Json;
     using System.Security.AccessControl;
+    using System.Security.Cryptography;
     using System.Security.Principal;
     using System.Threading;
 
@@ -55,14 +57,28 @@ namespace Infrastructure.Services.Providers
                 using (var source = new FileStream(Repository, FileMode.Open, FileAccess.Read))
                 {
                     byte[] nonce = new byte[12];
-                    KeyValue = new byte[32];
-                    source.Read(KeyValue, 0, 32);
+                    // The key is kept protected for the service's account, after its length; a file
+                    // written before then starts with the key itself.
+                    var length = new byte[4];
+                    source.Read(length, 0, 4);
+                    var protectedKey = new byte[Math.Max(0, Math.Min(BitConverter.ToInt32(length, 0), (int)source.Length - 4))];
+                    source.Read(protectedKey, 0, protectedKey.Length);
+                    try
+                    {
+                        KeyValue = ProtectedData.Unprotect(protectedKey, null, DataProtectionScope.CurrentUser);
+                    }
+                    catch (CryptographicException)
+                    {
+                        source.Position = 0;
+                        KeyValue = new byte[32];
+                        source.Read(KeyValue, 0, 32);
+                    }
                     source.Read(nonce, 0, 12);
                     var builder = CryptoServicesRegistrar.CreateService<IAeadBlockCipherService>(new FipsAes.Key(KeyValue))
                                                          .CreateAeadDecryptorBuilder(FipsAes.Gcm.WithIV(nonce).WithMacSize(128));
                     using (var cipherStream = builder.BuildCipher(source).Stream)
                     {
-                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), new Type[] { typeof(T) });
+                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), Entries.Values.Cast<object>().Select(v => v.GetType()).Concat(new[] { typeof(T) }).Distinct());
                         Entries = (Hashtable)ser.ReadObject(cipherStream);
                     }
                 }
@@ -87,6 +103,12 @@ namespace Infrastructure.Services.Providers
 
         public void Save<T>(string key, T content)
         {
+            // Until the file has been read, its entries are read first so that they are kept.
+            if (KeyValue == null)
+            {
+                Load<T>(key);
+            }
+
             lck.Wait();
 
             // Save in Memory.
@@ -127,11 +149,14 @@ namespace Infrastructure.Services.Providers
 
                 using (var destination = new FileStream(Repository, FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, fileSecurity))
                 {
-                    destination.Write(KeyValue, 0, KeyValue.Length);
+                    var protectedKey = ProtectedData.Protect(KeyValue, null, DataProtectionScope.CurrentUser);
+                    destination.Write(BitConverter.GetBytes(protectedKey.Length), 0, 4);
+                    destination.Write(protectedKey, 0, protectedKey.Length);
                     destination.Write(nonce, 0, nonce.Length);
                     using (var cipherStream = builder.BuildCipher(destination).Stream)
                     {
-                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), new Type[] { typeof(T) });
+                        // Every entry's type is known to the serializer, not only this one's.
+                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), Entries.Values.Cast<object>().Select(v => v.GetType()).Distinct());
                         ser.WriteObject(cipherStream, Entries);
                     }
                 }

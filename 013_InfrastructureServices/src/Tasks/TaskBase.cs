@@ -43,6 +43,9 @@ namespace Infrastructure.Services.Tasks
                 {
                     Environment.Log.Error($"Execute - Task: {context?.JobDetail?.JobType} - {ex.Message}.");
                 }
+
+                // The scheduler's retry strategy decides from the failure whether to run again soon.
+                throw;
             }
         }
 

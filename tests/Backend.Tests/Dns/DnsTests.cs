@@ -15,7 +15,10 @@ using DnsProtection = Dns.Services.Entities.ProtectionStates;
 
 namespace Backend.Tests.DnsServices
 {
+    // The proxy stand-in asks for a certificate once, at the fourth poll of this process, so the
+    // certificate test runs first.
     [Collection("Api")]
+    [TestCaseOrderer("Backend.Tests.Infrastructure.DeclarationOrderer", "Backend.Tests")]
     public class DnsTests
     {
         private const string Endpoint = "Evrania.DnsUnderTest";

@@ -55,12 +55,17 @@ namespace Backend.Tests.Infrastructure
             try
             {
                 var text = "secret-" + Guid.NewGuid();
+                var bodies = Path.Combine(MsmqTransport.StorageDirectory, "Evrania.Receiver", ".bodies");
+                var before = Directory.Exists(bodies) ? Directory.GetFiles(bodies) : new string[0];
+                sender.MessageBus.Send<Ping>("Evrania.Receiver", p => p.Text = text).Wait();
                 sender.MessageBus.Send<Ping>("Evrania.Receiver", p => p.Text = text).Wait();
 
-                // The receiver is not running yet, so the message waits in its queue as sent.
-                var bodies = Path.Combine(MsmqTransport.StorageDirectory, "Evrania.Receiver", ".bodies");
-                Assert.True(Wait.Until(() => Directory.Exists(bodies) && Directory.GetFiles(bodies).Any()));
-                Assert.DoesNotContain(Directory.GetFiles(bodies), f => Encoding.UTF8.GetString(File.ReadAllBytes(f)).Contains(text));
+                // The receiver is not running yet, so the messages wait in its queue as sent.
+                Assert.True(Wait.Until(() => Directory.Exists(bodies) && Directory.GetFiles(bodies).Except(before).Count() == 2));
+                var sent = Directory.GetFiles(bodies).Except(before).Select(File.ReadAllBytes).ToArray();
+                Assert.DoesNotContain(sent, b => Encoding.UTF8.GetString(b).Contains(text));
+                // The same message encrypts differently each time.
+                Assert.NotEqual(Convert.ToBase64String(sent[0]), Convert.ToBase64String(sent[1]));
 
                 var keys = sender.GetEncodedEncryptionKeys().Split(' ');
                 receiver = new TestEnvironment("Evrania.Receiver", keys[0], keys[1], keys[2]);
@@ -79,7 +84,11 @@ namespace Backend.Tests.Infrastructure
         [Fact]
         public void A_task_that_fails_recoverably_is_retried_at_the_strategy_interval_not_its_own()
         {
-            var environment = new TestEnvironment("Evrania.Retry", configureScheduler: e => e.EverySeconds<RecoverableFailingJob>(3600));
+            var environment = new TestEnvironment("Evrania.Retry", configureScheduler: e =>
+            {
+                e.EverySeconds<RecoverableFailingJob>(3600);
+                e.EverySeconds<RecoverableFailingTask>(3600);
+            });
             environment.Initialise();
             try
             {
@@ -87,6 +96,8 @@ namespace Backend.Tests.Infrastructure
                 Assert.True(Wait.Until(() => RecoverableFailingJob.Runs.Count >= 3, 20), "the failing job was not retried");
                 var runs = RecoverableFailingJob.Runs.ToArray();
                 Assert.InRange((runs[2] - runs[1]).TotalSeconds, 1.5, 5);
+                // A task's failure reaches the scheduler too.
+                Assert.True(Wait.Until(() => RecoverableFailingTask.Runs >= 2, 10), "the failing task was not retried");
             }
             finally
             {

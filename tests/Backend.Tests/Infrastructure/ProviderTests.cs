@@ -29,6 +29,28 @@ namespace Backend.Tests.Infrastructure
             Assert.Equal("kept", new RepositoryProvider(service).Load<Sample>("sampledata").Name);
         }
 
+        [DataContract]
+        public class Other
+        {
+            [DataMember]
+            public int Count { get; set; }
+        }
+
+        [Fact]
+        public void A_save_keeps_the_entries_already_in_the_state_file_whatever_their_type()
+        {
+            var service = "Evrania.Kept" + Guid.NewGuid().ToString("N");
+            new RepositoryProvider(service).Save("first", new Sample { Name = "kept" });
+
+            // A new provider saves before it has loaded anything, then a value of another type.
+            var provider = new RepositoryProvider(service);
+            provider.Save("second", new Sample { Name = "second" });
+            provider.Save("count", new Other { Count = 2 });
+
+            Assert.Equal("kept", provider.Load<Sample>("first").Name);
+            Assert.Equal(2, provider.Load<Other>("count").Count);
+        }
+
         [Fact]
         public void A_state_file_changed_on_disk_is_not_loaded()
         {

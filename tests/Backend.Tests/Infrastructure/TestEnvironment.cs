@@ -34,6 +34,7 @@ namespace Backend.Tests.Infrastructure
         {
             builder.RegisterType<CountingTask>().AsSelf();
             builder.RegisterType<RecoverableFailingJob>().AsSelf();
+            builder.RegisterType<RecoverableFailingTask>().AsSelf();
         }
 
         protected override void OnConfigureScheduler() => ConfigureScheduler?.Invoke(this);
@@ -58,6 +59,21 @@ namespace Backend.Tests.Infrastructure
         public Task Execute(IJobExecutionContext context)
         {
             Runs.Enqueue(DateTime.UtcNow);
+            throw new RecoverableException("not yet");
+        }
+    }
+
+    public class RecoverableFailingTask : TaskBase
+    {
+        public static int Runs;
+
+        public RecoverableFailingTask(IDefineEnvironment environment) : base(environment)
+        {
+        }
+
+        protected override void OnExecute()
+        {
+            Interlocked.Increment(ref Runs);
             throw new RecoverableException("not yet");
         }
     }

@@ -2,7 +2,9 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Net;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
+using Infrastructure.Messages.Commands;
 
 namespace Infrastructure.Services.Transports.Pipes.IO
 {
@@ -13,7 +15,7 @@ namespace Infrastructure.Services.Transports.Pipes.IO
     public class PipeStreamReader<T>
         where T : class
     {
-        private readonly BinaryFormatter _binaryFormatter = new BinaryFormatter();
+        private readonly BinaryFormatter _binaryFormatter = new BinaryFormatter { Binder = new CommandBinder() };
 
         /// <summary>
         /// Default constructor for a <see cref="PipeStreamReader{T}"/>
@@ -79,11 +81,35 @@ namespace Infrastructure.Services.Transports.Pipes.IO
         {
             var bytes = new byte[len];
 
-            BaseStream.Read(bytes, 0, len);
+            // A large object can arrive in several pieces, so reading goes on until all of it is in.
+            for (int read = 0, count; read < len; read += count)
+            {
+                if ((count = BaseStream.Read(bytes, read, len - read)) == 0)
+                {
+                    throw new IOException($"Expected {len} bytes but read {read}");
+                }
+            }
 
             using (var memoryStream = new MemoryStream(bytes))
             {
                 return (T) _binaryFormatter.Deserialize(memoryStream);
+            }
+        }
+
+        /// <summary>
+        /// Only commands cross the pipe: any other type in the stream is refused before it is made.
+        /// </summary>
+        private class CommandBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType($"{typeName}, {assemblyName}");
+                if (type == null || !typeof(Command).IsAssignableFrom(type))
+                {
+                    throw new SerializationException($"{typeName} is not a command.");
+                }
+
+                return type;
             }
         }
     }
