@@ -33,10 +33,8 @@ namespace Api.Messages.Events
                 return null;
             }
 
-            // Split key=value
-            string[] keyValuePair = components[0].Split('=');
-            // A value containing '=' splits into more than two parts and makes the whole parse
-            // return null.
+            // Split key=value at the first '=', so a value may itself hold '=' (base64 padding).
+            string[] keyValuePair = components[0].Split(new[] { '=' }, 2);
             if (keyValuePair.Length != 2)
             {
                 return null;

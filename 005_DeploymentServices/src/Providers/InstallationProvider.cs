@@ -337,12 +337,12 @@ namespace Deployment.Services.Providers
 
                 //if any fields differ in the data model, then new/updated users have arrived - and the UI needs to be refreshed
                 if (identities != null && dispositions != null)
-                    if (Data.Principal.Identities != null && Data.Principal.Dispositions != null)
-                        if (Data.Principal.Identities.Except(identities, new IdentityDataComparer()).ToList().Count > 0 ||
+                    if (Data.Principal.Identities == null || Data.Principal.Dispositions == null ||
+                            Data.Principal.Identities.Except(identities, new IdentityDataComparer()).ToList().Count > 0 ||
                             Data.Principal.Dispositions.Except(dispositions, new DispositionInfoComparer()).ToList().Count > 0 ||
                             identities.Except(Data.Principal.Identities, new IdentityDataComparer()).Any() ||
                             dispositions.Except(Data.Principal.Dispositions, new DispositionInfoComparer()).Any())
-                            refreshPage = true;
+                        refreshPage = true;
             }
             catch(Exception e) 
             {

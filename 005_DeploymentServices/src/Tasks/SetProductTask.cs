@@ -17,9 +17,8 @@ namespace Deployment.Services.Tasks
         {
             base.OnExecute();
 
-            // The returned task is not awaited, so this step can finish before the product event
-            // is sent, and any failure inside it is never seen here.
-            _installationProvider.SetProductAsync();
+            // The task ends when the product event is sent, and a failure reaches the task base.
+            _installationProvider.SetProductAsync().GetAwaiter().GetResult();
         }
     }
 }

@@ -235,6 +235,17 @@ namespace Backend.Tests.ApiServices
         }
 
         [Fact]
+        public void The_sign_in_client_reads_a_url_s_own_host_and_two_step_only_from_its_code()
+        {
+            var extractor = new global::Evrania.Services.Windows.CloudClient.Api.Discovery.UrlAuthorityExtractor();
+            Assert.Equal("https://login.example.com", extractor.Extract("https://login.example.com/sso?return=https://other.example.net/x"));
+
+            var methods = new[] { new global::Evrania.Services.Windows.Interfaces.Data.Authentication.AuthMethod(global::Evrania.Services.Windows.Interfaces.Data.Authentication.AuthMethodType.BasicCloud, global::Evrania.Services.Windows.Interfaces.Data.Authentication.AuthMethodStatus.InvalidCredential) };
+            Assert.False(new global::Evrania.Services.Windows.Interfaces.Data.Authentication.TestLoginResult(new global::Evrania.Services.Windows.Interfaces.Data.Authentication.AuthState(methods), true, "0160 Account locked").TwoStepAuthenticationVerificationCodeRequired);
+            Assert.True(new global::Evrania.Services.Windows.Interfaces.Data.Authentication.TestLoginResult(new global::Evrania.Services.Windows.Interfaces.Data.Authentication.AuthState(methods), true, "0016 Verification code required").TwoStepAuthenticationVerificationCodeRequired);
+        }
+
+        [Fact]
         public async Task Single_sign_on_gives_the_provider_and_signs_in_with_the_saml_key()
         {
             var federation = await Exchange<FederationResponse>(Frontend, s => s.Send<FederationRequest>("Evrania.Api", m => m.EmailAddress = "carol@example.com"), ApiFixture.Frontend);

@@ -109,6 +109,30 @@ namespace Backend.Tests.DeploymentServices
         }
 
         [Fact]
+        public void The_elevated_runtime_asks_deployment_for_the_update_once()
+        {
+            var bin = global::Backend.Tests.Hosting.SupervisorTests.BinariesFolder();
+            var queue = Path.Combine(bin, ".learningtransport", "Evrania.Deployment");
+            Func<string[]> updates = () => Directory.Exists(queue) ? Directory.GetFiles(queue, "*.metadata.txt").Where(f => File.ReadAllText(f).Contains("Deployment.Messages.Actions.StartUpdate")).ToArray() : new string[0];
+            var before = updates();
+
+            var keys = fixture.Api.GetEncodedEncryptionKeys();
+            var elevated = Process.Start(new ProcessStartInfo("mono", Path.Combine(bin, "Container.Elevated.Runtime.exe") + " " + keys) { WorkingDirectory = bin, UseShellExecute = false });
+            try
+            {
+                Assert.True(elevated.WaitForExit(60000), "the elevated runtime did not end");
+                Assert.Equal(0, elevated.ExitCode);
+                Assert.Single(updates().Except(before));
+            }
+            finally
+            {
+                // Nothing here installs that update.
+                foreach (var update in updates().Except(before))
+                    File.Delete(update);
+            }
+        }
+
+        [Fact]
         public void A_user_s_enrolment_cookie_is_written_and_reported()
         {
             var chrome = Path.Combine(ApiFixture.SystemRoot, "opt/google/chrome/chrome");
@@ -117,12 +141,16 @@ namespace Backend.Tests.DeploymentServices
             var user = new TestUser();
             provider.Initialise(user, user);
             var session = ProcessExtensionsStatics.GetSessions().First();
-            provider.UpdatePrincipal(new List<global::Deployment.Services.Entities.DispositionInfo>(), new List<global::Deployment.Services.Entities.IdentityData>
+            provider.UpdatePrincipal(new List<global::Deployment.Services.Entities.DispositionInfo>(), new List<global::Deployment.Services.Entities.IdentityData>());
+            // A user who was not there before is a change, so the user's cookies are asked for.
+            Assert.True(provider.UpdatePrincipal(new List<global::Deployment.Services.Entities.DispositionInfo>(), new List<global::Deployment.Services.Entities.IdentityData>
             {
                 new global::Deployment.Services.Entities.IdentityData { SecurityIdentifier = "user-sid", SessionIdentifier = session.SessionIdentifier, RemoteEmailAddress = "alice@example.com" }
-            });
+            }));
 
             var before = AnyMessageHandler.Received.Count;
+            // A value may hold '=' (base64 padding).
+            Assert.Equal("YWJj=", EnrollmentCookie.ParseCookieString("EvraniaEnrolment=YWJj=; HttpOnly; path=/; domain=.evrania.com; expires=Sat, 13 Feb 2027 10:00:00 GMT").Value);
             var cookie = EnrollmentCookie.ParseCookieString("EvraniaEnrolment=abc123; HttpOnly; path=/; domain=.evrania.com; expires=Sat, 13 Feb 2027 10:00:00 GMT");
             Api.Send<EnrollmentCookieReceived>(Endpoint, m => m.UserCookies = new Dictionary<string, EnrollmentCookie> { ["alice@example.com"] = cookie }).Wait();
 

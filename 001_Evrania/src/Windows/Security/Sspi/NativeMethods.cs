@@ -107,7 +107,7 @@ namespace Evrania.Windows.Security.Sspi
         [DllImport(SecurityDllName, SetLastError = true, CharSet = CharSet.Auto)]
         internal static extern int CompleteAuthToken(
             [In] ref SecurityHandle phContext,
-            [In] ref SecurityBufferDescriptor pToken
+            [In, Out] SecurityBufferDescriptor pToken
             );
 
         /// <summary>

@@ -113,8 +113,7 @@ namespace Evrania.Windows.Security.Sspi
             {
                 if (response.HasToken)
                 {
-                    InitializeSecurityContext(response.Token);
-                    return true;
+                    return InitializeSecurityContext(response.Token);
                 }
 
                 if (response.HasRealm)
@@ -277,7 +276,7 @@ namespace Evrania.Windows.Security.Sspi
                         );
                     if (_log.IsDebugEnabled)
                     {
-                        _log.Debug(string.Format("AUTH: IWA - InitializeSecurityContext(A) < Username: [{0}], target: {1}, status: {2}, Context: {3}, pOutput: {4}b, pfContextAttr: {5}, ptsExpiry: {6}, pOutput: {7}", _userName, _targetName, status, _phContext, pOutput.ToArray().Length, attrs, expiry, pOutput));
+                        _log.Debug(string.Format("AUTH: IWA - InitializeSecurityContext(A) < Username: [{0}], target: {1}, status: {2}, Context: {3}, pOutput: {4}b, pfContextAttr: {5}, ptsExpiry: {6}, pOutput: {7}", _userName, _targetName, status, _phContext, pOutput.ToArray()?.Length ?? 0, attrs, expiry, pOutput));
                     }
                 }
                 finally
@@ -365,13 +364,12 @@ namespace Evrania.Windows.Security.Sspi
                             completeNeeded = true;
                             break;
 
-                        // These statuses require CompleteAuthToken on the context before the
-                        // handshake can go on. The token is replaced only when another round
-                        // follows.
+                        // These statuses require CompleteAuthToken on this step's output token
+                        // before it is sent, whether or not another round follows.
                         case SecurityStatus.SEC_I_COMPLETE_NEEDED:
                         case SecurityStatus.SEC_I_COMPLETE_AND_CONTINUE:
                         {
-                            var pOutput2 = new SecurityBufferDescriptor(SecurityBufferType.Token, _token);
+                            var pOutput2 = new SecurityBufferDescriptor(SecurityBufferType.Token, pOutput.ToArray());
 
                             completeNeeded = status == SecurityStatus.SEC_I_COMPLETE_AND_CONTINUE;
 
@@ -385,7 +383,7 @@ namespace Evrania.Windows.Security.Sspi
                             {
                                 var status2 = (SecurityStatus)NativeMethods.CompleteAuthToken(
                                     ref _phContext,
-                                    ref pOutput2);
+                                    pOutput2);
 
                                 if (_log.IsDebugEnabled)
                                 {
@@ -397,10 +395,7 @@ namespace Evrania.Windows.Security.Sspi
                                 {
                                     throw new SspiException(status2);
                                 }
-                                if (completeNeeded)
-                                {
-                                    _token = pOutput2.ToArray();
-                                }
+                                _token = pOutput2.ToArray();
                             }
                             finally
                             {

@@ -45,11 +45,11 @@ namespace Evrania.Services.Windows.CloudClient.Api
                     throw;
                 }
 
-                // On a 301 the request is repeated once per redirect, with no depth limit. The new
-                // Uri is built from the same scheme, authority and path as the old one.
+                // On a 301 the request is repeated once per redirect, with no depth limit, at the
+                // address the response's Location header gives (relative to the old one).
                 if (response.StatusCode == HttpStatusCode.MovedPermanently)
                 {
-                    string newPath = $"{uri.Scheme}://{uri.Authority}{uri.PathAndQuery}";
+                    string newPath = new Uri(uri, response.Headers[HttpResponseHeader.Location]).ToString();
                     if (_log.IsDebugEnabled)
                         _log.Debug($"The url has moved to {newPath}. Performing discovery recursively.");
 

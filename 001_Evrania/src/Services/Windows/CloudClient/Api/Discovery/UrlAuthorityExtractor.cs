@@ -18,10 +18,10 @@ namespace Evrania.Services.Windows.CloudClient.Api.Discovery
         /// </summary>
         public string Extract(string fullUrl)
         {
-            // RightToLeft makes the last http(s) authority in the string win, so an address nested
-            // inside a query yields that nested host. The scheme match is case-sensitive,
+            // The first http(s) authority in the string wins, so an address nested inside a path
+            // or query does not replace the URL's own host. The scheme match is case-sensitive,
             // lowercase only.
-            var match = Regex.Match( fullUrl, HttpsUrlRegex, RegexOptions.RightToLeft );
+            var match = Regex.Match( fullUrl, HttpsUrlRegex );
             if ( match.Success ) 
                 return match.Groups["newUrl"].Value;
             throw new ArgumentException(string.Format("Invalid url: {0}", fullUrl));

@@ -84,7 +84,7 @@ namespace Evrania.Services.Windows.CloudClient.Api.Discovery
 
                 if (log.IsDebugEnabled)
                 {
-                    log.Debug("@{LogPrefix.Area.Discovery}: Using {grid.Item1} grid at [{grid.Item2}], Auth State = {grid.Item3 == null ? '<none>' : grid.Item3.Message} ({grid.Item3 == null ? '<none>' : grid.Item3.StatusCode.ToString())})");
+                    log.Debug($"{LogPrefix.Area.Discovery}: Using {grid.Item1} grid at [{grid.Item2}], Auth State = {(grid.Item3 == null ? "<none>" : grid.Item3.Message)} ({(grid.Item3 == null ? "<none>" : grid.Item3.StatusCode.ToString())})");
                 }
 
                 var gridName = grid.Item1;

@@ -114,7 +114,7 @@ namespace Evrania.Services.Windows.CloudClient.Api.Exceptions
                 return "LocalizationStringId.AuthState_SomeCredentialsWereNotSupplied";
             // Reached when nothing matched, or when all credentials were missing but no attention
             // was required.
-            return "LocalizationStringId.Default;";
+            return "LocalizationStringId.Default";
         }
 
         /// <summary>

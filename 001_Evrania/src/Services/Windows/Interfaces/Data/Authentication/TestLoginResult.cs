@@ -33,10 +33,9 @@ namespace Evrania.Services.Windows.Interfaces.Data.Authentication
             Error = FilterLoginError(error, out errorCode);
             ErrorCode = errorCode;
 
-            // Two-step verification is flagged when the parsed code is 16, when the raw text
-            // contains "16" anywhere, or when the state already asks for a verification code. The
-            // text check also matches strings such as "160 failed".
-            if (error != null && (errorCode == TwoStepAuthenticationVerificationCode || error.Contains(TwoStepAuthenticationVerificationCode.ToString())) || authState.GlobalStatus == GlobalAuthStatus.VerificationCodeRequired)
+            // Two-step verification is flagged when the parsed code is 16, or when the state
+            // already asks for a verification code.
+            if (error != null && errorCode == TwoStepAuthenticationVerificationCode || authState.GlobalStatus == GlobalAuthStatus.VerificationCodeRequired)
             {
                 TwoStepAuthenticationVerificationCodeRequired = true;
             }
