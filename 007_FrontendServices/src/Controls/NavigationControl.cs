@@ -101,6 +101,8 @@ namespace Frontend.Services.Controls
             base.OnApplyTemplate();
             PrimarySectionContentPresenterPart = GetTemplateChild(PrimarySectionContentPresenterPartName) as ContentPresenter;
             SecondarySectionContentPresenterPart = GetTemplateChild(SecondarySectionContentPresenterPartName) as ContentPresenter;
+            // The new template starts in the state of the section that is active now.
+            OnActiveSectionChanged(ActiveSection, ActiveSection);
         }
 
         /// <summary>

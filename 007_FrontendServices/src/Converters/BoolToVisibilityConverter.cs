@@ -144,10 +144,10 @@ namespace Frontend.Services.Converters
             if (values != null
                 && values.Any(v => v is Boolean || v is Char || v is Int32))
             {
-                // Every value must pass: bools as they are, everything else through
-                // Convert.ToInt32 above zero. {true, 3} gives Visible and {true, 0} gives
-                // Collapsed. A null entry converts to 0 and so collapses.
-                return values.All(v => (v is Boolean) ? (Boolean)v : System.Convert.ToInt32(v) > 0)
+                // Every value must pass: bools as they are, chars and ints above zero. {true, 3}
+                // gives Visible and {true, 0} gives Collapsed. Any other entry, such as null or a
+                // binding not yet resolved, does not pass and so collapses.
+                return values.All(v => (v is Boolean) ? (Boolean)v : (v is Char || v is Int32) && System.Convert.ToInt32(v) > 0)
                     ? Visibility.Visible : Visibility.Collapsed;
             }
 

@@ -400,7 +400,7 @@ namespace Frontend.Services.Handlers
             // are joined into one string, one item per line, e.g. ["a","b"] becomes "a" and "b" on
             // two lines. OrderBy is stable, so profiles keep their original order within a
             // section.
-            var statuses = message.Diagnostics
+            var statuses = (message.Diagnostics ?? new List<Diagnostics.Messages.Entities.DiagnosticsInfo>())
                 .SelectMany(diagnostic => diagnostic.Profiles
                     .Select(profile => new StatusInfo
                     {
