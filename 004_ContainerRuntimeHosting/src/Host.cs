@@ -59,7 +59,7 @@ namespace Container.Runtime.Hosting
             {
                 var hostName = args[0];
                 // Argument order is fixed: host name, console flag, variation, package, config
-                // path, parent process id; fewer than six throws and is swallowed below.
+                // path, parent process id; fewer than six throws and ends the process below.
                 var showConsoleWindow = bool.Parse(args[1]);
                 var variation = args[2];
                 var package = args[3];
@@ -98,6 +98,13 @@ namespace Container.Runtime.Hosting
             catch (Exception exception)
             {
                 Console.Error.WriteLine($"Initialise - The environment could not be started: {exception.Message}");
+                // Without an environment nothing could ever stop this process, so it ends with an
+                // error and the one that started it learns of the failure. An environment that
+                // exists but failed to initialise still stops with its parent.
+                if (Environment == null)
+                {
+                    System.Environment.Exit(1);
+                }
             }
         }
 
@@ -145,7 +152,12 @@ namespace Container.Runtime.Hosting
 
         public void Stop()
         {
-            // Environment stays null if Initialise failed before creating it, so Stop then throws.
+            // Before Initialise has created the environment there is nothing to stop but the process.
+            if (Environment == null)
+            {
+                System.Environment.Exit(0);
+            }
+
             Environment.Stop();
         }
     }

@@ -101,10 +101,10 @@ namespace Api.Services.Entities
         /// <param name="downloadUri">Download Uri</param>
         public UpdateInfo(Version version, string fileName, string sha256, string downloadUri)
         {
-            // Version.Revision is -1 when the source version was built from fewer than four
-            // components; clamping to 0 keeps the four-part version comparable, e.g. 2.3.1 becomes
-            // 2.3.1.0.
-            Version = new Version(version.Major, version.Minor, version.Build, Math.Max(0, version.Revision));
+            // Version.Build and Version.Revision are -1 when the source version was built from
+            // fewer components; clamping to 0 keeps the four-part version comparable, e.g. 2.3.1
+            // becomes 2.3.1.0 and 2.3 becomes 2.3.0.0.
+            Version = new Version(version.Major, version.Minor, Math.Max(0, version.Build), Math.Max(0, version.Revision));
             FileName = fileName;
             FileHashSha256 = sha256;
             DownloadUrl = downloadUri;

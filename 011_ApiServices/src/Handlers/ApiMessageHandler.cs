@@ -422,7 +422,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                         HashType = remediationData.HashType,
                         Result = (global::Api.Services.Entities.RemediationResultState)remediationData.Result,
                         // Dates MUST be in this specific UTC format
-                        RemediatedOn = remediationData.RemediatedOn?.ToString("s") + "Z",
+                        RemediatedOn = remediationData.RemediatedOn == null ? null : remediationData.RemediatedOn.Value.ToString("s") + "Z",
                         RemediatedFrom = remediationData.RemediatedFrom,
                         FileName = remediationData.FileName,
                         Incident = remediationData.Incident

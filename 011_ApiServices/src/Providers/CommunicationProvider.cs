@@ -615,10 +615,14 @@ namespace Api.Services.Providers
 			{
 				//Save in this case
 
+				// Without a local override the cached DirectIP settings are kept.
 				UpdateData(() =>
 				{
-					Data.Settings.DirectIpMode = overrides.DirectIp.Item1;
-					Data.Settings.DirectIpOverride = overrides.DirectIp.Item2;
+					if (overrides.DirectIp.Item2 != DirectIpOverrideEnum.Default)
+					{
+						Data.Settings.DirectIpMode = overrides.DirectIp.Item1;
+						Data.Settings.DirectIpOverride = overrides.DirectIp.Item2;
+					}
 				});
 
 				await PublishLocalOverrideSettingsAsync("Evrania.Dns");
@@ -1028,6 +1032,8 @@ namespace Api.Services.Providers
 			else
 			{
 				Environment.Log.Error("RenewCertificate - Invalid KeyPair");
+				// No certificate is asked for without a valid key pair.
+				return;
 			}
 
 			//Determine certificate expiry

@@ -18,10 +18,10 @@ namespace Api.Services.Tasks
         /// The base call runs before the provider call, so whatever TaskBase.OnExecute does happens
         /// even if validation then fails.
         /// </summary>
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
-            await CommunicationProvider.ValidateContextAsync();
+            CommunicationProvider.ValidateContextAsync().GetAwaiter().GetResult();
         }
     }
 }

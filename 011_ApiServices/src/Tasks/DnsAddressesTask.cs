@@ -18,12 +18,12 @@ namespace Api.Services.Tasks
 
         private IProvideCommunication CommunicationProvider { get; set; }
 
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
-            // The await resumes on a later continuation, so the log line below is only written
-            // when the update completes without throwing.
-            await CommunicationProvider.UpdateDnsAddressesAsync();
+            // The task waits for the update, so the log line below is only written when the
+            // update completes without throwing, and a failure reaches the task base.
+            CommunicationProvider.UpdateDnsAddressesAsync().GetAwaiter().GetResult();
             Environment.Log.Info("OnExecute - CommunicationProvider.GetDnsAddresses returned.");
         }
     }

@@ -18,12 +18,11 @@ namespace Api.Services.Tasks
 
         private IProvideCommunication CommunicationProvider { get; set; }
 
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
-            // Because OnExecute is async void, an exception from this await is not returned to the
-            // caller that started the task.
-            await CommunicationProvider.UpdateEndpointCertificateAsync();
+            // The task waits for the check, so an exception from it reaches the task base.
+            CommunicationProvider.UpdateEndpointCertificateAsync().GetAwaiter().GetResult();
             Environment.Log.Info("OnExecute - CommunicationProvider.GetEndpointCertificate returned.");
         }
     }

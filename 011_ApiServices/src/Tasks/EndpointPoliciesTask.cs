@@ -16,12 +16,12 @@ namespace Api.Services.Tasks
 
         private IProvideCommunication CommunicationProvider { get; set; }
 
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
             // The log text names GetEndpointPolicies while the call is
             // UpdateEndpointPoliciesAsync; keep both in mind when searching logs.
-            await CommunicationProvider.UpdateEndpointPoliciesAsync();
+            CommunicationProvider.UpdateEndpointPoliciesAsync().GetAwaiter().GetResult();
             Environment.Log.Info("OnExecute - CommunicationProvider.GetEndpointPolicies returned.");
         }
     }

@@ -17,12 +17,12 @@ namespace Api.Services.Tasks
 
         private IProvideCommunication CommunicationProvider { get; set; }
 
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
             // ResiliencePolicies.Default is the only task here that passes a retry or resilience
             // policy explicitly to the provider.
-            await CommunicationProvider.UpdateEndpointSettingsAsync(ResiliencePolicies.Default);
+            CommunicationProvider.UpdateEndpointSettingsAsync(ResiliencePolicies.Default).GetAwaiter().GetResult();
             Environment.Log.Info("OnExecute - CommunicationProvider.GetEndpointSettings returned.");
         }
     }

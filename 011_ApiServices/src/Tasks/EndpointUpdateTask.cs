@@ -18,13 +18,13 @@ namespace Api.Services.Tasks
 
         private IProvideCommunication CommunicationProvider { get; set; }
 
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
 
             try
             {
-                await CommunicationProvider.UpdateEndpointVersionAsync();
+                CommunicationProvider.UpdateEndpointVersionAsync().GetAwaiter().GetResult();
                 Environment.Log.Info("OnExecute - CommunicationProvider.UpdateVersionInfo returned.");
             }
             catch (WebException exception)
@@ -40,8 +40,7 @@ namespace Api.Services.Tasks
                 {
                     Environment.Log.Error($"OnExecute - Task execution failed for type {GetType()} - {exception.Message}", exception);
                 }
-                // Rethrowing from an async void method raises the exception on the captured
-                // context, which can end the process if nothing handles it there.
+                // The rethrow reaches the task base, which traces the failure.
                 throw;
             }
             catch (Exception exception)

@@ -18,12 +18,11 @@ namespace Api.Services.Tasks
 
         private IProvideCommunication CommunicationProvider { get; set; }
 
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
-            // Only the success path is logged here; failures surface through the async void
-            // exception path.
-            await CommunicationProvider.RetrieveEnrollmentCookiesAsync();
+            // Only the success path is logged here; failures reach the task base.
+            CommunicationProvider.RetrieveEnrollmentCookiesAsync().GetAwaiter().GetResult();
             Environment.Log.Info("OnExecute - CommunicationProvider.RetrieveEnrollmentCookieAsync returned.");
         }
     }

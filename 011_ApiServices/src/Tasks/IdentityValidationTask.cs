@@ -14,12 +14,12 @@ namespace Api.Services.Tasks
 
         private IProvideCommunication CommunicationProvider { get; set; }
 
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
             // Passes null as the first argument and true as the second; their meaning is defined
             // by ValidateIdentityAsync.
-            await CommunicationProvider.ValidateIdentityAsync(null, true);
+            CommunicationProvider.ValidateIdentityAsync(null, true).GetAwaiter().GetResult();
             Environment.Log.Info("OnExecute - CommunicationProvider.ValidateIdentity returned.");
         }
     }

@@ -14,12 +14,12 @@ namespace Api.Services.Tasks
 
         private IProvideCommunication CommunicationProvider { get; set; }
 
-        protected override async void OnExecute()
+        protected override void OnExecute()
         {
             base.OnExecute();
             // No traces are set for this task, unlike the update tasks, so any result reporting
             // relies on TaskBase defaults.
-            await CommunicationProvider.UpdateEndpointSessionsAsync();
+            CommunicationProvider.UpdateEndpointSessionsAsync().GetAwaiter().GetResult();
             Environment.Log.Info("OnExecute - CommunicationProvider.UpdateEndpointSessions returned.");
         }
     }

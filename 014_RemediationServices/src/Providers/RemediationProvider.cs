@@ -77,11 +77,11 @@ namespace Remediation.Services.Providers
         }
 
         /// <summary>
-        /// async void: the caller cannot await this or catch what it throws.
+        /// Returns once the request is sent; a failure to send reaches the caller.
         /// </summary>
-        public async void GetHashes()
+        public void GetHashes()
         {
-            await this.PublishGetHashes();
+            this.PublishGetHashes().GetAwaiter().GetResult();
         }
 
         private async Task PublishGetHashes()
@@ -97,12 +97,11 @@ namespace Remediation.Services.Providers
         }
 
         /// <summary>
-        /// async void: the caller gets control back at the first await in RemediationScan, not when
-        /// the scan ends.
+        /// Returns when the scan ends; a failure during the scan reaches the caller.
         /// </summary>
-        public async void ScanForHashes()
+        public void ScanForHashes()
         {
-            await this.RemediationScan();
+            this.RemediationScan().GetAwaiter().GetResult();
         }
 
         /// <summary>

@@ -21,8 +21,7 @@ namespace Remediation.Services.Tasks
         }
 
         /// <summary>
-        /// Runs the base task work first, then starts a scan. ScanForHashes is async void, so this
-        /// returns before the scan finishes.
+        /// Runs the base task work first, then the scan, returning when the scan finishes.
         /// </summary>
         protected override void OnExecute()
         {

@@ -20,8 +20,8 @@ namespace Remediation.Services.Tasks
         }
 
         /// <summary>
-        /// Runs the base task work, then sends the hash request. The send is not awaited here, so
-        /// any result arrives later and not through this call.
+        /// Runs the base task work, then sends the hash request. The hashes arrive later, not
+        /// through this call.
         /// </summary>
         protected override void OnExecute()
         {

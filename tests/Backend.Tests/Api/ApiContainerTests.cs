@@ -131,6 +131,9 @@ namespace Backend.Tests.ApiServices
                 using (var sha = SHA256.Create())
                     Assert.Equal(BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes("agent installer 99.1.0.0"))).Replace("-", "").ToLowerInvariant(), update.FileHashSha256);
             }
+
+            // A version of two parts is read as its four-part form.
+            Assert.Equal(new Version(99, 2, 0, 0), new UpdateInfo(new Version("99.2"), "EvraniaAgent-99.2.msi", "", "").Version);
         }
 
         [Fact]
@@ -152,12 +155,15 @@ namespace Backend.Tests.ApiServices
         {
             Assert.True(Wait.Until(() => Data.Context.Customer.State == ContextStates.Valid));
             var token = Data.Context.Customer.Value;
+            var directIp = Data.Settings.DirectIpMode;
             try
             {
                 Data.Context.Customer.Value = "revoked-token";
                 await fixture.Provider.UpdateEndpointSettingsAsync(new ResiliencePolicies(0, 5));
 
                 Assert.Equal(ContextStates.Invalid, Data.Context.Customer.State);
+                // No local override is set here, so the DirectIP mode the cloud gave is kept.
+                Assert.Equal(directIp, Data.Settings.DirectIpMode);
                 Assert.True(Wait.Until(() => AnyMessageHandler.Received.Any(r => r.Endpoint == "Evrania.Dns" && r.Message is ContextUpdated updated && !updated.Customer.IsValid)), "Dns was not told the customer is invalid");
                 Received<LocalOverrideSettingsUpdated>("Evrania.Dns");
                 Received<LocalOverrideSettingsUpdated>(ApiFixture.Frontend);

@@ -191,6 +191,10 @@ namespace Backend.Tests.ApiServices
 
             var refused = await Exchange<RemediationReportResponse>(remediation, s => s.Send("Evrania.Api", report("mallory@example.com")), "Evrania.Asker");
             Assert.Equal("mallory@example.com", refused.Results.Single().User);
+
+            // A result without a date is reported without one.
+            await Exchange<RemediationReportResponse>(remediation, s => s.Send<RemediationReportRequest>("Evrania.Api", m => { report("alice@example.com")(m); m.UserResults[0].Results[0].RemediatedOn = null; }), "Evrania.Asker");
+            Assert.DoesNotContain("\"Z\"", File.ReadAllText(ApiFixture.Received("remediation-results.json")));
         }
 
         [Fact]

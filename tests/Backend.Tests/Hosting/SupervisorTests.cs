@@ -67,6 +67,23 @@ namespace Backend.Tests.Hosting
             }
         }
 
+        [Fact]
+        public void A_container_whose_environment_cannot_start_ends_with_an_error()
+        {
+            var bin = BinariesFolder();
+            var container = Process.Start(new ProcessStartInfo("mono", Path.Combine(bin, "Container.Runtime.exe") + " Evrania.Nothing False k1 k2 k3 " + Process.GetCurrentProcess().Id) { WorkingDirectory = bin, UseShellExecute = false, RedirectStandardError = true });
+            try
+            {
+                Assert.True(container.WaitForExit(30000), "the container kept running");
+                Assert.Equal(1, container.ExitCode);
+                Assert.Contains("could not be started", container.StandardError.ReadToEnd());
+            }
+            finally
+            {
+                if (!container.HasExited) container.Kill();
+            }
+        }
+
         static string ReadShared(string file)
         {
             using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))

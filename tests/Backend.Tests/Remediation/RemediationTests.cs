@@ -101,6 +101,24 @@ namespace Backend.Tests.RemediationServices
         }
 
         [Fact]
+        public void A_scan_that_fails_tells_its_caller()
+        {
+            var user = new TestUser(folder);
+            provider.Initialise(user, null, null, user);
+            var session = ProcessExtensionsStatics.GetSessions().First();
+            var identities = new List<IdentityData> { new IdentityData { SessionIdentifier = session.SessionIdentifier, RemoteEmailAddress = "alice@example.com" } };
+            provider.UpdatePrincipal(null, identities);
+            try
+            {
+                Assert.ThrowsAny<Exception>(() => provider.ScanForHashes());
+            }
+            finally
+            {
+                provider.UpdatePrincipal(new List<DispositionInfo>(), identities);
+            }
+        }
+
+        [Fact]
         public void A_report_the_cloud_refuses_is_kept_and_sent_again()
         {
             provider.UpdateResultData(new Dictionary<string, List<RemediationResult>>());

@@ -487,9 +487,8 @@ namespace Api.Services.Frameworks.Communication
 
 
         /// <summary>
-        /// One ResultInfo is added per group in request order. A failed group records the whole
-        /// results list, not just that group's users, so a caller retrying from a failure would
-        /// resend every user.
+        /// One ResultInfo is added per group in request order. A failed group records the results
+        /// of that group's users only.
         /// </summary>
         public async Task<List<ResultInfo>> ReportRemediationResult(string machineName, List<UserRemediationResult> results)
         {
@@ -507,7 +506,7 @@ namespace Api.Services.Frameworks.Communication
                 catch (Exception ex)
                 {
                     Log.Error($"ReportRemediationResult - {ex.Message}");
-                    resultInfos.Add(new ResultInfo(results, ex));
+                    resultInfos.Add(new ResultInfo(results.Where(r => request.UserResults.Any(u => u.User == r.Username)).ToList(), ex));
                 }
             }
 

@@ -298,9 +298,9 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
                     var search = result.GetInstances().GetEnumerator();
                     if (search.MoveNext())
                     {
-                        // TotalVisibleMemorySize is in kilobytes and is scaled by 1000. For
-                        // example, 8,000,000 gives 8,000,000,000.
-                        return (ulong)search.Current.Properties["TotalVisibleMemorySize"].Value * 1000;
+                        // TotalVisibleMemorySize is in kilobytes of 1024 bytes. For example,
+                        // 8,000,000 gives 8,192,000,000.
+                        return (ulong)search.Current.Properties["TotalVisibleMemorySize"].Value * 1024;
                     }
                 }
             }
@@ -365,9 +365,10 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
                     if (search.MoveNext())
                     {
                         var rawInstallDate = search.Current.Properties["InstallDate"].Value as string;
-                        // Produces the pattern yyyy-MM-ddTHH:mm:ss with "Z" appended. A null or
-                        // malformed value throws and yields an empty string.
-                        var installDate = ManagementDateTimeConverter.ToDateTime(rawInstallDate).ToString("s") + "Z";
+                        // The converter gives local time; it is turned to UTC and written as
+                        // yyyy-MM-ddTHH:mm:ssZ. A null or malformed value throws and yields an
+                        // empty string.
+                        var installDate = ManagementDateTimeConverter.ToDateTime(rawInstallDate).ToUniversalTime().ToString("s") + "Z";
                         return installDate;
                     }
                 }
@@ -406,8 +407,8 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
 
         public bool GetPenTouchStatus()
         {
-            // Any positive value for this metric counts as pen or touch support.
-            return GetSystemMetrics(95) > 0;
+            // SM_DIGITIZER (94) flags the pen and touch digitizers; any flag counts as support.
+            return GetSystemMetrics(94) > 0;
         }
 
         public string GetWindowsBuild()
