@@ -73,6 +73,8 @@ namespace Dns.Services.Providers
 
 		public void Stop()
 		{
+			NetworkChange.NetworkAddressChanged -= HandleNetworkAddressChanged;
+			NetworkChange.NetworkAvailabilityChanged -= HandleNetworkAvailabilityChanged;
 			if (Marshal.IsComObject(networkListManager)) Marshal.ReleaseComObject(networkListManager);
 		}
 

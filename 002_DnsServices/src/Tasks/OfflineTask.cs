@@ -13,12 +13,12 @@ namespace Dns.Services.Tasks
 
 		private IProvideConnectivity ConnectivityProvider { get; set; }
 
-		protected override async void OnExecute()
+		protected override void OnExecute()
 		{
 			base.OnExecute();
 			// Runs one connectivity check per tick; the provider pauses this task while online, so
 			// checks repeat only while offline.
-			await ConnectivityProvider.ExecuteOfflineCheckAsync();
+			ConnectivityProvider.ExecuteOfflineCheckAsync().GetAwaiter().GetResult();
 			Environment.Log.Info($"OnExecute - ConnectivityProvider.ExecuteOfflineCheck returned.");
 		}
 	}

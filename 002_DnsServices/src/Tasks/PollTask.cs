@@ -14,12 +14,11 @@ namespace Dns.Services.Tasks
 		
 		private IProvideRelay RelayProvider { get; set; }
 
-		protected override async void OnExecute()
+		protected override void OnExecute()
 		{
 			base.OnExecute();
-			// The poll is awaited inside an async void override, so the base class cannot observe
-			// its completion or exceptions.
-			await RelayProvider.DoPoll();
+			// The task waits for the poll, so the base class sees its completion and exceptions.
+			RelayProvider.DoPoll().GetAwaiter().GetResult();
 		}
 	}
 }

@@ -93,6 +93,11 @@ namespace Supervisor.Services.Environment
             {
                 Log.Debug("SessionChanged - Failed to Send Message",ex);
             }
+            catch (Exception ex)
+            {
+                // Any other failure to send is logged here too; nothing outside can catch it.
+                Log.Error("SessionChanged - Failed to Send Message", ex);
+            }
 
             Log.Info("SessionChanged - SessionUpdated message sent.");
         }
@@ -410,10 +415,14 @@ namespace Supervisor.Services.Environment
                 {
                     Log.Error($"StartContainer - {endpoint} '{path}' - unable to start", e);
                 }
+
+                // The caller retries a start that failed.
+                throw;
             }
             catch (Exception e)
             {
                 Log.Error($"StartContainer - {endpoint} '{path}' - unable to start", e);
+                throw;
             }
 
             return results;

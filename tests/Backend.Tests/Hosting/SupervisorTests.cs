@@ -84,6 +84,30 @@ namespace Backend.Tests.Hosting
             }
         }
 
+        [Fact]
+        public void A_container_that_cannot_be_started_is_tried_again()
+        {
+            // The binaries without the container program.
+            var bin = Path.Combine(Path.GetTempPath(), "bin-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(bin);
+            foreach (var file in Directory.GetFiles(BinariesFolder()).Where(f => Path.GetFileName(f) != "Container.Runtime.exe"))
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)));
+            var supervisor = Process.Start(new ProcessStartInfo("mono", Path.Combine(bin, "Supervisor.Runtime.exe")) { WorkingDirectory = bin, UseShellExecute = false, RedirectStandardOutput = true });
+            supervisor.OutputDataReceived += (s, e) => { };
+            supervisor.BeginOutputReadLine();
+            try
+            {
+                var logs = Path.Combine(bin, "Logs");
+                Assert.True(Wait.Until(() => Directory.Exists(logs) && Directory.GetFiles(logs, "Evrania.Supervisor-*.log").Any(f => ReadShared(f).Contains("Failed to start container Evrania.Api, retrying"))), "the failed start is not tried again");
+            }
+            finally
+            {
+                if (!supervisor.HasExited) supervisor.Kill();
+                supervisor.WaitForExit();
+                Directory.Delete(bin, true);
+            }
+        }
+
         static string ReadShared(string file)
         {
             using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
