@@ -424,8 +424,6 @@ namespace Supervisor.Services.Environment
                 Log.Error($"StartContainer - {endpoint} '{path}' - unable to start", e);
                 throw;
             }
-
-            return results;
         }
 
         private void OnContainerProcessExited(ContainerData exitedContainer, int exitedProcessPid,

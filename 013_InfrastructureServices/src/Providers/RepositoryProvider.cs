@@ -2,6 +2,7 @@ namespace Infrastructure.Services.Providers
 {
     using System;
     using System.Collections;
+    using System.Collections.Generic;
     using System.IO;
     using System.Linq;
     using System.Runtime.Serialization.Json;
@@ -42,6 +43,12 @@ namespace Infrastructure.Services.Providers
             }
         }
 
+        /// <summary>The types of the kept entries, which the serializer must know.</summary>
+        private IEnumerable<Type> EntryTypes()
+        {
+            return Entries.Values.Cast<object>().Select(v => v.GetType());
+        }
+
         public T Load<T>(string key)
         {
             if (!File.Exists(Repository))
@@ -78,7 +85,7 @@ namespace Infrastructure.Services.Providers
                                                          .CreateAeadDecryptorBuilder(FipsAes.Gcm.WithIV(nonce).WithMacSize(128));
                     using (var cipherStream = builder.BuildCipher(source).Stream)
                     {
-                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), Entries.Values.Cast<object>().Select(v => v.GetType()).Concat(new[] { typeof(T) }).Distinct());
+                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), EntryTypes().Concat(new[] { typeof(T) }).Distinct());
                         Entries = (Hashtable)ser.ReadObject(cipherStream);
                     }
                 }
@@ -156,7 +163,7 @@ namespace Infrastructure.Services.Providers
                     using (var cipherStream = builder.BuildCipher(destination).Stream)
                     {
                         // Every entry's type is known to the serializer, not only this one's.
-                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), Entries.Values.Cast<object>().Select(v => v.GetType()).Distinct());
+                        DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Hashtable), EntryTypes().Distinct());
                         ser.WriteObject(cipherStream, Entries);
                     }
                 }
