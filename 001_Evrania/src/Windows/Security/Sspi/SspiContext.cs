@@ -86,11 +86,11 @@ namespace Evrania.Windows.Security.Sspi
         {
             if (string.IsNullOrWhiteSpace(realm)) { throw new ArgumentNullException("realm"); }
 
-            var pos = realm.IndexOf("/");
-            if (pos == -1) { return realm; }
-            var pos1 = realm.IndexOf(":");
-            if (pos1 == -1 || pos1 >= realm.Length - 1) { return realm.Substring(0, pos); }
-            return string.Format("{0}:{1}", realm.Substring(0, pos), realm.Substring(pos1 + 1));
+            var slash = realm.IndexOf("/");
+            if (slash == -1) { return realm; }
+            var colon = realm.IndexOf(":");
+            if (colon == -1 || colon >= realm.Length - 1) { return realm.Substring(0, slash); }
+            return string.Format("{0}:{1}", realm.Substring(0, slash), realm.Substring(colon + 1));
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace Evrania.Windows.Security.Sspi
 
             try
             {
-                AcquireCredentialsHandle(null, realm, "Negotiate", CredentialUse.Outbound);
+                AcquireCredentialsHandle(null, realm, SecurityPackages.Negotiate, CredentialUse.Outbound);
                 return InitializeSecurityContext(targetName);
             }
             catch (SspiException e)
@@ -228,7 +228,7 @@ namespace Evrania.Windows.Security.Sspi
                 _log.Error("AUTH: IWA - PreInitializeSecurityContext, negotiate fialed", e);
                 // Any SspiException from Negotiate, whether from acquiring credentials or from the
                 // first token, switches to NTLM. An NTLM failure propagates to the caller.
-                AcquireCredentialsHandle(null, realm, "NTLM", CredentialUse.Outbound);
+                AcquireCredentialsHandle(null, realm, SecurityPackages.Ntlm, CredentialUse.Outbound);
                 return InitializeSecurityContext(targetName);
             }
         }
@@ -309,7 +309,7 @@ namespace Evrania.Windows.Security.Sspi
             {
                 throw new InvalidOperationException("InitializeSecurityContext must be called with target SPN first");
             }
-            var completeNeeded = false;
+            var continueNeeded = false;
 
             using (var pOutput = new SecurityBufferDescriptor(SecurityBufferType.Token, _maxTokenSize))
             using (var pInput = new SecurityBufferDescriptor(SecurityBufferType.Token, serverToken))
@@ -361,7 +361,7 @@ namespace Evrania.Windows.Security.Sspi
 
                         case SecurityStatus.SEC_I_CONTINUE_NEEDED:
                             _token = pOutput.ToArray();
-                            completeNeeded = true;
+                            continueNeeded = true;
                             break;
 
                         // These statuses require CompleteAuthToken on this step's output token
@@ -371,12 +371,12 @@ namespace Evrania.Windows.Security.Sspi
                         {
                             var pOutput2 = new SecurityBufferDescriptor(SecurityBufferType.Token, pOutput.ToArray());
 
-                            completeNeeded = status == SecurityStatus.SEC_I_COMPLETE_AND_CONTINUE;
+                            continueNeeded = status == SecurityStatus.SEC_I_COMPLETE_AND_CONTINUE;
 
                             if (_log.IsDebugEnabled)
                             {
                                 _log.Debug(string.Format("AUTH: IWA InitializeSecurityContext(B) > Username: [{0}], target: {1}, COMPLETING auth token (continue: {2})",
-                                                        _userName, _targetName, completeNeeded));
+                                                        _userName, _targetName, continueNeeded));
                             }
 
                             try
@@ -412,7 +412,7 @@ namespace Evrania.Windows.Security.Sspi
                     pInput?.Dispose();
                 }
             }
-            return completeNeeded;
+            return continueNeeded;
         }
 
         private void DeleteSecurityContext()

@@ -67,9 +67,9 @@ namespace Evrania.Services.Windows.CloudClient.Api
             {
                 // Each caller header overwrites any header of the same name already on the
                 // request.
-                foreach (var key in headers)
+                foreach (string key in headers)
                 {
-                    request.Headers[(string)key] = headers[(string)key];
+                    request.Headers[key] = headers[key];
                 }
             }
         }

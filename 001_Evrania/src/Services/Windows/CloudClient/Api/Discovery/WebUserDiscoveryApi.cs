@@ -380,7 +380,7 @@ namespace Evrania.Services.Windows.CloudClient.Api.Discovery
 
         private Uri GetDiscoveryUri(Uri gridUri, string mailbox)
         {
-            var discoveryUrl = string.Format(DiscoveryUrl, mailbox, "MRCW");
+            var discoveryUrl = string.Format(DiscoveryUrl, mailbox, ApiHeaders.DefaultLoginClientId);
 
             // DiscoveryUrl starts with "/", so any path already on gridUri is replaced, not
             // appended to.

@@ -128,7 +128,7 @@ namespace Evrania.Services.Windows.CloudClient.Api.Xdk
             var guid = ApiHeaders.GetCallId(headers);
             var signatureString = CreateSignatureV2(binding, dateString, guid, url);
 
-            var authString = "MC" + " " + binding.AccessKey + ":" + signatureString;
+            var authString = ApiHeaders.DefaultRealm + " " + binding.AccessKey + ":" + signatureString;
 
 
             if (headers == null)

@@ -162,10 +162,10 @@ namespace Evrania.Services.Windows.Interfaces.Data.Authentication
         /// Succeeded or Forbidden, then the IP range, then per-flow priorities, then Failed. When
         /// nothing matches, the result is Succeeded.
         /// </summary>
-        private static GlobalAuthStatus GetFailureReason(IEnumerable<AuthMethod> states1)
+        private static GlobalAuthStatus GetFailureReason(IEnumerable<AuthMethod> methods)
         {
-            if (states1 == null) return GlobalAuthStatus.NoAuthenticationMethodsAvailable;
-            var states = new List<AuthMethod>(states1);
+            if (methods == null) return GlobalAuthStatus.NoAuthenticationMethodsAvailable;
+            var states = new List<AuthMethod>(methods);
             if (states.Count == 0) return GlobalAuthStatus.NoAuthenticationMethodsAvailable;
 
             // A lone Integrated method that is in any other status continues into the general

@@ -118,16 +118,16 @@ namespace Evrania.Services.Windows.Interfaces.Data.Authentication
                 return error;
             }
 
-            var logSplit = new Regex(@"^\d+").Match(error).Length;
+            var codeLength = new Regex(@"^\d+").Match(error).Length;
 
-            if (logSplit > 0)
+            if (codeLength > 0)
             {
-                var errorCodeStr = error.Substring(0, logSplit);
+                var errorCodeStr = error.Substring(0, codeLength);
                 if (!string.IsNullOrWhiteSpace(errorCodeStr))
                 {
                     int.TryParse(errorCodeStr, out errorCode);
                 }
-                return error.Substring(logSplit);
+                return error.Substring(codeLength);
             }
             return error;
         }
