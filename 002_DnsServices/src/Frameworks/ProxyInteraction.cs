@@ -30,10 +30,7 @@ namespace Dns.Services.Frameworks
 
 			public override string ToString()
 			{
-				return string.Format("(State= {0} LocalUsername= {1} LocalEmail={2} RemoteEmail= {3})", new object[]
-				{
-					State, LocalUsername, LocalEmail, RemoteEmail
-				});
+				return string.Format("(State= {0} LocalUsername= {1} LocalEmail={2} RemoteEmail= {3})", State, LocalUsername, LocalEmail, RemoteEmail);
 			}
 		}
 		public class ExplicitUser
@@ -60,10 +57,7 @@ namespace Dns.Services.Frameworks
 
 			public override string ToString()
 			{
-				return string.Format("SessionID= {0} SId= {1} DNSProxyOverrideSwitchState= {2} ImplicitUser= {3} ExplicitUser= {4}", new object[]
-				{
-					SessionId, SId, SwitchState, this.ImplicitUser, this.ExplicitUser
-				});
+				return string.Format("SessionID= {0} SId= {1} DNSProxyOverrideSwitchState= {2} ImplicitUser= {3} ExplicitUser= {4}", SessionId, SId, SwitchState, this.ImplicitUser, this.ExplicitUser);
 			}
 		}
 		public class ServerRecord
@@ -99,10 +93,10 @@ namespace Dns.Services.Frameworks
 		{
 			// Packed result: bits 16-31 state, bits 8-15 sub-state, bits 0-7 override state. For
 			// 0x00020301 that gives state 2, sub-state 3, override 1.
-			ulong num = PollState();
-			state = (ProxyState)(num >> 16 & 65535UL);
-			subState = (ProxySubState)(num >> 8 & 255UL);
-			overrideState = (DNSProxyOverrideSwitchState)(num & 255UL);
+			ulong packed = PollState();
+			state = (ProxyState)(packed >> 16 & 65535UL);
+			subState = (ProxySubState)(packed >> 8 & 255UL);
+			overrideState = (DNSProxyOverrideSwitchState)(packed & 255UL);
 			// Returns true only when something changed since the last poll, so callers react only
 			// to transitions. The first poll reports no change if all three values equal their
 			// enums' defaults.
@@ -165,7 +159,7 @@ namespace Dns.Services.Frameworks
 					RemoteEmail = s.ImplicitUser.RemoteEmail,
 					State = s.ImplicitUser.State
 				}
-			}).ToArray<ProxyUserSessions>(), sessions.Count, enableUsers, forceSingleUser);
+			}).ToArray(), sessions.Count, enableUsers, forceSingleUser);
 		}
 		public void SetServerIps(ServerRecord[] serverRecords)
 		{
@@ -175,7 +169,7 @@ namespace Dns.Services.Frameworks
 				Hostname = r.Hostname,
 				Ip = r.Ip,
 				Priority = r.Priority
-			}).ToArray<ProxyServerRecord>(), serverRecords.Length);
+			}).ToArray(), serverRecords.Length);
 		}
 		public void SetBypassLists(string[] domainBypass, string[] ipBypass)
 		{
@@ -229,7 +223,7 @@ namespace Dns.Services.Frameworks
 			StopPollProperties();
 			// The callback runs only when the set of name/value pairs differs from the cached one.
 			// A first poll with no properties still reports once, because the cache starts null.
-			if (PropertiesCache == null || PropertiesCache.Length != newproperties.Count || newproperties.Any((Property prop) => PropertiesCache.FirstOrDefault((Property p) => p.name == prop.name && p.value == prop.value) == null))
+			if (PropertiesCache == null || PropertiesCache.Length != newproperties.Count || newproperties.Any(prop => PropertiesCache.FirstOrDefault(p => p.name == prop.name && p.value == prop.value) == null))
 			{
 				PropertiesCache = newproperties.ToArray();
 				await act(PropertiesCache);

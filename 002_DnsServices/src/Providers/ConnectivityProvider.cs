@@ -61,7 +61,7 @@ namespace Dns.Services.Providers
 			PrintNetworkInfo();
 			// Snapshots interfaces and addresses before the first connectivity check; the
 			// interfaces set in Initialise are the baseline for comparison.
-			DetectDifferencesAsync();
+			DetectDifferences();
 			await GatherNetworkInformationAsync();
 			// Data starts with IsOffline false, so an online first check raises no change event
 			// and the offline task has to be paused here.
@@ -108,7 +108,7 @@ namespace Dns.Services.Providers
 
 			Data.IsRunning = true;
 			// Get the captive state
-		    CaptiveStates captiveState = GetCaptiveStatesAsync();
+		    CaptiveStates captiveState = GetCaptiveStates();
 
 			Environment.Log.Info($"GatherNetworkInformation - Captive Portal Status: { captiveState}");
 
@@ -152,12 +152,12 @@ namespace Dns.Services.Providers
 		/// Uses the Network List Manager to determine the state of the captive portal.
 		/// </summary>
 		/// <returns>CaptiveStates.</returns>
-		private CaptiveStates GetCaptiveStatesAsync()
+		private CaptiveStates GetCaptiveStates()
 		{
             NETWORKLIST.INetwork network = null;
             uint count = 0;
             CaptiveStates captiveState = CaptiveStates.Error;
-			Environment.Log.Info("GetCaptiveStatesAsync - Testing for the captive portal.");
+			Environment.Log.Info("GetCaptiveStates - Testing for the captive portal.");
 
 			// Only connected networks are enumerated; a null list is treated as offline.
 			var networkList = networkListManager.GetNetworks(NETWORKLIST.NLM_ENUM_NETWORK.NLM_ENUM_NETWORK_CONNECTED);
@@ -276,13 +276,13 @@ namespace Dns.Services.Providers
 			}
 		}
 
-		private void DetectDifferencesAsync()
+		private void DetectDifferences()
 		{
-			var previousNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+			var currentNetworkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
 			if (NetworkInterfaces == null)
 			{
 				Environment.Log.Debug("DetectDifferences - Got called with no previous interfaces. Initializing it now.");
-				NetworkInterfaces = previousNetworkInterfaces;
+				NetworkInterfaces = currentNetworkInterfaces;
 				// Propagate data:
 				PropagateIPAddresses();
 			}
@@ -291,7 +291,7 @@ namespace Dns.Services.Providers
 				// This is the same array as NetworkInterfaces, not a copy. Matched entries are
 				// nulled in place, so whatever is left non-null afterwards is a removed interface.
 				var removedInterfaces = NetworkInterfaces;
-				foreach (var newInterface in previousNetworkInterfaces)
+				foreach (var newInterface in currentNetworkInterfaces)
 				{
 					var newInterfaceMatch = false;
 					for (var index = 0; index < removedInterfaces.Length; index++)
@@ -327,7 +327,7 @@ namespace Dns.Services.Providers
 				}
 				// The array was nulled in place above, so it is replaced with the fresh snapshot
 				// before the addresses are read.
-				NetworkInterfaces = previousNetworkInterfaces;
+				NetworkInterfaces = currentNetworkInterfaces;
 				// Propagate data:
 				PropagateIPAddresses();
 			}
@@ -343,7 +343,7 @@ namespace Dns.Services.Providers
 			{
 				Environment.Log.Info("HandleNetworkAddressChanged - Gathering data.");
 				PrintNetworkInfo();
-				DetectDifferencesAsync();
+				DetectDifferences();
 				await GatherNetworkInformationAsync();
 			}
 			catch (Exception ex)

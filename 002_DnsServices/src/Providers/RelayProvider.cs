@@ -470,13 +470,13 @@ namespace Dns.Services.Providers {
 			Proxy.NetworkChanged(change);
 			Environment.Log.Debug($"Handle.NetworkChanged - Bridge.NetworkChanged returned.");
 
-			List<string> bypassIp = GetSystemDnsAddresses();
+			List<string> systemAddresses = GetSystemDnsAddresses();
 			// Both calls log a choice. The bypass is only reapplied when the first system DNS
 			// address actually changed. A configured "Dns.BypassIp" still takes priority over it.
-			if (ChooseSystemAddress() != ChooseSystemAddress(bypassIp)) {
+			if (ChooseSystemAddress() != ChooseSystemAddress(systemAddresses)) {
 				Environment.Log.Debug($"Handle.NetworkChanged - Update Bypass Address!");
 				UpdateData(() => {
-					Data.Address.SystemAddresses = bypassIp;
+					Data.Address.SystemAddresses = systemAddresses;
 				});
 				string bypassAddress = Environment.Settings.Get("Dns.BypassIp", ChooseSystemAddress());
 				Environment.Diagnostics.ProfileAsync("Dns.Profile.Bypass", bypassAddress).GetAwaiter().GetResult();
