@@ -7,13 +7,10 @@ namespace Api.Messages.Events
     /// </summary>
     public class PrincipalInfo
     {
-        /// <summary>
-        /// The parameter is named disposition but fills Dispositions.
-        /// </summary>
-        public PrincipalInfo(List<IdentityData> identities, List<DispositionData> disposition)
+        public PrincipalInfo(List<IdentityData> identities, List<DispositionData> dispositions)
         {
             Identities = identities;
-            Dispositions = disposition;
+            Dispositions = dispositions;
         }
 
         public List<DispositionData> Dispositions { get; set; }
