@@ -58,12 +58,12 @@ namespace Container.Runtime.Hosting
             try
             {
                 var hostName = args[0];
-                // Argument order is fixed: host name, console flag, variation, package, config
-                // path, parent process id; fewer than six throws and ends the process below.
+                // Argument order is fixed: host name, console flag, the three message encryption
+                // keys, parent process id; fewer than six throws and ends the process below.
                 var showConsoleWindow = bool.Parse(args[1]);
-                var variation = args[2];
-                var package = args[3];
-                var configFilePath = args[4];
+                var k1 = args[2];
+                var k2 = args[3];
+                var k3 = args[4];
                 var parentProcessId = int.Parse(args[5]);
                 WatchForParentDeath(parentProcessId);
 
@@ -91,7 +91,7 @@ namespace Container.Runtime.Hosting
 
                 Environment =
                     (IDefineEnvironment)
-                    Activator.CreateInstance(Type.GetType(type, true), hostName, variation, package, configFilePath);
+                    Activator.CreateInstance(Type.GetType(type, true), hostName, k1, k2, k3);
 
                 Environment.Initialise();
             }

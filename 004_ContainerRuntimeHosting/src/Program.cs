@@ -11,7 +11,6 @@ namespace Container.Runtime.Hosting
     {
         private static void Main(string[] args)
         {
-            string.Join(", ", args);
             HostFactory.Run(
                 host =>
                 {
