@@ -169,7 +169,7 @@ namespace Deployment.Services.Providers
 
         public ProductInfo GetProductInfo()
         {
-            return (Data.Product);
+            return Data.Product;
         }
 
         public async Task SetProductAsync()
@@ -287,8 +287,7 @@ namespace Deployment.Services.Providers
             // Pending and None dispositions are ignored; the email falls back to the remote
             // address, then the local one, and can end up null.
             var disposition = Data.Principal.Dispositions?.FirstOrDefault(d => d.SecurityIdentifier == identity.SecurityIdentifier && d.State != DispositionStates.Pending && d.State != DispositionStates.None);
-            var userEmail = disposition?.Name ?? identity.RemoteEmailAddress ?? identity.LocalEmailAddress;
-            return userEmail;
+            return disposition?.Name ?? identity.RemoteEmailAddress ?? identity.LocalEmailAddress;
         }
 
         private int GetUserPid(Process[] procs, uint identitySessionIdentifier)
@@ -370,10 +369,10 @@ namespace Deployment.Services.Providers
         public void DisableDoH()
         {
             // check registry for Evrania Security Agent\KeepDoH
-            using (var submitKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Evrania Security Agent\KeepDoH"))
+            using (var keepDoHKey = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Evrania Security Agent\KeepDoH"))
             {
                 // Does KeepDoH exist? If so, do nothing.
-                if (submitKey != null)
+                if (keepDoHKey != null)
                     return;
             }
             // Otherwise iterate through all our supported browsers and attempt to disable DoH if we can
