@@ -23,12 +23,7 @@ namespace Container.Elevated.Runtime.Provider
 
         public async Task PublishUpdateAsync()
         {
-            // The message bus is cast to IMessageSession, so the send fails if the environment
-            // supplies anything else.
-            await ((IMessageSession)Environment.MessageBus).Send("Evrania.Deployment", (StartUpdate a) =>
-            {
-                return;
-            });
+            await Environment.MessageBus.Send("Evrania.Deployment", (StartUpdate a) => { });
         }
     }
 }
