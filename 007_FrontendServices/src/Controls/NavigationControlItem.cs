@@ -599,7 +599,6 @@ namespace Frontend.Services.Controls
         private static object CoercePrimaryImageWidth(DependencyObject element, object value)
         {
             double primaryImageWidth = (double)value;
-            var currentElement = (NavigationControlItem)element;
 
             if (primaryImageWidth < 0)
             {
@@ -637,7 +636,6 @@ namespace Frontend.Services.Controls
         private static object CoercePrimaryImageHeight(DependencyObject element, object value)
         {
             var primaryImageHeight = (double)value;
-            var currentElement = (NavigationControlItem)element;
 
             if (primaryImageHeight < 0)
             {
@@ -728,7 +726,6 @@ namespace Frontend.Services.Controls
         private static object CoerceHighlightWidth(DependencyObject element, object value)
         {
             var highlightWidth = (double)value;
-            var currentElement = (NavigationControlItem)element;
 
             if (highlightWidth < 0)
             {

@@ -175,8 +175,8 @@ namespace Frontend.Services.Controls
             try
             {
                 dynamic document = WebBrowserPart?.Document;
-                dynamic htmlDocument = document?.Title;
-                title = htmlDocument?.ToString();
+                dynamic documentTitle = document?.Title;
+                title = documentTitle?.ToString();
             }
             catch (Exception ex)
             {

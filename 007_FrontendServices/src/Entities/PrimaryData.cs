@@ -132,8 +132,8 @@ namespace Frontend.Services.Entities
             Disposition = disposition == DispositionStates.Multiple ? string.Format(Resources.Primary_MultiUsers, count) : new LocalisationsConverter().Convert(disposition, null, null, CultureInfo.CurrentCulture)?.ToString();
             // No single user name is shown when several users are present.
             User = disposition == DispositionStates.Multiple ? null : name;
-            // The zero disposition hides the name and image entirely.
-            DispositionVisibility = disposition == 0 ? Visibility.Collapsed : Visibility.Visible;
+            // An anonymous disposition hides the name and image entirely.
+            DispositionVisibility = disposition == DispositionStates.Anonymous ? Visibility.Collapsed : Visibility.Visible;
 
             // Only an explicit sign-in counts as a user session; every other disposition is
             // treated as assumed.

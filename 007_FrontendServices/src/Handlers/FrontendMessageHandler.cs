@@ -51,7 +51,7 @@ namespace Frontend.Services.Handlers
         /// Read once when the type is first used. A UI process stays in one session, so this
         /// selects which disposition in a PrincipalUpdated message belongs to this desktop.
         /// </summary>
-        private static readonly int currentSessionid = (int)Infrastructure.Services.Extensions.Process.ProcessExtensionsStatics.GetSessionIdentifier(Process.GetCurrentProcess());
+        private static readonly uint currentSessionId = Infrastructure.Services.Extensions.Process.ProcessExtensionsStatics.GetSessionIdentifier(Process.GetCurrentProcess());
 
         public FrontendMessageHandler(IDefineEnvironment environment, IProvidePresentation presentationProvider) : base(environment)
         {
@@ -235,7 +235,7 @@ namespace Frontend.Services.Handlers
                             // which is why the counts must agree first. The first identity whose
                             // SessionIdentifier equals this process's session picks the
                             // disposition, and later matches are ignored.
-                            if (message.Principal.Identities[i].SessionIdentifier == (uint)currentSessionid)
+                            if (message.Principal.Identities[i].SessionIdentifier == currentSessionId)
                             {
                                 disposition = message.Principal.Dispositions[i];
                                 break;

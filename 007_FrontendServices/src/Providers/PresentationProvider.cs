@@ -80,9 +80,8 @@ namespace Frontend.Services.Providers
         public async void OnStarted()
         {
             var fileVersionInfo = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetEntryAssembly().Location);
-            string productVersion = fileVersionInfo.ProductVersion;
 
-            DisplayProductVersion(productVersion);
+            DisplayProductVersion(fileVersionInfo.ProductVersion);
 
             await Environment.MessageBus.Send<RefreshContainerDataRequest>("Evrania.Api", e => { });
         }
@@ -206,7 +205,7 @@ namespace Frontend.Services.Providers
             // system-tray-Disabled.ico. Every state that reaches this line needs a matching asset.
             // The icon is created on the dispatcher because the taskbar icon belongs to the UI
             // thread.
-            Application.Current.Dispatcher.Invoke(() => { return Data.Taskbar.Icon = new Icon(Application.GetResourceStream(new Uri(string.Format(iconUrl, Data.Primary.ProtectionState), UriKind.Absolute)).Stream); });
+            Application.Current.Dispatcher.Invoke(() => { Data.Taskbar.Icon = new Icon(Application.GetResourceStream(new Uri(string.Format(iconUrl, Data.Primary.ProtectionState), UriKind.Absolute)).Stream); });
         }
 
         public void DisplayDiscoveryResponse(string emailAddress, List<LoginMethods> methods, Exception exception)
@@ -214,7 +213,7 @@ namespace Frontend.Services.Providers
             // This local function runs inside UpdateData. Because it is async void, the cache
             // write in UpdateData happens before the federation request is sent, and any exception
             // from the send is not seen by the caller.
-            async void Delegate()
+            async void DisplayMethods()
             {
                 // Single sign-on takes priority. If it is offered, the other methods are ignored
                 // and the federated view is shown.
@@ -253,7 +252,7 @@ namespace Frontend.Services.Providers
                 // from a failed request.
                 if (methods != null && methods.Any())
                 {
-                    UpdateData(Delegate);
+                    UpdateData(DisplayMethods);
                 }
                 else
                 {
@@ -681,43 +680,36 @@ namespace Frontend.Services.Providers
                 "Google Chrome", "Firefox", "Microsoft Edge", "Internet Explorer 11"
             };
 
-            var sync = new object();
             // When enrollment is off the browser rows are removed, and when it is on they are
             // added back. The add is skipped where a row with the same name and section already
             // exists, so repeated calls do not make duplicates.
             if (!Data.DeviceEnrollmentEnabled)
             {
-                lock (sync)
+                foreach (var browser in browsers)
                 {
-                    foreach (var browser in browsers)
-                    {
-                        var itemsToRemove = Data.Secondary.Diagnostics.Basic.Items.Where(i => i.Name == browser).ToList();
+                    var itemsToRemove = Data.Secondary.Diagnostics.Basic.Items.Where(i => i.Name == browser).ToList();
 
-                        if (itemsToRemove != null && itemsToRemove.Count > 0)
+                    if (itemsToRemove != null && itemsToRemove.Count > 0)
+                    {
+                        foreach (var itemToRemove in itemsToRemove)
                         {
-                            foreach (var itemToRemove in itemsToRemove)
-                            {
-                                Data.Secondary.Diagnostics.Basic.Items.Remove(itemToRemove);
-                            }
+                            Data.Secondary.Diagnostics.Basic.Items.Remove(itemToRemove);
                         }
                     }
                 }
             }
             else
             {
-                lock (sync)
+                foreach (var browser in browsers)
                 {
-                    foreach (var browser in browsers)
+                    if (Data.Secondary.Diagnostics.Basic.Items.FirstOrDefault(i => i.Name == browser && i.Section == Resources.Diagnostics_Device_Enrollment_Title) == null)
                     {
-                        if (Data.Secondary.Diagnostics.Basic.Items.FirstOrDefault(i => i.Name == browser && i.Section == Resources.Diagnostics_Device_Enrollment_Title) == null)
+                        Data.Secondary.Diagnostics.Basic.Items.Add(new StatusInfo
                         {
-                            Data.Secondary.Diagnostics.Basic.Items.Add(new StatusInfo
-                            {
-                                Name = browser,
-                                Description = browser,
-                                Section = Resources.Diagnostics_Device_Enrollment_Title
-                            });
-                        }
+                            Name = browser,
+                            Description = browser,
+                            Section = Resources.Diagnostics_Device_Enrollment_Title
+                        });
                     }
                 }
             }
@@ -1003,7 +995,7 @@ namespace Frontend.Services.Providers
                     {
                         Application.Current.Dispatcher.Invoke(() =>
                         {
-                            return Data.Taskbar = new TaskbarIcon();
+                            Data.Taskbar = new TaskbarIcon();
                         });
                     }
                 }
@@ -1024,7 +1016,7 @@ namespace Frontend.Services.Providers
                 Data.Taskbar.LeftClickCommand = new DelegateCommand(() => ExecuteNavigationToPrimary(), () => CanExecuteNavigationToPrimary());
             }
 
-            Application.Current.Dispatcher.Invoke(() => { return Data.Taskbar.Icon = new Icon(Application.GetResourceStream(new Uri(string.Format(iconUrl, Data.Primary.ProtectionState), UriKind.Absolute)).Stream); });
+            Application.Current.Dispatcher.Invoke(() => { Data.Taskbar.Icon = new Icon(Application.GetResourceStream(new Uri(string.Format(iconUrl, Data.Primary.ProtectionState), UriKind.Absolute)).Stream); });
         }
 
         private void ExecuteNavigationToPrimary()
@@ -1728,14 +1720,14 @@ namespace Frontend.Services.Providers
             // This is a plain substring search, so it also matches "status=" inside a longer
             // parameter name. The value runs to the next '&' or to the end of the string. For
             // example, "?a=1&status=true&key=k" gives "true".
-            var url = query.IndexOf(queryName, StringComparison.Ordinal);
-            if (url < 0)
+            var queryIndex = query.IndexOf(queryName, StringComparison.Ordinal);
+            if (queryIndex < 0)
             {
                 Environment.Log.Error($"ExtractFederationStatus -  Invalid status. Unable to find the status parameter. ({query})");
                 return false;
             }
 
-            var valueIndex = url + queryName.Length;
+            var valueIndex = queryIndex + queryName.Length;
             var valueEndIndex = query.IndexOf(token, valueIndex);
 
             var stringStatus = valueEndIndex == -1 ? query.Substring(valueIndex) : query.Substring(valueIndex, valueEndIndex - valueIndex);
