@@ -182,7 +182,7 @@ namespace Supervisor.Services.Environment
 
             Log.Info($"CreateContainers - The current process is running in user interactive mode: {useConsoleWindow}, the user session exists: {userSessionExists}");
             // Container.Runtime requires SE_TCB_PRIVILEGE for impersonate privilege (which is needed within container but not by container.runtime directly).
-            var containerDataList = new List<ContainerData>
+            Containers = new List<ContainerData>
             {
                 new ContainerData("Container.Runtime", false, "Evrania.Diagnostics", false, useConsoleWindow, false,
                     ProcessExtensionsStatics.ML_MEDIUM, null, Log, OnContainerProcessExited),
@@ -203,8 +203,6 @@ namespace Supervisor.Services.Environment
                     null, null, Log, OnContainerProcessExited)
                 // Uses one container proc per session
             };
-
-            Containers = containerDataList;
 
             // dev only
             if (Settings.Get<bool>("Supervisor.DevFlag"))

@@ -94,15 +94,15 @@ namespace Supervisor.Services.Extensions
         {
             try
             {
-                var toGroupName = GetGroupName(WellKnownSidType.WorldSid);
+                var everyoneGroupName = GetGroupName(WellKnownSidType.WorldSid);
                 var anonGroupName = GetGroupName(WellKnownSidType.AnonymousSid);
                 var adminGroupName = GetGroupName(WellKnownSidType.BuiltinAdministratorsSid);
 
-                Log.Info($"SetDefaultPermissionsForQueue - {queue.FormatName}, {toGroupName}: None, {anonGroupName}: None, {adminGroupName}: Full");
+                Log.Info($"SetDefaultPermissionsForQueue - {queue.FormatName}, {everyoneGroupName}: None, {anonGroupName}: None, {adminGroupName}: Full");
 
                 queue.ResetPermissions();
                 queue.SetPermissions(adminGroupName, MessageQueueAccessRights.FullControl, AccessControlEntryType.Allow);
-                queue.SetPermissions(toGroupName, MessageQueueAccessRights.GenericWrite, AccessControlEntryType.Revoke);
+                queue.SetPermissions(everyoneGroupName, MessageQueueAccessRights.GenericWrite, AccessControlEntryType.Revoke);
                 queue.SetPermissions(anonGroupName, MessageQueueAccessRights.GenericWrite, AccessControlEntryType.Revoke);
             }
             catch (MessageQueueException e)
