@@ -25,7 +25,7 @@ namespace Api.Services.Entities
         /// <summary>
         /// A shared default of 6 retries and a timeout of 30.
         /// </summary>
-        public static readonly ResiliencePolicies Default = new ResiliencePolicies(6, 30);
+        public static readonly ResiliencePolicies Default = new ResiliencePolicies(RetryPolicies.Default, TimeoutPolicies.Default);
         #endregion
     }
 }

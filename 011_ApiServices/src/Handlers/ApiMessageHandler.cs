@@ -67,10 +67,9 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                 // Fields are read from the provider result without the null guard used in the log
                 // line above.
                 e.EmailAddress = info.EmailAddress;
-                // Each service LoginMethods entry is turned into the message LoginMethods type
-                // through the Select type arguments, which needs a conversion between the two
-                // types. A null Methods list stays null instead of becoming empty.
-                e.Methods = info.Methods?.Select<ServiceLoginMethods, MessageLoginMethods>(x => (MessageLoginMethods)x).ToList();
+                // Each service LoginMethods entry is cast to the message LoginMethods type. A null
+                // Methods list stays null instead of becoming empty.
+                e.Methods = info.Methods?.Select(x => (MessageLoginMethods)x).ToList();
                 e.Exception = info.Exception;
             });
     }
@@ -450,25 +449,25 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                     {
                         foreach (var result in info.Results!)
                         {
-                            List<MessageRemediationResultData> results2 = new List<MessageRemediationResultData>();
+                            List<MessageRemediationResultData> resultData = new List<MessageRemediationResultData>();
                             foreach (var item in result.Results!)
                             {
-                                DateTime? reMediatedOn = null;
+                                DateTime? remediatedOn = null;
                                 try
                                 {
                                     // Parses the service's date string back into a DateTime and
                                     // converts it to UTC. Any parse failure, including a null
                                     // string, leaves the value null instead of failing the whole
                                     // reply.
-                                    reMediatedOn = DateTime.Parse(item.RemediatedOn).ToUniversalTime();
+                                    remediatedOn = DateTime.Parse(item.RemediatedOn).ToUniversalTime();
                                 }
                                 catch { }
-                                results2.Add(new MessageRemediationResultData
+                                resultData.Add(new MessageRemediationResultData
                                 {
                                     Hash = item.Hash,
                                     HashType = item.HashType,
                                     Result = (global::Api.Messages.Entities.RemediationResultState)item.Result,
-                                    RemediatedOn = reMediatedOn,
+                                    RemediatedOn = remediatedOn,
                                     RemediatedFrom = item.RemediatedFrom,
                                     FileName = item.FileName,
                                     Incident = item.Incident
@@ -477,7 +476,7 @@ public class ApiMessageHandler(Infrastructure.Services.Interfaces.IDefineEnviron
                             results.Add(new RemediationUserResultData
                             {
                                 User = result!.Username!,
-                                Results = results2.ToArray()
+                                Results = resultData.ToArray()
                             });
                         }
                     }

@@ -914,7 +914,7 @@ namespace Api.Services.Providers
 
 				var parsedCookie = EnrollmentCookie.ParseCookieString(cookieResponse.Cookie);
 
-				Environment.Log.Debug($"{nameof(RetrieveEnrollmentCookiesAsync)} - Overwritten cookie expiry to {60} days...");
+				Environment.Log.Debug($"{nameof(RetrieveEnrollmentCookiesAsync)} - Overwritten cookie expiry to 60 days...");
 
 				// When the Api returns more than one cookie for an address, the first one is kept.
 				if (!cookieDictionary.ContainsKey(cookieResponse.EmailAddress))
@@ -1219,7 +1219,7 @@ namespace Api.Services.Providers
 			{
 				// Settings are refreshed first so the hash compared below is current; if the
 				// refresh fails, the cached hash is used.
-				await UpdateEndpointSettingsAsync(new ResiliencePolicies(3, 5));
+				await UpdateEndpointSettingsAsync(new ResiliencePolicies(RetryPolicies.Minimum, TimeoutPolicies.Minimum));
 			}
 			catch (Exception ex)
 			{
@@ -1249,7 +1249,7 @@ namespace Api.Services.Providers
 
 			try
 			{
-				await UpdateEndpointSettingsAsync(new ResiliencePolicies(3, 5));
+				await UpdateEndpointSettingsAsync(new ResiliencePolicies(RetryPolicies.Minimum, TimeoutPolicies.Minimum));
 			}
 			catch (Exception ex)
 			{
@@ -1298,11 +1298,7 @@ namespace Api.Services.Providers
 
 			var sessions = Data.Context.Session.Sessions.Where(s => s.SessionState != SessionStates.Default).ToList();
 
-			var contexts = new SessionInfo[sessions.Count];
-
-			sessions.CopyTo(contexts);
-
-			foreach (var context in contexts)
+			foreach (var context in sessions)
 			{
 				dispositions.Add(GetDispositionForSession(context.SecurityIdentifier, true));
 			}
@@ -1390,10 +1386,7 @@ namespace Api.Services.Providers
 
 			if (Data.Context != null)
 			{
-                var identities = new List<IdentityData>();
-                var dispositions = new List<DispositionData>();
-
-                BuildPrincipalData(out identities, out dispositions);
+                BuildPrincipalData(out var identities, out var dispositions);
 
                 await PublishPrincipalUpdatedAsync(endpoint, identities, dispositions);
             }
@@ -1767,7 +1760,7 @@ namespace Api.Services.Providers
 			}
 
 			dispo.Protection = session != null ? session.ProtectionState : ProtectionStates.Unprotected;
-			dispo.SecureId = session?.SecurityIdentifier ?? null;
+			dispo.SecureId = session?.SecurityIdentifier;
 
 			//Modify our response for multiuser and non domain joined machines
 

@@ -11,7 +11,7 @@ namespace Api.Services.Frameworks.Communication
     using Infrastructure.Services.Extensions.Process;
     using Interfaces;
     using NServiceBus.Logging;
-    using Security.Provider;
+    using global::Evrania.Services.Windows.CloudClient.Api;
     using global::Evrania.Services.Windows.CloudClient.Api.Authentication;
     using global::Evrania.Services.Windows.CloudClient.Api.Exceptions;
     using global::Evrania.Services.Windows.Interfaces.Data.Authentication;
@@ -116,11 +116,11 @@ namespace Api.Services.Frameworks.Communication
                 // empty, and SetStatusAsync reads that as a policy failure.
                 var domains = response.Bypass?.Where(p => !string.IsNullOrEmpty(p.Host)).Select(p => p.Host).ToList();
                 var ips = response.Bypass?.Where(p => !string.IsNullOrEmpty(p.Ip)).Select(p => p.Ip).ToList();
-                var mime = response.EvraniaIps?.ToList();
+                var evraniaIps = response.EvraniaIps?.ToList();
 
                 // The policy timestamp is the time of fetching in UTC, not a time supplied by the
                 // server.
-                return new PolicyInfo(domains, ips, mime, DateTime.UtcNow);
+                return new PolicyInfo(domains, ips, evraniaIps, DateTime.UtcNow);
             }
             catch (Exception ex) 
             { 
@@ -308,7 +308,7 @@ namespace Api.Services.Frameworks.Communication
 
                 var request = new UploadLogFileRequest
                 {
-                    Description = $"{"Uploaded by "}{CommunicationDevice.Name}",
+                    Description = $"Uploaded by {CommunicationDevice.Name}",
                     FileName = Path.GetFileName(path),
                     FileSize = new FileInfo(path).Length,
                     Hash = CommunicationExtensions.GetFileHash(path)  
@@ -317,7 +317,7 @@ namespace Api.Services.Frameworks.Communication
                 byte[] bytes = File.ReadAllBytes(path);
                 // The upload uses its own resilience settings in place of the default, presumably
                 // because the body holds the whole file read into memory.
-                await Requester.ExecuteRequestAsync<UploadLogFileRequest, Contracts.Responses.UploadLogFileResponse>("swg/log-upload", request, bytes, new ResiliencePolicies(6, 90), "application/octet-stream");
+                await Requester.ExecuteRequestAsync<UploadLogFileRequest, Contracts.Responses.UploadLogFileResponse>("swg/log-upload", request, bytes, new ResiliencePolicies(RetryPolicies.Default, TimeoutPolicies.Maximum), "application/octet-stream");
                     
                 return new LogInfo();
             }
@@ -393,11 +393,11 @@ namespace Api.Services.Frameworks.Communication
             bool firstIteration = true;
             var requests = new List<RemediationHashRequest>();
 
-            foreach (var username in usernameGroups)
+            foreach (var usernameGroup in usernameGroups)
             {
                 requests.Add(new RemediationHashRequest
                 {
-                    Users = username.ToArray(),
+                    Users = usernameGroup.ToArray(),
                     IncludeAll = firstIteration
                 });
 
@@ -570,7 +570,7 @@ namespace Api.Services.Frameworks.Communication
                 // just the binding is kept. A two-factor challenge arrives as
                 // TwoStepAuthenticationException and is returned to the caller, not treated as a
                 // failure.
-                var result = service.Authenticate(new Uri(Context.Customer.RegionUri), emailAddress, (AuthMethodType)method, infoParams, (ITunnelledIntergatedAuthenticator)null, (ITunnelledSsoAuthenticator)null, token, (IAuthenticationProvider)null);
+                var result = service.Authenticate(new Uri(Context.Customer.RegionUri), emailAddress, (AuthMethodType)method, infoParams, null, null, token, null);
                 service.Logout(result.ApiBinding);
 
                 return new LoginInfo(result.ApiBinding);
@@ -622,12 +622,12 @@ namespace Api.Services.Frameworks.Communication
             try 
             { 
                 // Uses the update region, not the customer region used for authentication.
-                var resource = $"{Context.Update.RegionUri}{"/update/descriptor/MRCW/latest/"}";
+                var resource = $"{Context.Update.RegionUri}/update/descriptor/{ApiHeaders.ProductCode}/latest/";
 
-                // Picks the first descriptor for this product whose bitness value matches the OS:
-                // 3 on a 64-bit OS and 2 on a 32-bit one. If none matches, the method returns
+                // Picks the first descriptor for this product whose bitness matches the OS: X64 on
+                // a 64-bit OS and X32 on a 32-bit one. If none matches, the method returns
                 // null, the same as on an error.
-                var response = Requester.ExecuteXmlRequest<Contracts.Responses.UpdateResponse>(resource).Updates.FirstOrDefault(u => u.Product.Code == "MRCW" && (int)u.Product.Bitness == (System.Environment.Is64BitOperatingSystem ? 3 : 2));
+                var response = Requester.ExecuteXmlRequest<Contracts.Responses.UpdateResponse>(resource).Updates.FirstOrDefault(u => u.Product.Code == ApiHeaders.ProductCode && u.Product.Bitness == (System.Environment.Is64BitOperatingSystem ? Contracts.Responses.UpdateResponseProductData.Architecture.X64 : Contracts.Responses.UpdateResponseProductData.Architecture.X32));
 
                 if (response == null)
                 {

@@ -163,16 +163,16 @@ namespace Api.Services.Frameworks.Communication
         {
             var mac = czMac.ToCharArray();
 
-            var keepColumn = true;
+            var keepColon = true;
 
             for (var i = 0; i < mac.Length; i++)
             {
                 if (mac[i] != ':') continue;
 
-                if (!keepColumn)
+                if (!keepColon)
                     mac[i] = '-';
 
-                keepColumn = !keepColumn;
+                keepColon = !keepColon;
             }
 
             return new string(mac).Replace(":", "");
@@ -188,18 +188,18 @@ namespace Api.Services.Frameworks.Communication
             for (var i = 0; i < buffer.Length; i++)
             {
                 var b = buffer[i];
-                var pos1 = (b & 0x0F);
-                var pos2 = ((b >> 4) & 0x0F);
+                var low = (b & 0x0F);
+                var high = ((b >> 4) & 0x0F);
 
-                if (pos2 > 9)
-                    result += ((char)(pos2 - 10 + 'A')).ToString();
+                if (high > 9)
+                    result += ((char)(high - 10 + 'A')).ToString();
                 else
-                    result += pos2;
+                    result += high;
 
-                if (pos1 > 9)
-                    result += ((char)(pos1 - 10 + 'A')).ToString();
+                if (low > 9)
+                    result += ((char)(low - 10 + 'A')).ToString();
                 else
-                    result += pos1;
+                    result += low;
 
                 if ((i + 1) != buffer.Length && (i + 1) % 2 == 0)
                     result += "-";

@@ -4,6 +4,7 @@ namespace Api.Services.Frameworks.Communication
 
     using System;
     using System.Collections.Specialized;
+    using global::Evrania.Services.Windows.CloudClient.Api;
 
     #endregion
 
@@ -17,22 +18,22 @@ namespace Api.Services.Frameworks.Communication
         {
             var requestId = Guid.NewGuid().ToString().ToUpper();
 
-            headers["x-mc-req-id"] = requestId;
-            headers["x-mc-app-id"] = "00000000-0000-0000-0000-000000000000";
-            headers["x-mc-api-version"] = "2017.2.22";
-            headers["x-mc-device-id"] = deviceid;
+            headers[ApiHeaders.EvraniaApiCallRequestIdHeaderName] = requestId;
+            headers[ApiHeaders.EvraniaApiCallRequestAppIdHeaderName] = "00000000-0000-0000-0000-000000000000";
+            headers[ApiHeaders.EvraniaApiCallRequestApiClientVersionHeaderName] = ApiHeaders.EvraniaApiBuildDate;
+            headers[ApiHeaders.EvraniaApiCallRequestSwgDeviceId] = deviceid;
 
             return requestId;
         }
 
         public static void AddToken(NameValueCollection headers, string token)
         {
-            headers["x-mc-auth-token"] = token;
+            headers[ApiHeaders.EvraniaApiCallRequestSwgCustomerToken] = token;
         }
 
         public static void AddArguments(NameValueCollection headers, string arguments)
         {
-            headers["x-mc-arg"] = arguments;
+            headers[ApiHeaders.EvraniaApiCallRequestArgumentsHeaderName] = arguments;
         }
     }
 }

@@ -44,14 +44,14 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
             // Mono has no WMI (NotImplementedException): the identifier stays empty.
             try
             {
-                var driveInformation = new ManagementClass(path);
-                foreach (var hardwareCollection in driveInformation.GetInstances())
+                var hardwareClass = new ManagementClass(path);
+                foreach (var instance in hardwareClass.GetInstances())
                 {
                     var hasFilter = false;
 
                     try
                     {
-                        hasFilter = extendedProperty != null && hardwareCollection[extendedProperty].ToString() == (filter ?? "True");
+                        hasFilter = extendedProperty != null && instance[extendedProperty].ToString() == (filter ?? "True");
                     }
                     catch
                     {
@@ -64,7 +64,7 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
 
                     try
                     {
-                        result = hardwareCollection[property].ToString();
+                        result = instance[property].ToString();
                         break;
                     }
                     catch
@@ -128,18 +128,18 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
                     try
                     {
                         // Index 0 is skipped; only the second BIOSVersion entry is collected.
-                        var baseboardVersions = managementObject["BIOSVersion"] as string[];
+                        var biosVersions = managementObject["BIOSVersion"] as string[];
 
-                        if (baseboardVersions != null && baseboardVersions.Length > 1)
+                        if (biosVersions != null && biosVersions.Length > 1)
                         {
-                            result.Add(baseboardVersions[1]);
+                            result.Add(biosVersions[1]);
                         }
 
-                        var manufacturer = managementObject["Version"] as string;
+                        var version = managementObject["Version"] as string;
 
-                        if (manufacturer != null)
+                        if (version != null)
                         {
-                            result.Add(manufacturer);
+                            result.Add(version);
                         }
                     }
                     catch
@@ -254,8 +254,7 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
             // Mono cannot list services (NotImplementedException): none matches.
             try
             {
-                var arr = ServiceController.GetServices();
-                foreach(var service in arr)
+                foreach(var service in ServiceController.GetServices())
                 {
                     if (predicate(service.ServiceName))
                         return true;
@@ -368,8 +367,7 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
                         // The converter gives local time; it is turned to UTC and written as
                         // yyyy-MM-ddTHH:mm:ssZ. A null or malformed value throws and yields an
                         // empty string.
-                        var installDate = ManagementDateTimeConverter.ToDateTime(rawInstallDate).ToUniversalTime().ToString("s") + "Z";
-                        return installDate;
+                        return ManagementDateTimeConverter.ToDateTime(rawInstallDate).ToUniversalTime().ToString("s") + "Z";
                     }
                 }
             }
@@ -417,8 +415,8 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
 
             try
             {
-                const string userRoot = "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion";
-                using (var key = Registry.LocalMachine.OpenSubKey(userRoot))
+                const string currentVersionKey = "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion";
+                using (var key = Registry.LocalMachine.OpenSubKey(currentVersionKey))
                 {
                     // A missing key or value leaves revision at 0. Major, minor and build come
                     // from Environment.OSVersion, while the fourth part is this registry value.
@@ -442,8 +440,8 @@ namespace Api.Services.Frameworks.Communication.CommunicationDeviceData
             var releaseId = "";
             try
             {
-                const string userRoot = "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion";
-                using (var key = Registry.LocalMachine.OpenSubKey(userRoot))
+                const string currentVersionKey = "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion";
+                using (var key = Registry.LocalMachine.OpenSubKey(currentVersionKey))
                 {
                     // A missing key throws and leaves the empty string. A missing value returns
                     // null.
