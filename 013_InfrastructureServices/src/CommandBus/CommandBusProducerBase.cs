@@ -282,7 +282,7 @@ namespace Infrastructure.Services.CommandBus
 
         private void Send(NamedPipeConnection<object, object> connection, Command command)
         {
-            base.Send((string)null, command);
+            base.Send(null, command);
             connection.PushMessage(command);
         }
 
@@ -300,7 +300,7 @@ namespace Infrastructure.Services.CommandBus
         {
         }
 
-        private ContainerData GetContainerFromPipe(NamedPipeConnection<object, object> shouldConnection)
+        private ContainerData GetContainerFromPipe(NamedPipeConnection<object, object> connectionToFind)
         {
             try
             {
@@ -311,7 +311,7 @@ namespace Infrastructure.Services.CommandBus
                     {
                         foreach (var connection in ((NamedPipeServer<object>) t).Connections)
                         {
-                            if (connection == shouldConnection)
+                            if (connection == connectionToFind)
                             {
                                 return c;
                             }

@@ -57,7 +57,7 @@ namespace Infrastructure.Services.Handlers
                         continue;
                     }
 
-                    var genericMethod = GetType().GetMethod("Register", BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
+                    var genericMethod = GetType().GetMethod(nameof(Register), BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Public);
 
                     if (genericMethod == null)
                     {

@@ -146,10 +146,10 @@ namespace Infrastructure.Services.Providers
 
                 using (var stream = new MemoryStream())
                 {
-                    using (var encryptor = new CryptoStream(stream, rijndael.CreateDecryptor(), CryptoStreamMode.Write))
+                    using (var decryptor = new CryptoStream(stream, rijndael.CreateDecryptor(), CryptoStreamMode.Write))
                     {
-                        encryptor.Write(encrypted, 0, encrypted.Length);
-                        encryptor.Close();
+                        decryptor.Write(encrypted, 0, encrypted.Length);
+                        decryptor.Close();
                     }
                     value = stream.ToArray();
                 }

@@ -73,7 +73,7 @@ namespace Infrastructure.Services.Tasks
 
         private int GetDataMap(IJobExecutionContext context, string key)
         {
-            if (context.JobDetail.JobDataMap.TryGetValue(key, out object count) && count is int value)
+            if (context.JobDetail.JobDataMap.TryGetValue(key, out object data) && data is int value)
             {
                 return value;
             }
