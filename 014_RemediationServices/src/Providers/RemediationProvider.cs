@@ -126,7 +126,7 @@ namespace Remediation.Services.Providers
 
             // Hashes stored under this key apply to every user and are merged into each user's own
             // list below.
-            HashCollection userHashes = GetHashesForUser("****ALL****");
+            HashCollection allUsersHashes = GetHashesForUser("****ALL****");
 
             runTime.Stop();
             this.Environment.Log.Info($"RemediationScan: [INIT] [Took={runTime.ElapsedMilliseconds}ms]");
@@ -148,9 +148,9 @@ namespace Remediation.Services.Providers
                 //Combine our hashes with the ones from the ALL and the users specific
                 HashCollection combinedHashes = new HashCollection(this.Environment.Log);
                 // Either list may be missing; a null list adds nothing.
-                if (userHashes != null)
+                if (allUsersHashes != null)
                 {
-                    combinedHashes.Append(userHashes);
+                    combinedHashes.Append(allUsersHashes);
                 }
                 if (hashes != null)
                 {
@@ -217,14 +217,14 @@ namespace Remediation.Services.Providers
 
             }
 
-            Stopwatch toast = new Stopwatch();
-            toast.Start();
+            Stopwatch reportTime = new Stopwatch();
+            reportTime.Start();
 
             // Report
             await this.RemediationReport(results);
 
-            toast.Stop();
-            this.Environment.Log.Info($"RemediationScan: [RemediationReport] [Took={toast.ElapsedMilliseconds}ms]");
+            reportTime.Stop();
+            this.Environment.Log.Info($"RemediationScan: [RemediationReport] [Took={reportTime.ElapsedMilliseconds}ms]");
 
             runTime.Stop();
             this.Environment.Log.Info($"RemediationScan: [TotalRun] [Took={runTime.ElapsedMilliseconds}ms]");
@@ -478,7 +478,7 @@ namespace Remediation.Services.Providers
                                 HashType = info.HashType,
                                 Hash = info.Hash,
                                 Result = state,
-                                RemediatedOn = (DateTime?)DateTime.UtcNow,
+                                RemediatedOn = DateTime.UtcNow,
                                 RemediatedFrom = file.DirectoryName,
                                 FileName = file.Name,
                                 Incident = info.IncidentId
@@ -506,7 +506,7 @@ namespace Remediation.Services.Providers
                             HashType = info.HashType,
                             Hash = kv.Key,
                             Result = ResultStates.NotFound,
-                            RemediatedOn = (DateTime?)DateTime.UtcNow,
+                            RemediatedOn = DateTime.UtcNow,
                             RemediatedFrom = null,
                             FileName = null,
                             Incident = info.IncidentId
