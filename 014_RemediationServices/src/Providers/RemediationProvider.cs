@@ -440,13 +440,13 @@ namespace Remediation.Services.Providers
                     var fileHashString = BitConverter.ToString(file256hash).Replace("-", "");
 
                     // Now check the hash collection
-                    List<HashInfo> output = hashes.TryGetValue(fileHashString);
-                    if (output != null)
+                    List<HashInfo> matches = hashes.TryGetValue(fileHashString);
+                    if (matches != null)
                     {
                         this.Environment.Log.Debug($"RemediationScan - File {file.Name} matched a hash. Found at {file.FullName} at {DateTime.UtcNow}");
 
                         //There may be multiple incidents with the same hash so need to output each instance of this hash
-                        foreach(HashInfo info in output)
+                        foreach(HashInfo info in matches)
                         {
                             // Attempt to remediate the file (Quarantine / Delete)
                             ResultStates state = ResultStates.Failed;
